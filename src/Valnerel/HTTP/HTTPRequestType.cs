@@ -1,0 +1,9 @@
+using MultipartForm;
+
+namespace Valnerel.HTTP
+{
+    public enum HTTPRequestType
+    {
+        Get, Post, MultipartPost
+    };
+}
