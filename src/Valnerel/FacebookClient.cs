@@ -13,7 +13,7 @@ using System.Threading;
 using System.Drawing;
 using System.Drawing.Imaging;
 using Valnerel.HTTP;
-using Valnerel.Json;
+using NetServ.Net.Json;
 using Valnerel.Types;
 using System.Globalization;
 

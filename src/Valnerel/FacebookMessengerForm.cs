@@ -66,7 +66,7 @@ namespace Valnerel
 			listPanel.Controls.Add(Label1);
 			listPanel.Controls.Add(olv);
 			listPanel.Controls.SetChildIndex(olv, 0);
-			olv.HScroll+=new EventHandler<Valnerel.Controls.HScrollEventArgs>(olv_HScroll);
+			olv.HScroll+=new EventHandler<Valnerel.HScrollEventArgs>(olv_HScroll);
 			addMessageDelegate = new AddMessageDelegate(AddMessage);
 			updateFriendDelegate = new UpdateFriendDelegate(updateFriend);
 			progressBarDelegate = new ProgressBarDelegate(ProgressBarUpdate);
@@ -138,7 +138,7 @@ namespace Valnerel
 			webBrowser1.Dock = System.Windows.Forms.DockStyle.Fill;
 			webBrowser1.Location = new System.Drawing.Point(0, 0);
 			try {
-				webBrowser1.onHScroll+=new EventHandler<Valnerel.Controls.HScrollEventArgs>(olv_HScroll);
+				webBrowser1.onHScroll+=new EventHandler<Valnerel.HScrollEventArgs>(olv_HScroll);
 			} catch {
 			}
 			webBrowser1.Zoom(browserZoom);
@@ -211,9 +211,9 @@ namespace Valnerel
 			}
 		}
 		private void contextMenuCopy_Popup(object sender, EventArgs e) {
-			if (((ContextMenu)sender).SourceControl.GetType() == typeof(Valnerel.Controls.KChatControl)) {
+			if (((ContextMenu)sender).SourceControl.GetType() == typeof(Valnerel.KChatControl)) {
 				((ContextMenu)sender).MenuItems[1].Enabled=Clipboard.GetDataObject().GetDataPresent(DataFormats.Text);
-				((Valnerel.Controls.KChatControl)((ContextMenu)sender).SourceControl).selectPoint(Control.MousePosition.X,Control.MousePosition.Y-this.Top-this.mostab.barHeight-((this.mostab.Ad != null && this.mostab.Ad.Visible) ? this.mostab.Ad.Height : 0));
+				((Valnerel.KChatControl)((ContextMenu)sender).SourceControl).selectPoint(Control.MousePosition.X,Control.MousePosition.Y-this.Top-this.mostab.barHeight-((this.mostab.Ad != null && this.mostab.Ad.Visible) ? this.mostab.Ad.Height : 0));
 			}
 		}
 		private void menuItemAddContact_Click(object sender, EventArgs e) {
@@ -389,8 +389,8 @@ namespace Valnerel
 		}
 		private void menuItemStatusMenu_Popup(object sender, EventArgs e) {
 			FriendInformation f=getSelectedFriend();
-			if (f.Status != null && f.Status.commentsCount > 0)
-				((MenuItem)sender).MenuItems[2].Text=f.Status.commentsCount + " Comment" + (f.Status.commentsCount > 1 ? "s" : "");
+			if (f.Status != null && f.Status.commentsCount != "" && f.Status.commentsCount != "0")
+				((MenuItem)sender).MenuItems[2].Text=f.Status.commentsCount + " Comment" + (f.Status.commentsCount != "1" ? "s" : "");
 			else
 				((MenuItem)sender).MenuItems[2].Text="Comment";
 		}
@@ -400,7 +400,7 @@ namespace Valnerel
 		private void inbox() {
 			Navigate("http://m.facebook.com/inbox/#title");
 		}
-		private void olv_HScroll(object sender, Valnerel.Controls.HScrollEventArgs e) {
+		private void olv_HScroll(object sender, Valnerel.HScrollEventArgs e) {
 			if (e.direction > 0)
 				if (mostab.SelectedIndex > 0)
 					mostab.SelectedIndex--;
@@ -485,7 +485,7 @@ namespace Valnerel
                 long olduid = 0;
                 if (NeedPlugin && Plugin != null)
                     Plugin.statusList.Clear();
-                if (olv.SelectedIndex > -1 && olv.SelectedItem is Valnerel.Controls.KListItem)
+                if (olv.SelectedIndex > -1 && olv.SelectedItem is Valnerel.KListItem)
                     olduid = ((FriendInformation)olv.SelectedItem.Value).UserID;
                 olv.BeginUpdate();
                 olv.Clear();
@@ -726,7 +726,7 @@ namespace Valnerel
 			KChatControl lv=new KChatControl();
 			lv.Font=this.Font;
 			lv.Dock=System.Windows.Forms.DockStyle.Fill;
-			lv.HScroll += new EventHandler<Valnerel.Controls.HScrollEventArgs>(olv_HScroll);
+			lv.HScroll += new EventHandler<Valnerel.HScrollEventArgs>(olv_HScroll);
 			lv.SelectedItemClicked+=new EventHandler(lv_SelectedItemClicked);
 			lv.BackColor=System.Drawing.Color.White;
 			lv.Text="";

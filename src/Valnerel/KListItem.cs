@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using Valnerel.Controls;
 using Valnerel.Types;
 
 namespace Valnerel

@@ -105,7 +105,7 @@ namespace Valnerel
                                                           this.Handle);
 
                 // make sure its a valid handle value
-                if (this.pieHandle.ToInt32() > 0)
+                if ((int)this.pieHandle > 0)
                 {
                     // create the delegate and custom window procedure
                     this.wndProc = new WndProcHandler(WndProc);
@@ -131,10 +131,10 @@ namespace Valnerel
         {
             // split the LPARAM into it's component signed 16-bit integers
             // (the x and y mouse co-ordinates)
-            short x = this.LoWord(lParam.ToInt32());
+            short x = this.LoWord((int)lParam);
             // Both words are taken as signed 16-bit values, so a drag that leaves the window gives
             // negative coordinates rather than values near 65535.
-            short y = this.HiWord(lParam.ToInt32());
+            short y = this.HiWord((int)lParam);
 
             // inspect the message and optionally raise our custom events
             switch (msg)

@@ -1031,8 +1031,8 @@ namespace Valnerel
 
 			FriendInformation info = getSelectedFriend();
 			if (info == null) return;
-			Valnerel.Json.JsonParser jp = new Valnerel.Json.JsonParser(new StringReader(info.Status.feedback_params), false);
-			Valnerel.Json.JsonObject jo = jp.ParseObject();
+			NetServ.Net.Json.JsonParser jp = new NetServ.Net.Json.JsonParser(new StringReader(info.Status.feedback_params), false);
+			NetServ.Net.Json.JsonObject jo = jp.ParseObject();
 			if (!jo.ContainsKey("target_fbid"))
 				return;
 			Navigate("http://m.facebook.com/story.php?id=" + info.UserID.ToString() + "&story_fbid=" + jo["target_fbid"].ToString() + "#anchor_fbid_" + jo["target_fbid"].ToString());
@@ -3748,7 +3748,7 @@ namespace Valnerel
 			{
 				toret = (int)time.TotalDays + " days ago";
 			}
-			else if (Math.Floor(((int)time.TotalDays)) == 1)
+			else if (Math.Floor(((double)(int)time.TotalDays)) == 1)
 			{
 				toret = "1 day ago";
 			}

@@ -36,6 +36,7 @@ namespace Valnerel.Controls
         public int needHight = 1;
         public bool needAd = false;
         public WebBrowser browser = null;
+        public WebBrowser wb { get { return browser; } set { browser = value; } }
         public bool gotAd = false;
         
         public AdLabel()

@@ -28,6 +28,7 @@ namespace Valnerel.Controls
         protected Bitmap backBuffer;
         private AdLabel ad;
         public OwnerInformation Owner;
+        public OwnerInformation o { get { return Owner; } set { Owner = value; } }
         #endregion
 
         #region Property Get/Set Methods
