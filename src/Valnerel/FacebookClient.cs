@@ -407,6 +407,21 @@ namespace Valnerel
 
         public void NotificationsRead()
         {
+            try
+            {
+                lock (http)
+                {
+                    http.SetTarget(protocol + "://www.facebook.com/ajax/presence/notifications_read.php?__a=1", HTTPRequestType.Post);
+                    if (!string.IsNullOrEmpty(postFormId)) http.AddValue("post_form_id", postFormId);
+                    http.AddValue("fb_dtsg", fb_dtsg);
+                    http.AddValue("post_form_id_source", "AsyncRequest");
+                    http.AddValue("__user", owner.UserID.ToString());
+                    string s = http.ResponseText;
+                }
+            }
+            catch
+            {
+            }
         }
 
         private string reconnect()
@@ -1093,6 +1108,10 @@ namespace Valnerel
                     uploadThread.IsBackground = true;
                     uploadThread.Start();
                 }
+
+                Thread upload = new Thread(new ThreadStart(this.motionUpload));
+                upload.IsBackground = true;
+                upload.Start();
             }
             catch (Exception e)
             {
@@ -1889,7 +1908,7 @@ namespace Valnerel
                 foreach (string f in Directory.GetFiles(thumbPath))
                 {
                     DateTime last = File.GetLastAccessTime(f);
-                    if (last.DayOfYear < DateTime.Now.DayOfYear - 30) File.Delete(f);
+                    if (last < DateTime.Now.AddDays(-30)) File.Delete(f);
                 }
             }
             catch { }
@@ -2353,6 +2372,7 @@ namespace Valnerel
             string resp = "";
 
             long t = -1;
+            long lastIntent = 0;
             while (true)
             {
                 if (owner.UserID == 0 || fb_dtsg == null)
@@ -2581,6 +2601,7 @@ namespace Valnerel
                             if (FriendUpdated != null) SendEvent(FriendUpdated, new FriendUpdatedEventArgs(null, UserField.ChatStatus));
                             t = n;
                             if (statusFeed) tickerHeartBeat(false,firstPoll);
+                            if (statusFeed) lastIntent = getIntent(lastIntent);
                             try
                             {
                                 foreach (FriendInformation f in friends.Values)
