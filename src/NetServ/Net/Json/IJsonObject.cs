@@ -1,0 +1,8 @@
+using System;
+
+namespace NetServ.Net.Json
+{
+    public interface IJsonObject : IJsonType
+    {
+    }
+}
