@@ -1,4 +1,3 @@
-using MultipartForm;
 
 namespace Valnerel.HTTP
 {
