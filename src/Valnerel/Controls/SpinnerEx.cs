@@ -74,7 +74,7 @@ namespace Valnerel.Controls
         public int dwReturn;            // app's chance (SHN_PAGECHANGE only)
 
         // SHNN_LINKSEL only
-        public int union1;       // .union.pszHREF == (public char *)union1
+        public IntPtr union1;    // .union.pszHREF == (public char *)union1
 
         // SHNN_SHOW only
         public int union2;       // .union.psce == (CEOID*)union2
