@@ -782,7 +782,7 @@ namespace Valnerel
 			}
 		}
 		private void exBrowser(string link) {
-			System.Diagnostics.Process.Start(link,"");
+			System.Diagnostics.Process.Start("xdg-open",link);
 		}
 		private void tb_LostFocus(object sender, EventArgs e) {
 			tbfocus = false;

@@ -1926,7 +1926,7 @@ namespace Valnerel
 
 		private void exBrowser(string link)
 		{
-				Process.Start(link, "");
+				Process.Start("xdg-open", link);
 		}
 
 		private void tb_LostFocus(object sender, EventArgs e)

@@ -38,11 +38,28 @@ namespace Valnerel.Controls
         public WebBrowser browser = null;
         public WebBrowser wb { get { return browser; } set { browser = value; } }
         public bool gotAd = false;
+        /// <summary>
+        /// The owner's gender (registry value "m"), for the ad service; empty when unknown.
+        /// </summary>
+        public string gender = "";
         
         public AdLabel()
         {
             this.BackColor = SystemColors.Info;
             this.Visible = false;
+        }
+
+        public AdLabel(string gender) : this()
+        {
+            this.gender = gender;
+        }
+
+        /// <summary>
+        /// Called on exit: lets the banner's browser go, as the form does with the web tab's.
+        /// </summary>
+        public void getdb()
+        {
+            RemoveBrowser();
         }
 
         /// <summary>
