@@ -1047,15 +1047,15 @@ namespace Valnerel
 					reg.SetValue("sound",Sound ,RegistryValueKind.String);
 				else
 					reg.SetValue("sound","",RegistryValueKind.String);
-				reg.SetValue("notify", CheckBoxNotify.Checked, RegistryValueKind.Unknown);
-				reg.SetValue("auto", checkBoxAutoSign.Checked, RegistryValueKind.Unknown);
-				reg.SetValue("offline", checkBoxOffline.Checked, RegistryValueKind.Unknown);
-				reg.SetValue("vibrate", checkBoxVibrate.Checked, RegistryValueKind.Unknown);
-				reg.SetValue("fullScreen", checkBoxFullScreen, RegistryValueKind.Unknown);
-				reg.SetValue("groups", CheckBoxShowGroups.Checked, RegistryValueKind.Unknown);
-				reg.SetValue("history",checkBoxAutoLoadHistory.Checked, RegistryValueKind.Unknown);
-				reg.SetValue("browser",CheckBoxExBroweser.Checked, RegistryValueKind.Unknown);
-				reg.SetValue("feed",checkBoxStatusFeed.Checked, RegistryValueKind.Unknown);
+				reg.SetValue("notify", CheckBoxNotify.Checked);
+				reg.SetValue("auto", checkBoxAutoSign.Checked);
+				reg.SetValue("offline", checkBoxOffline.Checked);
+				reg.SetValue("vibrate", checkBoxVibrate.Checked);
+				reg.SetValue("fullScreen", checkBoxFullScreen);
+				reg.SetValue("groups", CheckBoxShowGroups.Checked);
+				reg.SetValue("history",checkBoxAutoLoadHistory.Checked);
+				reg.SetValue("browser",CheckBoxExBroweser.Checked);
+				reg.SetValue("feed",checkBoxStatusFeed.Checked);
 				reg.SetValue("fontSize",comboBoxFontSize.SelectedIndex, RegistryValueKind.DWord);
 				reg.SetValue("browserZoom",browserZoom, RegistryValueKind.DWord);
 				reg.Close();
