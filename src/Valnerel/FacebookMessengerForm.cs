@@ -212,7 +212,7 @@ namespace Valnerel
 		}
 		private void contextMenuCopy_Popup(object sender, EventArgs e) {
 			if (((ContextMenu)sender).SourceControl.GetType() == typeof(Valnerel.KChatControl)) {
-				((ContextMenu)sender).MenuItems[1].Enabled=Clipboard.GetDataObject().GetDataPresent(DataFormats.Text);
+				((ContextMenu)sender).MenuItems[1].Enabled=Clipboard.ContainsText();
 				((Valnerel.KChatControl)((ContextMenu)sender).SourceControl).selectPoint(Control.MousePosition.X,Control.MousePosition.Y-this.Top-this.mostab.barHeight-((this.mostab.Ad != null && this.mostab.Ad.Visible) ? this.mostab.Ad.Height : 0));
 			}
 		}
