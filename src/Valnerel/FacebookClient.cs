@@ -104,7 +104,7 @@ namespace Valnerel
 
             if (!Directory.Exists(thumbPath))
             {
-                if (thumbPath.IndexOf("file:\\") != -1) thumbPath = thumbPath.Replace("file:\\", "");
+                if (thumbPath.IndexOf("file:") != -1) thumbPath = thumbPath.Substring(5).TrimStart('\\');
                 Directory.CreateDirectory(thumbPath);
             }
 

@@ -80,8 +80,8 @@ namespace Valnerel
 			try {
 				if (EmailTextBox.Text.IndexOf("Facebook Email") == -1) {
 					string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\thumbs\\" + EmailTextBox.Text + ".jpg";
-					if (path.IndexOf("file:\\") != -1)
-						path = path.Replace(@"file:\", "");
+					if (path.IndexOf("file:") != -1)
+						path = path.Substring(5).TrimStart('\\');
 					if (File.Exists(path)) {
 						Bitmap b = new Bitmap(path);
 						mostab.o = new OwnerInformation(0, EmailTextBox.Text, b, null, null, DateTime.Now);
