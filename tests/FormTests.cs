@@ -1,0 +1,256 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Valnerel.Controls;
+using Valnerel.HTTP;
+using Valnerel.Types;
+using Xunit;
+
+namespace Valnerel.Tests
+{
+    // The main window as the program builds it, signed in to the chat-service stand-in on 127.0.0.1;
+    // Alice, a second client in the same process, plays the friend.
+    public class FormTests : IDisposable
+    {
+        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+        static readonly FieldInfo setting = typeof(HTTPWorker).GetField("serviceBase", BindingFlags.NonPublic | BindingFlags.Static);
+        readonly object oldSetting = setting.GetValue(null);
+        static readonly string bin = Path.GetDirectoryName(typeof(FormTests).Assembly.Location);
+        readonly ChatServer.Server server = new ChatServer.Server(Path.Combine(bin, "users.txt"));
+        FacebookMessengerForm form;
+        FacebookClient alice;
+
+        public FormTests()
+        {
+            server.Start(0);
+            setting.SetValue(null, "http://127.0.0.1:" + server.Port + "/");
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\valnerel.mobi\fim", false);
+            form = Start();
+        }
+
+        public void Dispose()
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Dispose();
+            if (alice != null) alice.Logout();
+            object fb = Field(form, "facebook");
+            if (fb != null) ((FacebookClient)fb).Logout();
+            server.Stop();
+            setting.SetValue(null, oldSetting);
+        }
+
+        static FacebookMessengerForm Start()
+        {
+            FacebookMessengerForm f = new FacebookMessengerForm();
+            f.Show();
+            Application.DoEvents();
+            return f;
+        }
+
+        static object Field(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
+        T Get<T>(string name) { return (T)Field(form, name); }
+        void Raise(Control c, string method, EventArgs e) { typeof(Control).GetMethod(method, Any, null, new Type[] { e.GetType() }, null).Invoke(c, new object[] { e }); }
+        Tabs Tabs { get { return Get<Tabs>("mostab"); } }
+        string Status { get { return Get<Control>("Label1").Text; } }
+
+        static bool WaitFor(Func<bool> done, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
+            return done();
+        }
+
+        // Alice comes online, then the window signs in as Owen and shows his buddy list.
+        void SignIn()
+        {
+            alice = new FacebookClient("alice@example.com", "alice123");
+            alice.GotChatMessage += delegate { };
+            alice.FriendUpdated += delegate { };
+            Assert.NotNull(alice.Login());
+            Get<CheckBox>("CheckBoxShowGroups").Checked = true;
+            Get<TextBox>("EmailTextBox").Text = "owen@example.com";
+            Get<TextBox>("PasswordTextBox").Text = "owen123";
+            Get<MenuItem>("signInMenuItem").PerformClick();
+            Assert.Equal("Connecting...", Status);
+            WaitFor(() => Status == "1 Friends Online");
+            Assert.Equal("1 Friends Online", Status);
+            Assert.Equal("Disconnect", Get<MenuItem>("signInMenuItem").Text);
+        }
+
+        KListControl BuddyList { get { return Get<KListControl>("olv"); } }
+
+        int RowOf(string name)
+        {
+            for (int i = 0; i < BuddyList.Count; i++)
+                if (BuddyList[0, i].Value is FriendInformation && ((FriendInformation)BuddyList[0, i].Value).Name == name) return i;
+            return -1;
+        }
+
+        static KChatControl ChatList(Panel tab) { return tab.Controls.OfType<KChatControl>().Single(); }
+        static string[] Lines(KChatControl chat)
+        {
+            return Enumerable.Range(0, chat.Count).Select(i => (chatItem)chat[0, i].Value).Select(c => c.user + c.msg).ToArray();
+        }
+
+        [Fact]
+        public void StartsOfflineAndKeepsItsSettingsForTheNextStart()
+        {
+            Assert.Equal("Offline", Status);
+            Assert.Equal("Sign In", Get<MenuItem>("signInMenuItem").Text);
+            Assert.Single(Tabs.TabPages);
+
+            Get<MenuItem>("menuItem6").PerformClick();
+            Assert.True(Get<Panel>("OptionsPanel").Visible);
+            Assert.Equal("OK", Get<MenuItem>("signInMenuItem").Text);
+            Get<TextBox>("EmailTextBox").Text = "owen@example.com";
+            Get<TextBox>("PasswordTextBox").Text = "owen123";
+            Get<CheckBox>("checkBoxAutoSign").Checked = true;
+            Get<CheckBox>("CheckBoxShowGroups").Checked = true;
+            Get<CheckBox>("checkBoxVibrate").Checked = true;
+            Get<MenuItem>("signInMenuItem").PerformClick();
+            Assert.False(Get<Panel>("OptionsPanel").Visible);
+
+            form.Dispose();
+            form = Start();
+            Assert.Equal("owen@example.com", Get<TextBox>("EmailTextBox").Text);
+            Assert.True(Get<CheckBox>("CheckBoxShowGroups").Checked && Get<CheckBox>("checkBoxVibrate").Checked);
+
+            // Remember Me off: no saved login, and no signing in by itself.
+            Raise(Get<CheckBox>("RememberMeCheckBox"), "OnClick", EventArgs.Empty);
+            Assert.Equal("False False", Get<CheckBox>("checkBoxAutoSign").Checked + " " + Get<CheckBox>("checkBoxAutoSign").Enabled);
+            Get<MenuItem>("menuItem6").PerformClick();
+            Get<MenuItem>("signInMenuItem").PerformClick();
+            form.Dispose();
+            form = Start();
+            Assert.Contains("Facebook Email", Get<TextBox>("EmailTextBox").Text);
+        }
+
+        [Fact]
+        public void ChatsWithAFriendFromTheBuddyList()
+        {
+            SignIn();
+            // Show Groups: a header per list; a tap on a header folds it.
+            Assert.True(WaitFor(() => BuddyList[0, 0].Value is FriendList));
+            int alice = RowOf("Alice Smith");
+            Assert.True(alice > 0);
+            FriendList family = (FriendList)BuddyList[0, 0].Value;
+            BuddyList.SelectedIndex = 0;
+            BuddyList.clicked();
+            Assert.False(family.on);
+            Assert.Equal(-1, RowOf("Alice Smith"));
+            BuddyList.SelectedIndex = 0;
+            BuddyList.clicked();
+            Assert.Equal(alice, RowOf("Alice Smith"));
+
+            // A tap on the selected friend opens the conversation tab.
+            BuddyList.SelectedIndex = alice;
+            BuddyList.clicked();
+            Assert.Equal(2, Tabs.TabPages.Count);
+            Panel tab = Tabs.TabPages[1];
+            Assert.Equal(1, Tabs.SelectedIndex);
+            Assert.StartsWith("Conversation With Alice Smith", Lines(ChatList(tab))[0]);
+
+            // Send: the line shows as "Me:" and reaches Alice.
+            string got = null;
+            this.alice.GotChatMessage += (s, e) => got = e.Text;
+            tab.Controls.OfType<TextBox>().Single().Text = "Hello Alice";
+            Get<MenuItem>("menuItem3").PerformClick();
+            Assert.Contains("Me:Hello Alice", Lines(ChatList(tab)));
+            Assert.True(WaitFor(() => got == "Hello Alice"));
+
+            // Receive while the window is inactive: the line, the popup notification and the vibrate thread.
+            Get<CheckBox>("CheckBoxNotify").Checked = true;
+            Get<CheckBox>("checkBoxVibrate").Checked = true;
+            typeof(Form).GetMethod("OnDeactivate", Any).Invoke(form, new object[] { EventArgs.Empty });
+            string error;
+            Assert.True(this.alice.SendChatMessage(1001, "Hi Owen", out error), error);
+            Assert.True(WaitFor(() => Lines(ChatList(tab)).Contains("Alice:Hi Owen")));
+            Assert.True(((NotificationWithSoftKeys)Field(form, "notification")).Visible);
+
+            // Keys and swipes move between the tabs; Close removes the conversation.
+            Raise(form, "OnKeyPress", new KeyPressEventArgs('\t'));
+            Assert.Equal(0, Tabs.SelectedIndex);
+            Raise(form, "OnKeyUp", new KeyEventArgs(Keys.Right));
+            Assert.Equal(1, Tabs.SelectedIndex);
+            form.GetType().GetMethod("olv_HScroll", Any).Invoke(form, new object[] { BuddyList, new HScrollEventArgs(-200) });
+            Assert.Equal(0, Tabs.SelectedIndex);
+            Raise(form, "OnKeyUp", new KeyEventArgs(Keys.Left));
+            Assert.Equal(1, Tabs.SelectedIndex);
+            Get<MenuItem>("menuItem4").PerformClick();
+            Assert.Single(Tabs.TabPages);
+        }
+
+        [Fact]
+        public void FriendMenuAndStatus()
+        {
+            SignIn();
+            BuddyList.SelectedIndex = RowOf("Alice Smith");
+            ContextMenu menu = Get<ContextMenu>("contextMenu1");
+            MenuItem Item(string text) { return menu.MenuItems.Cast<MenuItem>().First(m => m.Text == text); }
+
+            Item("Profile").PerformClick();
+            Assert.Equal("http://m.facebook.com/profile.php?id=1002", Get<Valnerel.Controls.Browser.WebBrowser>("webBrowser1").Url);
+            Tabs.SelectedIndex = 0;
+
+            string error;
+            Assert.True(alice.SendChatMessage(1001, "Earlier message", out error), error);
+            Item("Load History").PerformClick();
+            Panel tab = Tabs.TabPages.First(p => p.Tag is FriendInformation);
+            Assert.Contains("Alice:Earlier message", Lines(ChatList(tab)));
+            Tabs.SelectedIndex = 0;
+            Item("Clear History").PerformClick();
+            Assert.Single(Lines(ChatList(tab)));
+            Assert.Empty(Get<FacebookClient>("facebook").LoadChatHistory(1002));
+
+            // Update Status: Enter in the status box sets it on the service.
+            Get<MenuItem>("menuItem1").PerformClick();
+            TextBox box = Get<TextBox>("textBoxStatus");
+            Assert.True(box.Visible);
+            box.Text = "Testing the port";
+            Raise(box, "OnKeyUp", new KeyEventArgs(Keys.Return));
+            Assert.False(box.Visible);
+            Assert.Equal("Testing the port", server.StatusOf(1001));
+        }
+
+        [Fact]
+        public void WebMenuOpensTheWebTabOrTheExternalBrowser()
+        {
+            Get<MenuItem>("menuItemHome").PerformClick();
+            Assert.Equal(2, Tabs.TabPages.Count);
+            Assert.Equal("http://m.facebook.com", Get<Valnerel.Controls.Browser.WebBrowser>("webBrowser1").Url);
+            Assert.Equal("Close", Get<MenuItem>("signInMenuItem").Text);
+            Get<MenuItem>("menuItemEvents").PerformClick();
+            Assert.Equal("http://m.facebook.com/eventhome.php#title", Get<Valnerel.Controls.Browser.WebBrowser>("webBrowser1").Url);
+            Get<MenuItem>("signInMenuItem").PerformClick();
+            Assert.Single(Tabs.TabPages);
+
+            // Use External Browser: the URL goes to the host's browser (stubs/xdg-open, first on PATH).
+            string home = Path.Combine(Path.GetTempPath(), "fim-web-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            string oldHome = Environment.GetEnvironmentVariable("HOME"), oldPath = Environment.GetEnvironmentVariable("PATH");
+            try
+            {
+                Environment.SetEnvironmentVariable("HOME", home);
+                Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(bin, "../../../../stubs")) + ":" + oldPath);
+                Get<CheckBox>("CheckBoxExBroweser").Checked = true;
+                Get<MenuItem>("menuItemInbox").PerformClick();
+                string log = Path.Combine(home, ".fim-external-browser.log");
+                Assert.True(WaitFor(() => File.Exists(log), 10));
+                Assert.Equal("http://m.facebook.com/inbox/#title", File.ReadAllText(log).Trim());
+                Assert.Single(Tabs.TabPages);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", oldHome);
+                Environment.SetEnvironmentVariable("PATH", oldPath);
+            }
+
+            // About opens with the window in its Tag.
+            Get<MenuItem>("menuItem18").PerformClick();
+            Assert.Same(form, Application.OpenForms.OfType<aboutFrm>().Single().Tag);
+        }
+    }
+}
