@@ -100,7 +100,7 @@ namespace Valnerel
 
         public FacebookClient()
         {
-            thumbPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\thumbs";
+            thumbPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), "thumbs");
 
             if (!Directory.Exists(thumbPath))
             {
@@ -373,7 +373,7 @@ namespace Valnerel
                             if (OwnerUpdated != null) SendEvent(OwnerUpdated, new OwnerEventArgs(owner, false));
                             try
                             {
-                                owner.Picture.Save(thumbPath + "\\" + username + ".jpg", ImageFormat.Jpeg);
+                                owner.Picture.Save(Path.Combine(thumbPath, username + ".jpg"), ImageFormat.Jpeg);
                             }
                             catch { }
                         }
@@ -1923,7 +1923,7 @@ namespace Valnerel
                 {
                     if (Directory.GetFiles(thumbPath, filename).Length > 0)
                     {
-                        return new Bitmap(thumbPath + @"\" + filename);
+                        return new Bitmap(Path.Combine(thumbPath, filename));
                     }
                 }
                 catch { }
@@ -1935,11 +1935,11 @@ namespace Valnerel
                 if (filename.Length == 0) return image;
                 try
                 {
-                    image.Save(thumbPath + @"\" + filename, ImageFormat.Jpeg);
+                    image.Save(Path.Combine(thumbPath, filename), ImageFormat.Jpeg);
                 }
                 catch
                 {
-                    image.Save(thumbPath + @"\" + filename, ImageFormat.Bmp);
+                    image.Save(Path.Combine(thumbPath, filename), ImageFormat.Bmp);
                 }
             }
             return image;

@@ -79,7 +79,7 @@ namespace Valnerel
 			}
 			try {
 				if (EmailTextBox.Text.IndexOf("Facebook Email") == -1) {
-					string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\thumbs\\" + EmailTextBox.Text + ".jpg";
+					string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase), "thumbs", EmailTextBox.Text + ".jpg");
 					if (path.IndexOf("file:") != -1)
 						path = path.Substring(5).TrimStart('\\');
 					if (File.Exists(path)) {
@@ -231,7 +231,7 @@ namespace Valnerel
 				MessageBox.Show("Error fetching picture",this.Name);
 				return;
 			}
-			string path = facebook.thumbPath + "\\" + friend.UserID + ".jpg";
+			string path = System.IO.Path.Combine(facebook.thumbPath, friend.UserID + ".jpg");
 			im.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
 			Contact c = null;
 			
