@@ -465,7 +465,8 @@ namespace ChatServer
         {
             u.Status = text;
             u.StatusTime = text.Length == 0 ? 0 : Now() / 1000;
-            if (text.Length > 0) stories.Add(new Story { Fbid = ++counter, Owner = u.Id, Time = u.StatusTime, Text = text });
+            // The story is published a second after the status is set, so the client's feed takes it as newer.
+            if (text.Length > 0) stories.Add(new Story { Fbid = ++counter, Owner = u.Id, Time = u.StatusTime + 1, Text = text });
         }
 
         private void Notify(User to, string markup)
@@ -485,7 +486,7 @@ namespace ChatServer
                 User o = users[st.Owner];
                 DateTime when = DateTime.SpecifyKind(new DateTime(1970, 1, 1), DateTimeKind.Utc).AddSeconds(st.Time);
                 html.Append("<div class=\"storyContent\"><img class=\"profilePic img\" src=\"" + PicUrl(o) + "\" alt=\"" + H(o.Name) + "\">" +
-                    "<h6>" + H(st.Text) + "</h6><form>" + Input("feedback_params", J(D("target_fbid", st.Fbid.ToString(), "actor", o.Id.ToString()))) +
+                    "<h6><div class=\"actorName actorDescription\">" + H(o.Name) + "</div> <span class=\"messageBody\">" + H(st.Text) + "</span></h6><form>" + Input("feedback_params", J(D("target_fbid", st.Fbid.ToString(), "actor", o.Id.ToString()))) +
                     "<abbr data-date=\"" + when.ToString("u") + "\" title=\"" + when.ToString("R") + "\">" + st.Likes.Count + " likes</abbr>" +
                     Input("view_all", st.Comments.ToString()) + "</form></div>");
             }
