@@ -250,13 +250,7 @@ namespace Valnerel.Tests
                     using (TcpClient c = listener.AcceptTcpClient())
                     {
                         NetworkStream s = c.GetStream();
-                        string head = "";
-                        int b;
-                        while (!head.EndsWith("\r\n\r\n") && (b = s.ReadByte()) >= 0) head += (char)b;
-                        Match len = Regex.Match(head, @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
-                        byte[] body = new byte[len.Success ? int.Parse(len.Groups[1].Value) : 0];
-                        for (int n = 0; n < body.Length; ) n += s.Read(body, n, body.Length - n);
-                        requests.Add(head + Encoding.UTF8.GetString(body));
+                        requests.Add(HTTPWorkerTests.ReadRequest(s));
                         byte[] r = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + Encoding.UTF8.GetByteCount(reply) + "\r\nConnection: close\r\n\r\n" + reply);
                         s.Write(r, 0, r.Length);
                     }

@@ -43,6 +43,18 @@ namespace Valnerel.Tests
             replies.Enqueue("HTTP/1.1 " + statusAndHeaders + "\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\nConnection: close\r\n\r\n" + body);
         }
 
+        // One request as it arrived: its head and its body.
+        internal static string ReadRequest(NetworkStream s)
+        {
+            string head = "";
+            int b;
+            while (!head.EndsWith("\r\n\r\n") && (b = s.ReadByte()) >= 0) head += (char)b;
+            Match len = Regex.Match(head, @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
+            byte[] body = new byte[len.Success ? int.Parse(len.Groups[1].Value) : 0];
+            for (int n = 0; n < body.Length; ) n += s.Read(body, n, body.Length - n);
+            return head + Encoding.UTF8.GetString(body);
+        }
+
         void Serve()
         {
             try
@@ -51,13 +63,7 @@ namespace Valnerel.Tests
                     using (TcpClient c = listener.AcceptTcpClient())
                     {
                         NetworkStream s = c.GetStream();
-                        string head = "";
-                        int b;
-                        while (!head.EndsWith("\r\n\r\n") && (b = s.ReadByte()) >= 0) head += (char)b;
-                        Match len = Regex.Match(head, @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
-                        byte[] body = new byte[len.Success ? int.Parse(len.Groups[1].Value) : 0];
-                        for (int n = 0; n < body.Length; ) n += s.Read(body, n, body.Length - n);
-                        requests.Add(head + Encoding.UTF8.GetString(body));
+                        requests.Add(ReadRequest(s));
                         byte[] reply = Encoding.UTF8.GetBytes(replies.Dequeue());
                         s.Write(reply, 0, reply.Length);
                     }
