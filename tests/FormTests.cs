@@ -183,6 +183,25 @@ namespace Valnerel.Tests
             Assert.Single(Tabs.TabPages);
         }
 
+        // The page shown fills the area below the tab bar, at start and after a resize, as Tabs.OnResize computes it;
+        // changing between the list's menu and a chat's keeps the window's size.
+        [Fact]
+        public void TheShownPageFillsTheAreaBelowTheBar()
+        {
+            System.Drawing.Rectangle Area() { return new System.Drawing.Rectangle(0, Tabs.barHeight, Tabs.ClientSize.Width, Tabs.ClientSize.Height - Tabs.barHeight); }
+            Assert.Equal(Area(), Get<Panel>("listPanel").Bounds);
+
+            SignIn();
+            BuddyList.SelectedIndex = RowOf("Alice Smith");
+            BuddyList.clicked();
+            Tabs.SelectedIndex = 0;
+            form.Size = new System.Drawing.Size(form.Width + 100, form.Height + 60);
+            System.Drawing.Size size = form.Size;
+            Tabs.SelectedIndex = 1;
+            Assert.Equal(size, form.Size);
+            Assert.Equal(Area(), Tabs.TabPages[1].Bounds);
+        }
+
         [Fact]
         public void FriendMenuAndStatus()
         {

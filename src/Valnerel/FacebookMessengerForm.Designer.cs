@@ -476,6 +476,7 @@ namespace Valnerel {
             this.Text = "fim";
             this.Deactivate += new System.EventHandler(this.FacebookIM_Deactivate);
             this.Load += new System.EventHandler(this.fim_Load);
+            this.Resize += new System.EventHandler(this.fim_Resize);
             this.Closed += new System.EventHandler(this.FacebookIM_Closed);
             this.Activated += new System.EventHandler(this.Form1_Activated);
             this.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.fim_KeyPress);

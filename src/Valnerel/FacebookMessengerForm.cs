@@ -1683,7 +1683,11 @@ namespace Valnerel
 			checkBoxFullScreen=((CheckBox)sender).Checked;
 		}
 		private void fim_Load(object sender, EventArgs e) {
-
+			mostab.redraw();
+		}
+		private void fim_Resize(object sender, EventArgs e) {
+			// Mono's Menu setter gives the form the last ClientSize set: keep that the size it has now.
+			ClientSize = ClientSize;
 		}
 
 		private void createAd(Control parent) {

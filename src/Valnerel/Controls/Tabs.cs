@@ -110,6 +110,7 @@ namespace Valnerel.Controls
 
                 selectedIndex = value;
                 tabPages[selectedIndex].Visible = true;
+                redraw();
                 Refresh();
 
                 if (SelectedIndexChanged != null)
