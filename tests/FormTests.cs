@@ -206,8 +206,15 @@ namespace Valnerel.Tests
         public void FriendMenuAndStatus()
         {
             SignIn();
-            BuddyList.SelectedIndex = RowOf("Alice Smith");
             ContextMenu menu = Get<ContextMenu>("contextMenu1");
+            // The menu opens on the row under the pointer: here the lower half of the second friend's row.
+            Assert.True(WaitFor(() => BuddyList[0, 0].Value is FriendList));
+            int second = Enumerable.Range(0, BuddyList.Count).Where(i => BuddyList[0, i].Value is FriendInformation).ElementAt(1);
+            Cursor.Position = BuddyList.PointToScreen(new System.Drawing.Point(20, BuddyList[0, second].Bounds.Bottom - 3));
+            typeof(ContextMenu).GetMethod("OnPopup", Any).Invoke(menu, new object[] { EventArgs.Empty });
+            Assert.Equal(second, BuddyList.SelectedIndex);
+
+            BuddyList.SelectedIndex = RowOf("Alice Smith");
             MenuItem Item(string text) { return menu.MenuItems.Cast<MenuItem>().First(m => m.Text == text); }
 
             Item("Profile").PerformClick();

@@ -213,7 +213,7 @@ namespace Valnerel
 		private void contextMenuCopy_Popup(object sender, EventArgs e) {
 			if (((ContextMenu)sender).SourceControl.GetType() == typeof(Valnerel.KChatControl)) {
 				((ContextMenu)sender).MenuItems[1].Enabled=Clipboard.ContainsText();
-				((Valnerel.KChatControl)((ContextMenu)sender).SourceControl).selectPoint(Control.MousePosition.X,Control.MousePosition.Y-this.Top-this.mostab.barHeight-((this.mostab.Ad != null && this.mostab.Ad.Visible) ? this.mostab.Ad.Height : 0));
+				((Valnerel.KChatControl)((ContextMenu)sender).SourceControl).selectPoint(((ContextMenu)sender).SourceControl.PointToClient(Control.MousePosition).X,((ContextMenu)sender).SourceControl.PointToClient(Control.MousePosition).Y);
 			}
 		}
 		private void menuItemAddContact_Click(object sender, EventArgs e) {
@@ -367,7 +367,7 @@ namespace Valnerel
 		private void contextMenu1_Popup(object sender, EventArgs e) {
 			try {
 				if (mostab.SelectedIndex == 0) {
-					olv.selectPoint(Control.MousePosition.X,Control.MousePosition.Y-this.Top-this.mostab.barHeight-((this.mostab.Ad != null && this.mostab.Ad.Visible) ? this.mostab.Ad.Height : 0));
+					olv.selectPoint(olv.PointToClient(Control.MousePosition).X,olv.PointToClient(Control.MousePosition).Y);
 					if (facebook == null) return;
 				}
 				FriendInformation f=getSelectedFriend();
