@@ -256,7 +256,7 @@ namespace Valnerel
 
 		#endregion
 
-		protected Color CalcTextColor(Color backgroundColor)
+		internal static Color CalcTextColor(Color backgroundColor)
 		{
 			///
 			/// Calculate the appropriate text color depending on the color passed in

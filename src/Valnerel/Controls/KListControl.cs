@@ -330,12 +330,7 @@ namespace Valnerel.Controls
 
 		public static Color CalcTextColor(Color backgroundColor)
 		{
-			if (backgroundColor.Equals(Color.Empty))
-				return Color.Black;
-			else if ((backgroundColor.R + backgroundColor.G + backgroundColor.B) > 256)
-				return Color.Black;
-			else
-				return Color.White;
+			return OwnerDrawnList.CalcTextColor(backgroundColor);
 		}
 
 		/// <summary>
