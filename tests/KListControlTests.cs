@@ -83,6 +83,15 @@ namespace Valnerel.Tests
             Assert.True(direction > 0);
             Touch(olv, new Point(230, 100), new Point(10, 100));
             Assert.True(direction < 0);
+
+            // The older owner-drawn list: a drag of several rows ends without a tap either.
+            var flv = (Control)Activator.CreateInstance(typeof(KChatControl).Assembly.GetType("Valnerel.FriendListView"), true);
+            var items = (System.Collections.ArrayList)flv.GetType().GetProperty("Items").GetValue(flv);
+            for (int i = 1; i <= 20; i++)
+                items.Add(Friend(i));
+            flv.Size = new Size(240, 300);
+            Touch(flv, new Point(50, 250), new Point(50, 150), new Point(50, 50));
+            Assert.Equal(-1, flv.GetType().GetProperty("SelectedIndex").GetValue(flv));
         }
 
         [Fact]
@@ -97,6 +106,16 @@ namespace Valnerel.Tests
             Assert.Equal(first.lineSpan * lv.ItemHeight, lv[0].Bounds.Height);
             Assert.Equal(1, ((chatItem)lv[1].Value).lineSpan);
             Assert.Equal(lv[0].Bounds.Bottom, lv[1].Bounds.Y);
+
+            // A line without a sender (a send error) has no header, so its text starts on its one line.
+            lv.AddChatItem("not sent", "", "");
+            using (var bmp = new Bitmap(200, lv[2].Bounds.Height))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.White);
+                lv[2].Render(g, new Rectangle(0, 0, 200, bmp.Height));
+                Assert.Contains(Enumerable.Range(0, 200 * bmp.Height), p => bmp.GetPixel(p % 200, p / 200).R < 128);
+            }
         }
     }
 }

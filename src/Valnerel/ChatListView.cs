@@ -72,7 +72,8 @@ namespace Valnerel
 
 			// Whole lines only: the measured height is divided by one line height and the rest
 			// dropped.
-			lineCount += Valnerel.CFMeasureString.MeasureString(this.CreateGraphics(),Msg, R,false).Height /  userFontHeight;
+			using (Graphics g = this.CreateGraphics())
+				lineCount += Valnerel.CFMeasureString.MeasureString(g,Msg, R,false).Height /  userFontHeight;
 
 				totalLines += lineCount;
 
@@ -84,7 +85,8 @@ namespace Valnerel
 			if (Items == null) return; // Just checking to make sure nothing is null
 
 			Graphics g = Graphics.FromImage(this.OffScreen);
-			g.FillRectangle(new SolidBrush(this.BackColor), ClientRectangle);
+			using (SolidBrush back = new SolidBrush(this.BackColor))
+				g.FillRectangle(back, ClientRectangle);
 
 			int top = 0, thisLineSpan = 0, curLine = 0;
 			// Starts at item 0 because lines are only known by adding lineSpan, so items before
@@ -109,18 +111,18 @@ namespace Valnerel
 						Color FG = this.ForeColor;
 						thisLineSpan = cI.lineSpan;
 
-						if (cI.time != null && cI.user != null)
+						if (cI.user != null && cI.user != "")
 							if (i == 0 || (cI.time !=  ((chatItem)items[i-1]).time | cI.user != ((chatItem)items[i-1]).user))
 							{
-								g.DrawLine(new Pen(Color.DarkGray), 0, top + 2, this.ClientSize.Width - (VScrollBar.Visible ? VScrollBar.Width : 2), 
+								g.DrawLine(Pens.DarkGray, 0, top + 2, this.ClientSize.Width - (VScrollBar.Visible ? VScrollBar.Width : 2), 
 									top + 2);
 
 								// The header takes 4 pixels plus one name line, yet only one line
 								// is taken from the span, so later rows move down a little.
 								top += 4;
 
-								g.DrawString(cI.user, NameFont, new SolidBrush(cI.user.IndexOf("Me:") == -1 ? Color.DeepSkyBlue : Color.DarkGray), Column1Left, top);
-								g.DrawString(cI.time, TimeFont, new SolidBrush(Color.DarkGray),
+								g.DrawString(cI.user, NameFont, (cI.user.IndexOf("Me:") == -1 ? Brushes.DeepSkyBlue : Brushes.DarkGray), Column1Left, top);
+								g.DrawString(cI.time, TimeFont, Brushes.DarkGray,
 									this.ClientSize.Width - (VScrollBar.Visible ? VScrollBar.Width : 2) -  g.MeasureString(cI.time,TimeFont).Width - 5, top);
 
 								top += NameFontHeight + 1;
@@ -132,7 +134,7 @@ namespace Valnerel
 						Rectangle rect = ClientRectangle;
 						Rectangle r = new Rectangle(rect.X + Column2Left, top,
 							this.ClientRectangle.Width - Column2Left - (VScrollBar.Visible ? VScrollBar.Width : 2), userFontHeight * thisLineSpan);
-						g.DrawString(cI.msg, UserFont, new SolidBrush(Color.Black), r);
+						g.DrawString(cI.msg, UserFont, Brushes.Black, r);
 
 						top += (thisLineSpan * userFontHeight);
 					}

@@ -87,7 +87,8 @@ namespace Valnerel {
 			Color FG;
 
 			Graphics g = Graphics.FromImage(this.OffScreen);
-			g.FillRectangle(new SolidBrush(this.BackColor), ClientRectangle);
+			using (SolidBrush back = new SolidBrush(this.BackColor))
+				g.FillRectangle(back, ClientRectangle);
 
 			int top = 0;
 			// Draws only the visible page, from the scroll value through DrawCount items.
@@ -101,7 +102,7 @@ namespace Valnerel {
 
 					if (i == SelectedIndex)
 					{
-						g.FillRectangle(new SolidBrush(SystemColors.Highlight),
+						g.FillRectangle(SystemBrushes.Highlight,
 						0, top,// X, Y
 							this.ClientSize.Width - (VScrollBar.Visible ? VScrollBar.Width : 2),	// Width
 							ItemHeight);																		// Height
@@ -111,7 +112,7 @@ namespace Valnerel {
 						FG = this.ForeColor;
 
 					// Draw border bottom
-					g.DrawLine(new Pen(Color.DarkGray),
+					g.DrawLine(Pens.DarkGray,
 						1, top + ItemHeight, // X1, Y1
 						this.ClientSize.Width - (VScrollBar.Visible ? VScrollBar.Width : 2), 
 						top + ItemHeight);             // X2, Y2
@@ -126,15 +127,16 @@ namespace Valnerel {
 					}
 
 					// Draw status color mark
-					g.FillEllipse(new SolidBrush(
-						fInfo.ChatStatus == ChatStatus.Online ? Color.LawnGreen :
-						fInfo.ChatStatus == ChatStatus.Offline ? Color.Red :
-						Color.LightGray), 
+					g.FillEllipse((
+						fInfo.ChatStatus == ChatStatus.Online ? Brushes.LawnGreen :
+						fInfo.ChatStatus == ChatStatus.Offline ? Brushes.Red :
+						Brushes.LightGray), 
 						Column2Left, top + 7, ellip, ellip);
 
 					// Draw user name
+					SolidBrush fgBrush = new SolidBrush(FG);
 					g.DrawString(fInfo.Name, UserFont,
-						new SolidBrush(FG),
+						fgBrush,
 						Column2Left + 19, top + picTop);
 
 					// Draw status message
@@ -142,7 +144,8 @@ namespace Valnerel {
 					Rectangle r = new Rectangle(rect.X + Column2Left, top + userFontHeight + 2,
 						this.ClientRectangle.Width - Column2Left - (VScrollBar.Visible ? VScrollBar.Width : 2), ItemHeight - userFontHeight - 2);
 					g.DrawString(fInfo.StatusText, StatusFont,
-						new SolidBrush(FG), r);
+						fgBrush, r);
+					fgBrush.Dispose();
 
 					top += ItemHeight;
 				}

@@ -41,7 +41,8 @@ namespace Valnerel
 			}
 			// Integer division gives whole wrapped lines: a 36 px message at 12 px per line adds
 			// 3, so with a header lineSpan is 4.
-			facemod += CFMeasureString.MeasureString(CreateGraphics(), Msg, textbounds, false).Height / userFontHeight;
+			using (Graphics g = CreateGraphics())
+				facemod += CFMeasureString.MeasureString(g, Msg, textbounds, false).Height / userFontHeight;
 			AddItem(null, new chatItem(Msg, User, Time, facemod));
 		}
 
@@ -51,7 +52,7 @@ namespace Valnerel
 			if (Layout == KListLayout.Grid)
 				throw new NotSupportedException("List is not in grid mode");
 			KChatItem item = new KChatItem(this, text, value);
-			item.XIndex = Layout == KListLayout.Horizontal ? 0 : m_items.Count;
+			item.XIndex = Layout == KListLayout.Horizontal ? m_items.Count : 0;
 			// YIndex becomes the number of items already in column 0, so each chat item can look
 			// up its predecessor at YIndex - 1.
 			item.YIndex = Layout == KListLayout.Horizontal ? 0 : (m_items.ContainsKey(0) ? m_items[0].Count : 0);

@@ -78,24 +78,24 @@ namespace Valnerel
 		{
 			chatItem chat = (chatItem)Value;
 			int acc = 0;
-			if (chat.time != null && chat.user != null)
+			if (chat.user != null && chat.user != "")
 			{
 				// This mirrors the header test in AddChatItem. If the two drift apart, the header
 				// line reserved in lineSpan and the header drawn here stop matching.
 				if ((YIndex == 0) || (chat.time != ((chatItem)m_parent[0, YIndex - 1].Value).time) || (chat.user != ((chatItem)m_parent[0, YIndex - 1].Value).user))
 				{
-					g.DrawLine(new Pen(Color.DarkGray), bounds.X, bounds.Y, bounds.Width, bounds.Y);
+					g.DrawLine(Pens.DarkGray, bounds.X, bounds.Y, bounds.Width, bounds.Y);
 					// Senders whose name contains "Me:" are drawn gray, and all others blue.
-					g.DrawString(chat.user, m_parent.NameFont, new SolidBrush((chat.user.IndexOf("Me:") != -1) ? Color.DarkGray : Color.DeepSkyBlue), bounds.X, bounds.Y);
+					g.DrawString(chat.user, m_parent.NameFont, ((chat.user.IndexOf("Me:") != -1) ? Brushes.DarkGray : Brushes.DeepSkyBlue), bounds.X, bounds.Y);
 					// The time is right-aligned with a 5 px margin.
-					g.DrawString(chat.time, m_parent.TimeFont, new SolidBrush(Color.DarkGray), bounds.Width - g.MeasureString(chat.time, m_parent.TimeFont).Width - 5, bounds.Y);
+					g.DrawString(chat.time, m_parent.TimeFont, Brushes.DarkGray, bounds.Width - g.MeasureString(chat.time, m_parent.TimeFont).Width - 5, bounds.Y);
 					// The header takes one full line, and the message is drawn below it.
 					acc += m_parent.ItemHeight;
 				}
 			}
 			Rectangle textbounds = new Rectangle(Bounds.X, bounds.Y + acc, bounds.Width, bounds.Height - acc);
 
-			g.DrawString(chat.msg, m_parent.UserFont, new SolidBrush(Color.Black), textbounds);	
+			g.DrawString(chat.msg, m_parent.UserFont, Brushes.Black, textbounds);	
 			return;
 		}
 		#endregion

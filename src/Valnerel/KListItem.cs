@@ -78,7 +78,7 @@ namespace Valnerel
 			{
 				// The highlight starts one pixel down, leaving a one-pixel gap above each selected
 				// entry.
-				g.FillRectangle(new SolidBrush(SystemColors.Highlight), bounds.X, bounds.Y + 1, bounds.Width, bounds.Height - 1);
+				g.FillRectangle(SystemBrushes.Highlight, bounds.X, bounds.Y + 1, bounds.Width, bounds.Height - 1);
 				// Text colour is derived from the highlight colour so it stays readable on the
 				// selection.
 				text = KListControl.CalcTextColor(SystemColors.Highlight);
@@ -91,17 +91,19 @@ namespace Valnerel
 
 			// The dot is green when online and red when offline, and light gray for any other
 			// status.
-			g.FillEllipse(new SolidBrush((m_info.ChatStatus == ChatStatus.Online) ? Color.LawnGreen : ((m_info.ChatStatus == ChatStatus.Offline) ? Color.Red : Color.LightGray)),
+			g.FillEllipse(((m_info.ChatStatus == ChatStatus.Online) ? Brushes.LawnGreen : ((m_info.ChatStatus == ChatStatus.Offline) ? Brushes.Red : Brushes.LightGray)),
 				bounds.X + m_parent.Column2Left, bounds.Y + 7, m_parent.ellip, m_parent.ellip);
 
 			// The name starts 19 px right of column 2, clear of the status dot.
-			g.DrawString(m_info.Name, m_parent.UserFont, new SolidBrush(text), m_parent.Column2Left + 19, bounds.Y + m_parent.picTop);
+			SolidBrush textBrush = new SolidBrush(text);
+			g.DrawString(m_info.Name, m_parent.UserFont, textBrush, m_parent.Column2Left + 19, bounds.Y + m_parent.picTop);
 			
 			// Status text fills the rest of the row below the name: with ItemHeight 40 and
 			// userFontHeight 14, it is 24 px tall.
 			Rectangle textbounds = new Rectangle(bounds.X + m_parent.Column2Left, 
                 bounds.Y + m_parent.userFontHeight + 2, bounds.Width - m_parent.Column2Left, m_parent.ItemHeight - m_parent.userFontHeight - 2);
-			g.DrawString(m_info.StatusText, m_parent.StatusFont, new SolidBrush(text), textbounds);	
+			g.DrawString(m_info.StatusText, m_parent.StatusFont, textBrush, textbounds);	
+			textBrush.Dispose();
 			return;
 		}
 		#endregion

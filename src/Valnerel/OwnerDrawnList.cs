@@ -22,6 +22,8 @@ namespace Valnerel
 
 		protected int yAxis = -1;
 		protected int xAxis = -1;
+		// Set once a drag has taken a scroll step, so its release is not taken as a tap.
+		private bool dragged = false;
 
 		public OwnerDrawnList()
 		{
@@ -46,6 +48,7 @@ namespace Valnerel
 		{
 			yAxis = e.Y;
 			xAxis = e.X;
+			dragged = false;
 		}
 
 		public void selectPoint(int Y)
@@ -73,12 +76,14 @@ namespace Valnerel
 						if (VScrollBar.Value > VScrollBar.Minimum)
 							VScrollBar.Value -= 1;
 						yAxis = e.Y;
+						dragged = true;
 					}
 					else
 					{
 						if (VScrollBar.Value < VScrollBar.Maximum)
 							VScrollBar.Value += 1;
 						yAxis = e.Y;
+						dragged = true;
 					}
 				}
 		}
@@ -93,7 +98,7 @@ namespace Valnerel
 					HScroll(this, new HScrollEventArgs(e.X - xAxis));
 			}
 			else
-				if (Math.Abs(e.Y - yAxis) <= ItemHeight)
+				if (!dragged && Math.Abs(e.Y - yAxis) <= ItemHeight)
 				{
 					int newIndex = VScrollBar.Value + e.Y / ItemHeight;
 					// Tapping the row that is already selected raises Click, the same as pressing
@@ -107,7 +112,10 @@ namespace Valnerel
 							this.Invalidate();
 						}
 						else
-							selectedIndex = -1;
+						{
+							SelectedIndex = -1;
+							this.Invalidate();
+						}
 				}
 
 			yAxis = -1;
@@ -186,6 +194,7 @@ namespace Valnerel
 
 			int drawItemsCount = (this.ClientSize.Height / this.ItemHeight);
 			vs.Bounds = new Rectangle(this.ClientSize.Width - scrollWidth, 0, scrollWidth, this.ClientSize.Height);
+			Bitmap old = offScreen;
 
 			try
 			{
@@ -215,6 +224,7 @@ namespace Valnerel
 					offScreen = new Bitmap(this.ClientSize.Width, this.ClientSize.Height);
 				}
 
+				if (old != null) old.Dispose();
 			}
 			catch
 			{
