@@ -202,6 +202,36 @@ namespace Valnerel.Tests
             Assert.Equal(Area(), Tabs.TabPages[1].Bounds);
         }
 
+        // Both tab strips: closing a tab after or before the shown one keeps that page shown; ValnerelTabs sizes a page
+        // it shows after a resize as Tabs does.
+        [Fact]
+        public void TabStripsKeepTheShownPageAndSizeIt()
+        {
+            Tabs tabs = new Tabs();
+            ValnerelTabs strip = new ValnerelTabs();
+            Form f = new Form();
+            f.Controls.Add(tabs);
+            f.Controls.Add(strip);
+            f.Show();
+            Panel[] a = { new Panel(), new Panel(), new Panel(), new Panel() }, b = { new Panel(), new Panel(), new Panel(), new Panel() };
+            foreach (Panel p in a) tabs.addPanel(p);
+            foreach (Panel p in b) strip.addPanel(p);
+            tabs.SelectedIndex = 2;
+            strip.SelectedIndex = 2;
+            for (int i = 3; i > 0; i -= 2)
+            {
+                tabs.removePanel(a[i]);
+                strip.removePanel(b[i]);
+                Assert.True(a[2] == tabs.TabPages[tabs.SelectedIndex] && a[2].Visible);
+                Assert.True(b[2] == strip.TabPages[strip.SelectedIndex] && b[2].Visible);
+            }
+
+            strip.SelectedIndex = 0;
+            strip.Size = new System.Drawing.Size(300, 200);
+            strip.SelectedIndex = 1;
+            Assert.Equal(new System.Drawing.Size(300, 200 - strip.barHeight), b[2].Size);
+        }
+
         [Fact]
         public void FriendMenuAndStatus()
         {

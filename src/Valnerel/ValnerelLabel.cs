@@ -51,11 +51,15 @@ namespace Valnerel
 
 		protected override void OnPaint(PaintEventArgs e)
 		{
-			e.Graphics.FillRectangle(new SolidBrush(BackColor), ClientRectangle);
-			e.Graphics.DrawString(Text, Font, new SolidBrush(ForeColor), Column2Left, itemTop);
+			using (SolidBrush back = new SolidBrush(BackColor))
+				e.Graphics.FillRectangle(back, ClientRectangle);
+			using (SolidBrush fore = new SolidBrush(ForeColor))
+				e.Graphics.DrawString(Text, Font, fore, Column2Left, itemTop);
 
 			if (linkText.Length > 0)
-				e.Graphics.DrawString(linkText, new Font(Font.Name, Font.Size, FontStyle.Underline), new SolidBrush(ForeColor), ClientRectangle.Width - e.Graphics.MeasureString(linkText, Font).Width - 10, itemTop);
+				using (SolidBrush fore = new SolidBrush(ForeColor))
+				using (Font underline = new Font(Font.Name, Font.Size, FontStyle.Underline))
+					e.Graphics.DrawString(linkText, underline, fore, ClientRectangle.Width - e.Graphics.MeasureString(linkText, Font).Width - 10, itemTop);
 		}
     }
 }

@@ -66,17 +66,20 @@ namespace Valnerel
 
         }
         /// <summary>
-        /// Takes the panel out of the list and disposes it, then steps the selection back one. The
-        /// setter turns -1 into 0 and needs at least one panel left to show.
+        /// Takes the panel out of the list and disposes it, then steps the selection back one if the
+        /// panel stood at or before it. The setter turns -1 into 0 and needs at least one panel left
+        /// to show.
         /// </summary>
         public void removePanel(Panel p)
         {
+            int i = tabPages.IndexOf(p);
             tabPages.Remove(p);
             p.Dispose();
             p = null;
-            // The panel at the old index has already gone from the list, so the setter cannot hide
-            // it; the following one simply stays visible if shown.
-            SelectedIndex--;
+            // The old index now holds the (hidden) panel after the one that went, so stepping back
+            // shows the panel before the removed one, or keeps the shown one if an earlier one went.
+            if (i > -1 && i <= selectedIndex)
+                SelectedIndex--;
             
 
         }
@@ -118,6 +121,7 @@ namespace Valnerel
                 // newly selected panel (may be the first one)
                 selectedIndex = value;
                 tabPages[selectedIndex].Visible = true;
+                tabPages[selectedIndex].Size = new Size(this.ClientRectangle.Width, ((this.ClientRectangle.Height - barHeight)));
 
                 // our parent container will want to redraw so that
                 // the tab color selections can be updated...
@@ -147,6 +151,7 @@ namespace Valnerel
         // and show the corresponding tab page
         protected override void OnMouseUp(MouseEventArgs e)
         {
+            base.OnMouseUp(e);
             if (e.Y > barHeight)
                 return;
             // Each slot spans imageHeight + ColumnLeft pixels: at 60-pixel slots, a tap at x = 130
@@ -184,9 +189,9 @@ namespace Valnerel
         {
             // The whole client area is painted here, which is why OnPaintBackground does nothing:
             // it avoids flicker.
-            e.Graphics.FillRectangle(new SolidBrush(Color.White), this.ClientRectangle);
+            e.Graphics.FillRectangle(Brushes.White, this.ClientRectangle);
 
-            e.Graphics.FillRectangle(new SolidBrush(Color.Black), this.ClientRectangle.X, this.ClientRectangle.Y + 1, this.ClientRectangle.Width, barHeight - 1);
+            e.Graphics.FillRectangle(Brushes.Black, this.ClientRectangle.X, this.ClientRectangle.Y + 1, this.ClientRectangle.Width, barHeight - 1);
             
             
             // The top part of the bar gets a light-to-dark gradient over the black fill, for a
@@ -196,7 +201,7 @@ namespace Valnerel
             Color.FromArgb(218, 218, 218), Color.FromArgb(94, 94, 94),
             Gradient.GradientFill.FillDirection.TopToBottom);
 
-            e.Graphics.FillRectangle(new SolidBrush(Color.DarkGray), this.ClientRectangle.X, this.ClientRectangle.Y + barHeight - 1, this.ClientRectangle.Width, 1);
+            e.Graphics.FillRectangle(Brushes.DarkGray, this.ClientRectangle.X, this.ClientRectangle.Y + barHeight - 1, this.ClientRectangle.Width, 1);
 
             
             for (int i = 0; i < tabPages.Count; i++)
@@ -209,7 +214,7 @@ namespace Valnerel
                 {
                     // The highlight spreads ColumnLeft into each neighbouring slot so it frames
                     // the picture with a margin.
-                    e.Graphics.FillRectangle(new SolidBrush(SystemColors.Highlight),
+                    e.Graphics.FillRectangle(SystemBrushes.Highlight,
                         this.ClientRectangle.X + itemWidth * i + ColumnLeft * i + 2,
                        this.ClientRectangle.Y + 2, itemWidth - 4 + ColumnLeft * 2, barHeight - 5);
 
@@ -223,16 +228,18 @@ namespace Valnerel
                     if (o != null && o.Picture != null)
                         e.Graphics.DrawImage(o.Picture, this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1), this.ClientRectangle.Y + ItemTop);
                     else
-                        e.Graphics.DrawIcon(new Icon(System.Reflection.Assembly.GetExecutingAssembly().
-                                                      GetManifestResourceStream("Valnerel.fim.ico"),
-                                                      iconSize, iconSize), this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1) + 1, this.ClientRectangle.Y + ItemTop + 1);
+                        using (System.IO.Stream s = System.Reflection.Assembly.GetExecutingAssembly().
+                                                      GetManifestResourceStream("Valnerel.fim.ico"))
+                        using (Icon icon = new Icon(s, iconSize, iconSize))
+                            e.Graphics.DrawIcon(icon, this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1) + 1, this.ClientRectangle.Y + ItemTop + 1);
 
                 }
                 else if (p.Name == "tabWeb")
                 {
-                    e.Graphics.DrawIcon(new Icon(System.Reflection.Assembly.GetExecutingAssembly().
-                                                  GetManifestResourceStream("Valnerel.fim.ico"),
-                                                  iconSize, iconSize), this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1) + 1, this.ClientRectangle.Y + ItemTop + 1);
+                    using (System.IO.Stream s = System.Reflection.Assembly.GetExecutingAssembly().
+                                                  GetManifestResourceStream("Valnerel.fim.ico"))
+                    using (Icon icon = new Icon(s, iconSize, iconSize))
+                        e.Graphics.DrawIcon(icon, this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1) + 1, this.ClientRectangle.Y + ItemTop + 1);
 
                     // The web tab's badge counts the owner's notifications and is hidden at zero.
                     if (o != null && o.Notifications > 0)
@@ -243,22 +250,22 @@ namespace Valnerel
                 {
                     // panel with a friend's name on it
                     // tabpages with friends where added with their friend info as the tag object
-                    FriendInformation finfo = (FriendInformation)p.Tag;
+                    FriendInformation finfo = p.Tag as FriendInformation;
 
                     // Friend panels carry their FriendInformation in Tag; a Tag of another type
-                    // makes the cast throw.
+                    // gets a plain square.
                     if (finfo != null)
                     {
                         if (finfo.Picture != null)
                             e.Graphics.DrawImage(finfo.Picture, this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1), this.ClientRectangle.Y + ItemTop);
                         else
-                            e.Graphics.DrawRectangle(new Pen(Color.White), this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1), this.ClientRectangle.Y + ItemTop, imageHeight, imageHeight);
+                            e.Graphics.DrawRectangle(Pens.White, this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1), this.ClientRectangle.Y + ItemTop, imageHeight, imageHeight);
 
                         if (finfo.msgCount > 0)
                             drawCounter(finfo.msgCount.ToString(), e.Graphics, i);
                     }
                     else
-                        e.Graphics.FillRectangle(new SolidBrush(Color.RoyalBlue),
+                        e.Graphics.FillRectangle(Brushes.RoyalBlue,
                             this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1),
                            this.ClientRectangle.Y + ItemTop, imageHeight, imageHeight);
 
@@ -282,16 +289,17 @@ namespace Valnerel
             stringFormat.Alignment = StringAlignment.Center;
             // The badge is a red circle half the picture's size in the bottom-right quarter of the
             // slot, with the count centred in white.
-            g.FillEllipse(new SolidBrush(Color.Red),
+            g.FillEllipse(Brushes.Red,
             this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1) + imageHeight / 2 + 1,
             this.ClientRectangle.Y + ItemTop + imageHeight / 2 + 1, imageHeight / 2, imageHeight / 2);
 
             g.DrawString(
             Count, this.Font,
-            new SolidBrush(Color.White),
+            Brushes.White,
             new RectangleF(this.ClientRectangle.X + itemWidth * i + ColumnLeft * (i + 1) + imageHeight / 2 + 2,
             this.ClientRectangle.Y + ItemTop + imageHeight / 2 - 1, imageHeight / 2, imageHeight / 2),
             stringFormat);
+            stringFormat.Dispose();
         }
       
 

@@ -80,9 +80,13 @@ namespace Valnerel.Controls
 
         public void removePanel(Panel p)
         {
-            if (tabPages.IndexOf(p) == 0)
+            int i = tabPages.IndexOf(p);
+            if (i == 0)
                 return;
-            SelectedIndex--;
+            if (i > 0 && i == selectedIndex)
+                SelectedIndex--;
+            else if (i > 0 && i < selectedIndex)
+                selectedIndex--;// the shown page moves down one place
             tabPages.Remove(p);
             p.Dispose();
             Refresh();
@@ -132,6 +136,7 @@ namespace Valnerel.Controls
 
         protected override void OnMouseUp(MouseEventArgs e)
         {
+            base.OnMouseUp(e);
             if (e.Y > barHeight)
             {
                 return;
@@ -219,8 +224,10 @@ namespace Valnerel.Controls
                         GradientFill.Fill(g, new Rectangle(0, 2, ClientRectangle.Width, barHeight / 2 - ItemTop * 2), Color.FromArgb(95, 95, 95), Color.FromArgb(51, 51, 51), GradientFill.FillDirection.TopToBottom);
                         GradientFill.Fill(g, new Rectangle(0, 2 + barHeight / 2, ClientRectangle.Width, barHeight / 2 - 3), Color.Black, Color.FromArgb(55, 55, 55), GradientFill.FillDirection.TopToBottom);
 
-                        g.FillRectangle(new SolidBrush(Color.FromArgb(142, 142, 142)), 0, 0, ClientRectangle.Width, 2);
-                        g.FillRectangle(new SolidBrush(Color.FromArgb(113, 113, 113)), 0, barHeight - 2, ClientRectangle.Width, 2);
+                        using (SolidBrush b = new SolidBrush(Color.FromArgb(142, 142, 142)))
+                            g.FillRectangle(b, 0, 0, ClientRectangle.Width, 2);
+                        using (SolidBrush b = new SolidBrush(Color.FromArgb(113, 113, 113)))
+                            g.FillRectangle(b, 0, barHeight - 2, ClientRectangle.Width, 2);
 
                         for (int i = 0; i < tabPages.Count; i++)
                         {
@@ -261,7 +268,7 @@ namespace Valnerel.Controls
                                 }
                                 src = null;
                             }
-                            FriendInformation tmpFriend = (FriendInformation)p.Tag;
+                            FriendInformation tmpFriend = p.Tag as FriendInformation;
                             if (p.Name == "listPanel")
                             {
                                 if (Owner != null && Owner.Picture != null)
@@ -284,7 +291,7 @@ namespace Valnerel.Controls
                                         System.Drawing.RectangleF clipRectangle = gg.ClipBounds;
                                         Rectangle rect =
                                            Rectangle.Round(clipRectangle);
-                                        gg.DrawRectangle(new Pen(Color.White), rect);
+                                        gg.DrawRectangle(Pens.White, rect);
 
                                         IntPtr destDC = g.GetHdc();
                                         IntPtr resultDC = gg.GetHdc();
@@ -316,8 +323,9 @@ namespace Valnerel.Controls
                             }
                             else
                             {
-                                g.DrawIcon(new Icon(
-                                    System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Valnerel.fim.ico"), iconSize, iconSize), itemWidth * i + left, ItemTop);
+                                using (System.IO.Stream s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Valnerel.fim.ico"))
+                                using (Icon icon = new Icon(s, iconSize, iconSize))
+                                    g.DrawIcon(icon, itemWidth * i + left, ItemTop);
                             }
                             if (p.Name == "tabWeb")
                             {
@@ -366,19 +374,20 @@ namespace Valnerel.Controls
             StringFormat drawFormat = new StringFormat();
             drawFormat.Alignment = StringAlignment.Center;
             g.FillEllipse(
-              new SolidBrush(Color.White),
+              Brushes.White,
               itemWidth * i + left + imageHeight / 2 + 2, ItemTop + imageHeight / 2 - 2,
               imageHeight / 2 + 4, imageHeight / 2 + 4);
             g.FillEllipse(
-              new SolidBrush(Color.Red),
+              Brushes.Red,
               itemWidth * i + left + imageHeight / 2 + 4, ItemTop + imageHeight / 2,
               imageHeight / 2, imageHeight / 2);
             g.DrawString(Count,
               Font,
-            new SolidBrush(Color.White),
+            Brushes.White,
             new RectangleF(itemWidth * i + left + imageHeight / 2 + 4,
                            ItemTop + imageHeight / 2 - 1, imageHeight / 2 + 1, imageHeight / 2),
                            drawFormat);
+            drawFormat.Dispose();
         }
         #endregion
     }
