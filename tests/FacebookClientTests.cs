@@ -122,6 +122,7 @@ namespace Valnerel.Tests
             Until(() => Texts(alice) == "1001:hello alice");
             Assert.True(alice.SendChatMessage(1001, "hi owen", out error));
             Until(() => Texts(owen) == "1002:hi owen");
+            lock (got) Assert.InRange(got[owen][0].Time, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);   // sent as ms since 1970
 
             Assert.Equal(new[] { "hello alice", "hi owen" }, owen.LoadChatHistory(1002).Cast<ChatMessageEventArgs>().Select(e => e.Text));
             owen.clearChatHistory(1002);

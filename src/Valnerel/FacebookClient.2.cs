@@ -368,7 +368,7 @@ namespace Valnerel
                     System.String s;
                     s = e.Message;
                 }
-                return this.owner;
+                return null;
             }
         }
 
@@ -475,6 +475,7 @@ namespace Valnerel
                         http.AddValue("birthday_captcha_day", ((int)form.birthDay.Value).ToString());
                         http.AddValue("birthday_captcha_month", ((int)form.birthMonth.Value).ToString());
                         http.AddValue("birthday_captcha_year", ((int)form.birthYear.Value).ToString());
+                        form.Dispose();
 
                         response = http.ResponseText;
                     }
@@ -608,6 +609,7 @@ namespace Valnerel
             get
             {
                 ArrayList fi = null;
+                lock (friends)
                     fi = new ArrayList(friends.Values);
 
                 // With fewer than two entries no sorting is needed, and the run loop assumes at
@@ -1059,7 +1061,9 @@ namespace Valnerel
                 catch (WebException)
                 {
                     // A WebException triggers one new login and one retry. A second failure
-                    // propagates.
+                    // propagates, as does one while not connected (Login itself is asking).
+                    if (!ConnectedToWebsite)
+                        throw;
                     Login(username, password);
                     http.SetTarget(url, HTTPRequestType.Get);
                     http.SendRequest();
@@ -1144,8 +1148,11 @@ namespace Valnerel
                         using (responseStream)
                         {
                             // Stream.Null means the response had no body, so no Bitmap is made.
+                            // The Bitmap is copied, as one read from a stream needs that stream for
+                            // its whole life.
                             if (responseStream != Stream.Null)
-                                image = new Bitmap(responseStream);
+                                using (Image loaded = new Bitmap(responseStream))
+                                    image = new Bitmap(loaded);
                         }
                     }
                 }
@@ -1709,6 +1716,8 @@ namespace Valnerel
             g.DrawImage(original, new Rectangle((width - newWidth) / 2, (height - newHeight) / 2, newWidth, newHeight),
                         new Rectangle(0, 0, original.Size.Width, original.Size.Height),
                         GraphicsUnit.Pixel);
+            g.Dispose();
+            bg.Dispose();
 
             return newImage;
         }
@@ -1905,14 +1914,15 @@ namespace Valnerel
                                     {
                                         String name = object1["from_name"].ToString();
                                         friend = new FriendInformation(uid1, name, null, null, null, DateTime.Now.ToLocalTime(), ChatStatus.Online);
-                                        friends.Add(uid1, friend);
+                                        lock (friends)
+                                            friends.Add(uid1, friend);
                                         if (friendUpdated != null)
                                             SendEvent(friendUpdated, new FriendUpdatedEventArgs(null, UserField.Name));
                                     }
                                         
                                     // Messages are keyed by msgID, so Dictionary.Add throws if the
                                     // same id appears twice in one batch.
-                                    msg.Add(__msg.ToString(), new chatMsg(friend, object2["text"].ToString(), DateTime.FromFileTimeUtc(long.Parse(object2["time"].ToString()))));
+                                    msg.Add(__msg.ToString(), new chatMsg(friend, object2["text"].ToString(), EpochToDate(long.Parse(object2["time"].ToString()) / 1000)));
                                 }
                             }
                             else if(object1["type"].ToString() == "notification")
@@ -1947,7 +1957,8 @@ namespace Valnerel
                                 {
                                     string name = object1["from_name"].ToString();
                                     friend = new FriendInformation(uid1, name, null, null, null, DateTime.Now, ChatStatus.Online);
-                                    friends.Add(uid1, friend);
+                                    lock (friends)
+                                        friends.Add(uid1, friend);
                                     if (friendUpdated != null)
                                         SendEvent(friendUpdated, new FriendUpdatedEventArgs(null, UserField.Name));
                                 }

@@ -702,6 +702,7 @@ namespace Valnerel
                         http.AddValue("birthday_captcha_day", ((int)f.birthDay.Value).ToString());
                         http.AddValue("birthday_captcha_month", ((int)f.birthMonth.Value).ToString());
                         http.AddValue("birthday_captcha_year", ((int)f.birthYear.Value).ToString());
+                        f.Dispose();
                         response = http.ResponseText;
                     }
                     return response;
@@ -802,7 +803,7 @@ namespace Valnerel
             get
             {
                 ArrayList al = null;
-                al = new ArrayList(friends.Values);
+                lock (friends) al = new ArrayList(friends.Values);
 
                 if (al.Count < 2) return al;
                 CompareNames compareNames = new CompareNames();
@@ -1343,7 +1344,7 @@ namespace Valnerel
             }
             catch (WebException)
             {
-                Login(username, password);
+                if (ConnectedToWebsite) Login(username, password);
             }
             return null;
         }
@@ -1428,7 +1429,7 @@ namespace Valnerel
                         http.SetTarget(pictureURL, HTTPRequestType.Get);
                         using (Stream s = http.SendRequestAndGetResponseStream())
                         {
-                            if (s != Stream.Null) i = new Bitmap(s);
+                            if (s != Stream.Null) using (Bitmap b = new Bitmap(s)) i = new Bitmap(b);
                             s.Close();
                         }
                     }
@@ -1972,6 +1973,8 @@ namespace Valnerel
             g.FillRectangle(paperBrush, 0, 0, canvasWidth, canvasHeight);
 
             g.DrawImage(original, new Rectangle((canvasWidth - targetWidth) / 2, (canvasHeight - targetHeight) / 2, targetWidth, targetHeight), new Rectangle(0, 0, original.Size.Width, original.Size.Height), GraphicsUnit.Pixel);
+            g.Dispose();
+            paperBrush.Dispose();
             return result;
         }
 
@@ -2164,9 +2167,9 @@ namespace Valnerel
                                     fr = friends[uid];
                                     friends[uid].ChatStatus = ChatStatus.Online;
                                 }
-                                else { fr = new FriendInformation(uid, fromName, null, null, null, DateTime.Now.ToLocalTime(), ChatStatus.Online); friends.Add(uid, fr); if (FriendUpdated != null) SendEvent(FriendUpdated, new FriendUpdatedEventArgs(fr, UserField.Name)); }
+                                else { fr = new FriendInformation(uid, fromName, null, null, null, DateTime.Now.ToLocalTime(), ChatStatus.Online); lock (friends) friends.Add(uid, fr); if (FriendUpdated != null) SendEvent(FriendUpdated, new FriendUpdatedEventArgs(fr, UserField.Name)); }
                                 friends[uid].typing = false;
-                                ims.Add(msgId.ToString(), new ChatMessageEventArgs(fr, im["text"].ToString(), DateTime.FromFileTimeUtc(long.Parse(im["time"].ToString())), long.Parse(j1["from"].ToString())));
+                                ims.Add(msgId.ToString(), new ChatMessageEventArgs(fr, im["text"].ToString(), EpochToDate(long.Parse(im["time"].ToString()) / 1000), long.Parse(j1["from"].ToString())));
                             }
                             else if (j1["type"].ToString() == "group_msg")
                             {
@@ -2184,7 +2187,7 @@ namespace Valnerel
                                 string fromName = j1["to_name"].ToString();
                                 FriendInformation fr = new FriendInformation(uid, fromName, null, null, null, DateTime.Now.ToLocalTime(), ChatStatus.Online);
                                 ims.Add(msgId.ToString(),
-                                    new GroupMessageEventArgs(fr, im["text"].ToString(), DateTime.FromFileTimeUtc(long.Parse(im["time"].ToString())), long.Parse(j1["from"].ToString()), j1["from_name"].ToString(), long.Parse(j1["to"].ToString())));
+                                    new GroupMessageEventArgs(fr, im["text"].ToString(), EpochToDate(long.Parse(im["time"].ToString()) / 1000), long.Parse(j1["from"].ToString()), j1["from_name"].ToString(), long.Parse(j1["to"].ToString())));
                             }
                             else if (j1["type"].ToString() == "typ")
                             {
@@ -2321,7 +2324,7 @@ namespace Valnerel
                                     fi = friends[uid];
                                     friends[uid].ChatStatus = ChatStatus.Online;
                                 }
-                                else { string fromName = j1["from_name"].ToString(); fi = new FriendInformation(uid, fromName, null, null, null, DateTime.Now, ChatStatus.Online); friends.Add(uid, fi); if (FriendUpdated != null) SendEvent(FriendUpdated, new FriendUpdatedEventArgs(fi, UserField.Name)); }
+                                else { string fromName = j1["from_name"].ToString(); fi = new FriendInformation(uid, fromName, null, null, null, DateTime.Now, ChatStatus.Online); lock (friends) friends.Add(uid, fi); if (FriendUpdated != null) SendEvent(FriendUpdated, new FriendUpdatedEventArgs(fi, UserField.Name)); }
                                 if (fi.Status == null) fi.Status = new StatusItem();
                                 fi.Status.StatusText = j1["status"].ToString();
                             }

@@ -421,7 +421,7 @@ namespace ChatServer
             u.History.Add(m);
             t.History.Add(m);
             Push(t, D("type", "msg", "from", u.Id.ToString(), "from_name", u.Name, "to", t.Id.ToString(), "to_name", t.Name,
-                "msg", D("text", text, "time", DateTime.UtcNow.ToFileTimeUtc().ToString(), "msgID", m.Id)));
+                "msg", D("text", text, "time", m.Time.ToString(), "msgID", m.Id)));
             return Ajax(D("actions", new List<object> { D("message_id", m.Id, "timestamp", m.Time.ToString()) }));
         }
 
