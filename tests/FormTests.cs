@@ -51,6 +51,7 @@ namespace Valnerel.Tests
         }
 
         static object Field(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
+        static void Call(object o, string name, params object[] args) { o.GetType().GetMethod(name, Any).Invoke(o, args); }
         T Get<T>(string name) { return (T)Field(form, name); }
         void Raise(Control c, string method, EventArgs e) { typeof(Control).GetMethod(method, Any, null, new Type[] { e.GetType() }, null).Invoke(c, new object[] { e }); }
         Tabs Tabs { get { return Get<Tabs>("mostab"); } }
@@ -116,6 +117,8 @@ namespace Valnerel.Tests
             form.Dispose();
             form = Start();
             Assert.Equal("owen@example.com", Get<TextBox>("EmailTextBox").Text);
+            Assert.Equal("owen123", Get<TextBox>("PasswordTextBox").Text);
+            Assert.NotEqual<object>("owen123", Registry.CurrentUser.OpenSubKey(@"Software\valnerel.mobi\fim").GetValue("pass"));
             Assert.True(Get<CheckBox>("CheckBoxShowGroups").Checked && Get<CheckBox>("checkBoxVibrate").Checked);
 
             // Remember Me off: no saved login, and no signing in by itself.
@@ -166,9 +169,10 @@ namespace Valnerel.Tests
             Get<CheckBox>("checkBoxVibrate").Checked = true;
             typeof(Form).GetMethod("OnDeactivate", Any).Invoke(form, new object[] { EventArgs.Empty });
             string error;
-            Assert.True(this.alice.SendChatMessage(1001, "Hi Owen", out error), error);
-            Assert.True(WaitFor(() => Lines(ChatList(tab)).Contains("Alice:Hi Owen")));
+            Assert.True(this.alice.SendChatMessage(1001, "Hi Owen <3", out error), error);
+            Assert.True(WaitFor(() => Lines(ChatList(tab)).Contains("Alice:Hi Owen <3")));
             Assert.True(((NotificationWithSoftKeys)Field(form, "notification")).Visible);
+            Assert.Equal("<p>Alice Smith: Hi Owen &lt;3</p>", ((NotificationWithSoftKeys)Field(form, "notification")).Text);
 
             // Keys and swipes move between the tabs; Close removes the conversation.
             Raise(form, "OnKeyPress", new KeyPressEventArgs('\t'));
@@ -181,6 +185,58 @@ namespace Valnerel.Tests
             Assert.Equal(1, Tabs.SelectedIndex);
             Get<MenuItem>("menuItem4").PerformClick();
             Assert.Single(Tabs.TabPages);
+        }
+
+        // ChatForm, the other main window: Remember Me keeps the password and the session cookies protected, and they read
+        // back; a friend's line shows in the notification as text.
+        [Fact]
+        public void ChatFormKeepsTheLoginAndNotifiesALineAsText()
+        {
+            ChatForm chat = new ChatForm();
+            alice = new FacebookClient("alice@example.com", "alice123");
+            Assert.NotNull(alice.Login());
+            chat.GetType().GetField("facebook", Any).SetValue(chat, alice);
+            ((TextBox)Field(chat, "PasswordTextBox")).Text = "alice123";
+            Call(chat, "setRegValues");
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\valnerel.mobi\fim");
+            Assert.NotEqual<object>("alice123", key.GetValue("pass"));
+            string[] cookies = HTTPWorker.cookies.cookies.ToArray();
+            Assert.False(key.GetValue("cookies") is string);
+            HTTPWorker.cookies.cookies.Clear();
+            Call(chat, "getFbReg");
+            Assert.Equal(cookies, HTTPWorker.cookies.cookies);
+            chat.Dispose();
+            chat = new ChatForm();
+            Assert.Equal("alice123", ((TextBox)Field(chat, "PasswordTextBox")).Text);
+
+            chat.GetType().GetField("needNotify", Any).SetValue(chat, true);
+            ((CheckBox)Field(chat, "CheckBoxNotify")).Checked = true;
+            Call(chat, "notify", new ChatMessageEventArgs(new FriendInformation(1002, "Alice Smith", null, null, null, DateTime.Now, ChatStatus.Online), "Hi Owen <3", DateTime.Now, 1002));
+            Assert.Equal("<p>Alice Smith: Hi Owen &lt;3</p>", ((NotificationWithSoftKeys)Field(chat, "notification")).Text);
+            chat.Dispose();
+        }
+
+        // A video upload that fails (the client reports -1) says so and takes the progress bar away.
+        [Fact]
+        public void AFailedVideoUploadSaysSo()
+        {
+            ProgressBar bar = new ProgressBar();
+            Get<Panel>("listPanel").Controls.Add(bar);
+            form.GetType().GetField("progressBar", Any).SetValue(form, bar);
+            string shown = null;
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                if (box == null) return;
+                shown = (string)Field(box, "msgbox_text");
+                box.Close();
+            };
+            timer.Start();
+            form.ProgressBarUpdate(new FacebookClient.ProgressBarEventArgs(-1));
+            timer.Dispose();
+            Assert.Null(Field(form, "progressBar"));
+            Assert.Equal("Video Post Failed.", shown);
         }
 
         // The page shown fills the area below the tab bar, at start and after a resize, as Tabs.OnResize computes it;

@@ -4,6 +4,9 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Net;
+using System.Text;
+using System.Web;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Reflection;
@@ -252,7 +255,7 @@ namespace Valnerel
 				try {
 					c.Update();
 				} catch (Exception ex) {
-					string s=ex.Message;
+					HandleException(ex);
 				}
 			}
 		}
@@ -634,7 +637,8 @@ namespace Valnerel
 					if (closing) return;
 					progressBar.Invoke(this.progressBarDelegate, new object[] { e });
 				} else {
-					this.progressBar.Value=e.value;
+					if (e.value > -1)
+						this.progressBar.Value=e.value;
 					this.Label1.Text="Uploading Video... (" + e.value + "%)";
 					this.Show();
 					if (e.value > -1 && e.value < 99)
@@ -976,7 +980,7 @@ namespace Valnerel
 		private const string regKey = "Software\\valnerel.mobi\\fim";
 
 		private void getRegValues() {
-			RegistryKey reg = Registry.CurrentUser.CreateSubKey(regKey);
+			using (RegistryKey reg = Registry.CurrentUser.CreateSubKey(regKey))
 			if (reg != null) {
 				Object o=reg.GetValue("email");
 				if (o != null && o.ToString().Length > 0 && o.ToString().IndexOf("Facebook Email")==-1) {
@@ -984,6 +988,8 @@ namespace Valnerel
 					EmailTextBox.ForeColor=Color.Black;
 				}
 				o=reg.GetValue("pass");
+				if (o is byte[])
+					try { o=Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])o, null, DataProtectionScope.CurrentUser)); } catch { o=null; }
 				if (o != null && o.ToString().Length > 0 && o.ToString().IndexOf("Facebook Password") == -1) {
 					PasswordTextBox.PasswordChar='*';
 					PasswordTextBox.Text=o.ToString();
@@ -1037,7 +1043,7 @@ namespace Valnerel
 			RegistryKey reg = Registry.CurrentUser.CreateSubKey(regKey);
 			if (reg != null) {
 				if (RememberMeCheckBox.Checked) {
-					reg.SetValue("pass", PasswordTextBox.Text, RegistryValueKind.String);
+					reg.SetValue("pass", ProtectedData.Protect(Encoding.UTF8.GetBytes(PasswordTextBox.Text), null, DataProtectionScope.CurrentUser), RegistryValueKind.Binary);
 					reg.SetValue("email", EmailTextBox.Text, RegistryValueKind.String);
 				} else {
 					reg.SetValue("pass", "", RegistryValueKind.String);
@@ -1076,7 +1082,10 @@ namespace Valnerel
 		}
 
 		private void Form1_Activated(object sender, EventArgs e) {
-			needNotify=false; notification=null;
+			needNotify=false;
+			if (notification != null)
+				notification.Dispose();
+			notification=null;
 			try {
 				if (NeedAd) createAd((Control)mostab);
 				if (facebook != null) {
@@ -1241,14 +1250,14 @@ namespace Valnerel
 				string text="";
 				if (notification != null) {
 					if (e.Friend != null)
-						notification.Text+="<p>" + e.Friend.Name + ": " + e.Text + "</p>";
+						notification.Text+="<p>" + HttpUtility.HtmlEncode(e.Friend.Name) + ": " + HttpUtility.HtmlEncode(e.Text) + "</p>";
 					else
 						notification.Text+=e.Text;
 					notification.Visible=true;
 					return;
 				}
 				if (e.Friend != null)
-					text+="<p>" + e.Friend.Name + ": " + e.Text + "</p>";
+					text+="<p>" + HttpUtility.HtmlEncode(e.Friend.Name) + ": " + HttpUtility.HtmlEncode(e.Text) + "</p>";
 				else
 					text+=e.Text;
 				notification=new Valnerel.Controls.NotificationWithSoftKeys();
@@ -1370,7 +1379,7 @@ namespace Valnerel
 				}
 				Show();
 				Application.DoEvents();
-				if (!facebook.PostVideo(fN)) {
+				if (!facebook.PostVideo(fN) && progressBar != null) {
 					MessageBox.Show("Video Post Failed.", this.Name);
 					Label1.Text = "";
 					this.listPanel.Controls.Remove(progressBar);

@@ -11,6 +11,7 @@ using System.Threading;
 using Microsoft.Win32;
 using System.Net.Mime;
 using System.Text;
+using System.Web;
 using System.Security.Cryptography;
 using Microsoft.WindowsMobile.Forms;
 using Microsoft.WindowsCE.Forms;
@@ -977,7 +978,7 @@ namespace Valnerel
 				}
 				catch (Exception cex)
 				{
-					string msg = cex.Message;
+					HandleException(cex);
 				}
 			}
 
@@ -1676,7 +1677,8 @@ namespace Valnerel
 				}
 				else
 				{
-					progressBar.Value = e.value;
+					if (e.value > -1)
+						progressBar.Value = e.value;
 					this.Label1.Text = "Uploading Video... (" + e.value + "%)";
 					this.Show();
 					if (e.value > -1 && e.value < 99)
@@ -2296,9 +2298,21 @@ namespace Valnerel
 			string dat = (rkey.GetValue("protocol") as string);
 			if (dat != null)
 				HTTP.HTTPWorker.protocol = FacebookClient.protocol = dat;
-			if ((rkey.GetValue("cookies") as string) != null)
+			object cookies = rkey.GetValue("cookies");
+			if (cookies is byte[])
 			{
-				string[] coo = (rkey.GetValue("cookies") as string).Split('|');
+				try
+				{
+					cookies = Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])cookies, null, DataProtectionScope.CurrentUser));
+				}
+				catch
+				{
+					cookies = null;
+				}
+			}
+			if ((cookies as string) != null)
+			{
+				string[] coo = (cookies as string).Split('|');
 				HTTP.HTTPWorker.cookies.cookies.AddRange(coo);
 			}
 		}
@@ -2328,6 +2342,17 @@ namespace Valnerel
 				}
 
 				v = rkey.GetValue("pass");
+				if (v is byte[])
+				{
+					try
+					{
+						v = Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])v, null, DataProtectionScope.CurrentUser));
+					}
+					catch
+					{
+						v = null;
+					}
+				}
 				if (v != null && v.ToString().Length > 0 && v.ToString().IndexOf("Facebook Password") == -1)
 				{
 					PasswordTextBox.PasswordChar = '*';
@@ -2417,7 +2442,7 @@ namespace Valnerel
 			{
 				if (RememberMeCheckBox.Checked)
 				{
-					rkey.SetValue("pass", PasswordTextBox.Text, RegistryValueKind.String);
+					rkey.SetValue("pass", ProtectedData.Protect(Encoding.UTF8.GetBytes(PasswordTextBox.Text), null, DataProtectionScope.CurrentUser), RegistryValueKind.Binary);
 					rkey.SetValue("email", EmailTextBox.Text, RegistryValueKind.String);
 				}
 				else
@@ -2453,7 +2478,7 @@ namespace Valnerel
 						{
 							rkey.SetValue("protocol", FacebookClient.protocol.ToString());
 						}
-						rkey.SetValue("cookies", string.Join("|", HTTP.HTTPWorker.cookies.cookies.ToArray()));
+						rkey.SetValue("cookies", ProtectedData.Protect(Encoding.UTF8.GetBytes(string.Join("|", HTTP.HTTPWorker.cookies.cookies.ToArray())), null, DataProtectionScope.CurrentUser));
 					}
 					catch (Exception e)
 					{
@@ -2558,6 +2583,8 @@ namespace Valnerel
 			Application.DoEvents();
 			mostab.redraw();
 			needNotify = false;
+			if (notification != null)
+				notification.Dispose();
 			notification = null;
 			try
 			{
@@ -2920,7 +2947,7 @@ namespace Valnerel
 				{
 					if (e.Friend != null)
 					{
-						notification.Text += "<p>" + e.Friend.Name + ": " + e.Text + "</p>";
+						notification.Text += "<p>" + HttpUtility.HtmlEncode(e.Friend.Name) + ": " + HttpUtility.HtmlEncode(e.Text) + "</p>";
 					}
 					else
 						notification.Text += e.Text;
@@ -2930,7 +2957,7 @@ namespace Valnerel
 				{
 					if (e.Friend != null)
 					{
-						eeee += "<p>" + e.Friend.Name + ": " + e.Text + "</p>";
+						eeee += "<p>" + HttpUtility.HtmlEncode(e.Friend.Name) + ": " + HttpUtility.HtmlEncode(e.Text) + "</p>";
 					}
 					else
 						eeee += e.Text;
