@@ -509,7 +509,7 @@ namespace Valnerel
             else if(showOffline)
             {
                 fi = getUserInfo(long.Parse(actor));
-                if (fi != null) friends.Add(fi.UserID, fi);
+                if (fi != null) lock (friends) friends.Add(fi.UserID, fi);
             }
             message = decode(Regex.Replace(message, "<[^>]*>", string.Empty));
             if (fi != null)
@@ -1702,7 +1702,7 @@ namespace Valnerel
                     {
                         friend = new FriendInformation(id, name, null, src, null, DateTime.Now, ChatStatus.Online);
                         friend.isMobile = true;
-                        friends.Add(id, friend);
+                        lock (friends) friends.Add(id, friend);
                     }
                 }
             }
@@ -2248,7 +2248,7 @@ namespace Valnerel
                                     else
                                     {
                                         fr = getUserInfo(long.Parse(mee));
-                                        if (fr != null) friends.Add(fr.UserID, fr);
+                                        if (fr != null) lock (friends) friends.Add(fr.UserID, fr);
                                     }
                                     if (fr != null)
                                     {
@@ -2263,7 +2263,7 @@ namespace Valnerel
                                         else if (jk["a"].ToString() == "0" && !fr.isMobile)
                                         {
                                             fr.ChatStatus = ChatStatus.Offline;
-                                            if (!showOffline) friends.Remove(long.Parse(mee));
+                                            if (!showOffline) lock (friends) friends.Remove(long.Parse(mee));
                                         }
                                         fr.LastUpdated = DateTime.Now;
                                         FriendUpdated(this, new FriendUpdatedEventArgs(fr, null));
@@ -2563,6 +2563,7 @@ namespace Valnerel
                                 }
                             }
 
+                            lock (friends)
                             foreach (FriendInformation fi in friends.Values)
                             {
                                 fi.ChatStatus = ChatStatus.Offline;
@@ -2929,7 +2930,7 @@ namespace Valnerel
                         if (ff != null)
                         {
                             ff.ChatStatus = ChatStatus.Online;
-                            friends.Add(long.Parse(k), ff);
+                            lock (friends) friends.Add(long.Parse(k), ff);
                         }
                     }
                 }
