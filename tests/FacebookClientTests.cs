@@ -165,6 +165,9 @@ namespace Valnerel.Tests
             Assert.True(owen.UploadProfilePicture(Picture(7)));
             Assert.NotEqual(before, server.PictureOf(1001));
             Assert.Equal(7, owen.GetPictureFromURL(server.PictureOf(1001)).Width);
+
+            server.Stop();
+            Assert.False(owen.UploadProfilePicture(Picture(7)));
         }
 
         [Fact]
@@ -175,6 +178,10 @@ namespace Valnerel.Tests
             Assert.Equal(1, server.PhotosOn(1002));
             Until(() => alice.Owner.Notifications == 1);
             Assert.Equal("Owen Parker posted a photo on your wall.", Texts(alice));
+
+            // With the service gone the upload fails, and says so.
+            server.Stop();
+            Assert.False(owen.PostPicture(Picture(9), 1002));
         }
 
         [Fact]

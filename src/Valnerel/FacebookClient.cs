@@ -943,7 +943,7 @@ namespace Valnerel
                     http.AddValue("type", "profile");
                     http.AddValue("return", "/ajax/profile/picture/upload_iframe.php?pic_type=1&id=" + owner.UserID.ToString());
                     http.AddFile("pic", image);
-                    http.SendRequest();
+                    if (http.ResponseText == null) return false;
                 }
             } catch { return false; };
                   
@@ -1036,7 +1036,8 @@ namespace Valnerel
                 myHttp.AddFile("file1", Image);
                 
                 response = myHttp.ResponseText;
-                if (response == null || response == "") return true;
+                if (response == null) return false;
+                if (response == "") return true;
                 if (response.IndexOf("success=1") > -1)
                 {
                     profilePage = GetTarget(protocol + "://www.facebook.com/?success=1&failure=0", "");
