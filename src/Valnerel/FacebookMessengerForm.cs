@@ -979,6 +979,20 @@ namespace Valnerel
 		}
 		private const string regKey = "Software\\valnerel.mobi\\fim";
 
+		// A secret kept in the registry is protected for the current user; a plain string saved
+		// before still reads, and one that can't be unprotected reads as absent.
+		internal static byte[] Protect(string text) {
+			return ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser);
+		}
+		internal static object Unprotect(object stored) {
+			if (!(stored is byte[])) return stored;
+			try {
+				return Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])stored, null, DataProtectionScope.CurrentUser));
+			} catch {
+				return null;
+			}
+		}
+
 		private void getRegValues() {
 			using (RegistryKey reg = Registry.CurrentUser.CreateSubKey(regKey))
 			if (reg != null) {
@@ -988,8 +1002,7 @@ namespace Valnerel
 					EmailTextBox.ForeColor=Color.Black;
 				}
 				o=reg.GetValue("pass");
-				if (o is byte[])
-					try { o=Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])o, null, DataProtectionScope.CurrentUser)); } catch { o=null; }
+				o=Unprotect(o);
 				if (o != null && o.ToString().Length > 0 && o.ToString().IndexOf("Facebook Password") == -1) {
 					PasswordTextBox.PasswordChar='*';
 					PasswordTextBox.Text=o.ToString();
@@ -1043,7 +1056,7 @@ namespace Valnerel
 			RegistryKey reg = Registry.CurrentUser.CreateSubKey(regKey);
 			if (reg != null) {
 				if (RememberMeCheckBox.Checked) {
-					reg.SetValue("pass", ProtectedData.Protect(Encoding.UTF8.GetBytes(PasswordTextBox.Text), null, DataProtectionScope.CurrentUser), RegistryValueKind.Binary);
+					reg.SetValue("pass", Protect(PasswordTextBox.Text), RegistryValueKind.Binary);
 					reg.SetValue("email", EmailTextBox.Text, RegistryValueKind.String);
 				} else {
 					reg.SetValue("pass", "", RegistryValueKind.String);

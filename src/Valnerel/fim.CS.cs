@@ -2298,18 +2298,7 @@ namespace Valnerel
 			string dat = (rkey.GetValue("protocol") as string);
 			if (dat != null)
 				HTTP.HTTPWorker.protocol = FacebookClient.protocol = dat;
-			object cookies = rkey.GetValue("cookies");
-			if (cookies is byte[])
-			{
-				try
-				{
-					cookies = Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])cookies, null, DataProtectionScope.CurrentUser));
-				}
-				catch
-				{
-					cookies = null;
-				}
-			}
+			object cookies = FacebookMessengerForm.Unprotect(rkey.GetValue("cookies"));
 			if ((cookies as string) != null)
 			{
 				string[] coo = (cookies as string).Split('|');
@@ -2342,17 +2331,7 @@ namespace Valnerel
 				}
 
 				v = rkey.GetValue("pass");
-				if (v is byte[])
-				{
-					try
-					{
-						v = Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])v, null, DataProtectionScope.CurrentUser));
-					}
-					catch
-					{
-						v = null;
-					}
-				}
+				v = FacebookMessengerForm.Unprotect(v);
 				if (v != null && v.ToString().Length > 0 && v.ToString().IndexOf("Facebook Password") == -1)
 				{
 					PasswordTextBox.PasswordChar = '*';
@@ -2442,7 +2421,7 @@ namespace Valnerel
 			{
 				if (RememberMeCheckBox.Checked)
 				{
-					rkey.SetValue("pass", ProtectedData.Protect(Encoding.UTF8.GetBytes(PasswordTextBox.Text), null, DataProtectionScope.CurrentUser), RegistryValueKind.Binary);
+					rkey.SetValue("pass", FacebookMessengerForm.Protect(PasswordTextBox.Text), RegistryValueKind.Binary);
 					rkey.SetValue("email", EmailTextBox.Text, RegistryValueKind.String);
 				}
 				else
@@ -2478,7 +2457,7 @@ namespace Valnerel
 						{
 							rkey.SetValue("protocol", FacebookClient.protocol.ToString());
 						}
-						rkey.SetValue("cookies", ProtectedData.Protect(Encoding.UTF8.GetBytes(string.Join("|", HTTP.HTTPWorker.cookies.cookies.ToArray())), null, DataProtectionScope.CurrentUser));
+						rkey.SetValue("cookies", FacebookMessengerForm.Protect(string.Join("|", HTTP.HTTPWorker.cookies.cookies.ToArray())));
 					}
 					catch (Exception e)
 					{
