@@ -40,7 +40,7 @@ namespace Valnerel
 
 		protected override void OnTextChanged(EventArgs e)
 		{
-			Graphics g = CreateGraphics();
+			using (Graphics g = CreateGraphics())
 			// The width is re-measured on every text change, so OnMouseDown splits clicks at the
 			// current text edge.
 			TextWidth = (int)g.MeasureString(Text, Font).Width;

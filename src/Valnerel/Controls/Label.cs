@@ -47,9 +47,11 @@ namespace Valnerel.Controls
         {
             // A plain Control paints nothing itself, so the background is filled before the text
             // is drawn at (5, 1).
-            e.Graphics.FillRectangle(new SolidBrush(this.BackColor), this.ClientRectangle);
+            using (SolidBrush back = new SolidBrush(this.BackColor))
+                e.Graphics.FillRectangle(back, this.ClientRectangle);
             // 画名字
-            e.Graphics.DrawString(Text, Font, new SolidBrush(ForeColor), Column2Left, itemTop);
+            using (SolidBrush fore = new SolidBrush(ForeColor))
+                e.Graphics.DrawString(Text, Font, fore, Column2Left, itemTop);
         }
                     
         

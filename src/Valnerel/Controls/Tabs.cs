@@ -266,6 +266,7 @@ namespace Valnerel.Controls
                                         g.DrawImage(src, point.X, point.Y);
                                     }
                                 }
+                                src.Dispose();
                                 src = null;
                             }
                             FriendInformation tmpFriend = p.Tag as FriendInformation;

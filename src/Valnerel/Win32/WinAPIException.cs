@@ -8,7 +8,7 @@ namespace Valnerel.Win32
     {
         private int win32Error;
         public WinAPIException(string Message) :
-            base(Message + " " + GetErrorMessage(MarshalEx.GetLastWin32Error()))
+            this(Message, MarshalEx.GetLastWin32Error())
         {
         }
         public WinAPIException(Exception ex) :
