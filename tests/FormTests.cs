@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -237,6 +238,75 @@ namespace Valnerel.Tests
             timer.Dispose();
             Assert.Null(Field(form, "progressBar"));
             Assert.Equal("Video Post Failed.", shown);
+        }
+
+        // A friend whose name is one word: their line shows under that name and, offline, their tab says so, in both
+        // windows; ChatForm's bar comes beside its typing-info label.
+        [Fact]
+        public void AFriendWithAOneWordNameChatsAndGoesOffline()
+        {
+            SignIn();
+            FriendInformation dan = new FriendInformation(1005, "Dan", null, null, null, DateTime.Now, ChatStatus.Offline);
+            ChatForm chat = new ChatForm();
+            chat.GetType().GetField("facebook", Any).SetValue(chat, Field(form, "facebook"));
+            foreach (Form f in new Form[] { form, chat })
+            {
+                Call(f, "AddMessage", new ChatMessageEventArgs(dan, "Hi", DateTime.Now, 1005));
+                Panel tab = ((Tabs)Field(f, "mostab")).TabPages.Single(p => p.Tag == dan);
+                Assert.Contains("Dan:Hi", Lines(ChatList(tab)));
+                Call(f, "checkTabs");
+                Assert.Equal("Dan is offline.", tab.Controls.OfType<System.Windows.Forms.Label>().Single(l => l.Name != "infoLabel").Text);
+            }
+            Assert.Single(((Tabs)Field(chat, "mostab")).TabPages[1].Controls.Find("infoLabel", false));
+            chat.Dispose();
+        }
+
+        // Clicks the item and answers what it opens: the file dialog gets the file, a message box its Yes or OK. Returns
+        // the boxes' texts once done says so.
+        List<string> Answer(string file, MenuItem item, Func<List<string>, bool> done)
+        {
+            IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x)); }
+            var shown = new List<string>();
+            var answered = new HashSet<Form>();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !answered.Contains(f)).ToArray())
+                    if (f.GetType().Name == "MessageBoxForm" && answered.Add(f))
+                    {
+                        shown.Add((string)Field(f, "msgbox_text"));
+                        Button[] buttons = ((Button[])Field(f, "buttons")).Where(b => b != null).ToArray();
+                        (buttons.FirstOrDefault(b => b.Text == "Yes") ?? buttons[0]).PerformClick();
+                    }
+                    else if (f.GetType().Name == "DialogForm" && answered.Add(f))
+                    {
+                        All(f).Single(c => c.GetType() == typeof(ComboBox) && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                        All(f).OfType<Button>().Single(b => b.Text.Replace("&", "") == "Open").PerformClick();
+                    }
+            };
+            timer.Start();
+            item.PerformClick();
+            WaitFor(() => done(shown));
+            timer.Dispose();
+            return shown;
+        }
+
+        // Wall Post takes a video as one whatever the case of its extension, and a picture without one as a photo; Post
+        // Photo on the list with no friend under the pointer says so and shows no picture.
+        [Fact]
+        public void PostsThePhotoOrVideoItIsGiven()
+        {
+            SignIn();
+            string clip = Path.Combine(Path.GetTempPath(), "fim-" + Guid.NewGuid().ToString("N") + ".MP4"), photo = Path.ChangeExtension(clip, null);
+            File.WriteAllBytes(clip, new byte[1000]);
+            using (var b = new System.Drawing.Bitmap(8, 8)) b.Save(photo, System.Drawing.Imaging.ImageFormat.Png);
+            Assert.Equal(new[] { "Video Posted Successfully." }, Answer(clip, Get<MenuItem>("menuItem15"), l => l.Count > 0));
+            Assert.Equal(new[] { "Post This Photo?", "Done." }, Answer(photo, Get<MenuItem>("menuItem15"), l => l.Count > 1));
+
+            Tabs.SelectedIndex = 0;
+            BuddyList.SelectedIndex = -1;
+            Assert.Equal(new[] { "No Friend Selected" }, Answer(photo, Get<MenuItem>("menuItem13"), l => true));
+            Assert.Empty(form.Controls.OfType<PictureBox>());
         }
 
         // The page shown fills the area below the tab bar, at start and after a resize, as Tabs.OnResize computes it;

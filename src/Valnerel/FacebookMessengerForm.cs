@@ -322,7 +322,7 @@ namespace Valnerel
 					((KChatControl)c).Clear();
 					insertToChatList((KChatControl)c,null,"Conversation With "+f.Name+((f.Status != null && f.Status.StatusText != "")? " - " + f.Status.StatusText +(f.Status.StatusTime > DateTime.MinValue ? "\r\n" + relative_time(f.Status.StatusTime) : ""): ""));
 					foreach (ChatMessageEventArgs cme in al)
-						insertToChatLisTimeDate((KChatControl)c,cme.Friend.Name.Substring(0,cme.Friend.Name.IndexOf(' ')) + ":",cme.Text,cme.Time);
+						insertToChatLisTimeDate((KChatControl)c,cme.Friend.Name.Split(' ')[0] + ":",cme.Text,cme.Time);
 					((KChatControl)c).scrollToTop();
 					mostab.SelectedIndex=mostab.TabPages.IndexOf(tp);
 					break;
@@ -445,7 +445,7 @@ namespace Valnerel
 								checkBoxAutoSign.Enabled = true;
 								if (facebook.Owner.Picture != null || mostab.o == null)
 									mostab.o=facebook.Owner;
-								else if (mostab.o.UserID != 0) {
+								else if (facebook.Owner.UserID != 0) {
 									mostab.o.Inbox=facebook.Owner.Inbox;
 									mostab.o.LastUpdated=facebook.Owner.LastUpdated;
 									mostab.o.Name=facebook.Owner.Name;
@@ -565,7 +565,7 @@ namespace Valnerel
 				Panel p=UserTabHandler(e.Friend,true);
 				foreach (Control c in p.Controls) {
 					if(c.GetType()==typeof(KChatControl)) {
-						insertToChatList((KChatControl)c,e.Friend.Name.Substring(0,e.Friend.Name.IndexOf(' ')) + ":",e.Text,DateTime.Now);
+						insertToChatList((KChatControl)c,e.Friend.Name.Split(' ')[0] + ":",e.Text,DateTime.Now);
 						notify(e);
 						if (checkBoxVibrate.Checked) 
 							new Thread(new ThreadStart(vibrate)).Start();
@@ -754,7 +754,7 @@ namespace Valnerel
 				ArrayList al=facebook.LoadChatHistory(friend.UserID);
 				for (int i = 0; i < al.Count - (skipLastLine ? 1 : 0); i++) {
 					ChatMessageEventArgs cme=(ChatMessageEventArgs)al[i];
-					insertToChatLisTimeDate(lv,cme.Friend.Name.Substring(0,cme.Friend.Name.IndexOf(' ')) + ":",cme.Text, cme.Time);
+					insertToChatLisTimeDate(lv,cme.Friend.Name.Split(' ')[0] + ":",cme.Text, cme.Time);
 				}
 				lv.scrollToTop();
 
@@ -1380,7 +1380,7 @@ namespace Valnerel
 				return;
 			}
 			this.Show();
-			if (ext.Contains(fN.Substring(fN.LastIndexOf('.')))) {
+			if (ext.Contains(System.IO.Path.GetExtension(fN).ToLowerInvariant())) {
 				Label1.Text = "Uploading Video...";
 				if (progressBar == null) {
 					progressBar=new ProgressBar();
@@ -1402,6 +1402,7 @@ namespace Valnerel
                 Show();
 			} else {
 				long uid=getUid(sender);
+				if (uid == 0) return;
 				System.Windows.Forms.PictureBox pb=null;
 				try {
 					pb=new PictureBox();
@@ -1622,7 +1623,7 @@ namespace Valnerel
 						l.BackColor=SystemColors.ControlDarkDark;
 						l.ForeColor=Color.White;
 						l.Font=Label1.Font;
-						l.Text=f.Name.Substring(0,f.Name.IndexOf(' ')) + " is offline.";
+						l.Text=f.Name.Split(' ')[0] + " is offline.";
 						}
 				}
 			}
@@ -1850,8 +1851,8 @@ namespace Valnerel
 		public static string relative_time(DateTime dt) {
 			string time_string = null;
 			TimeSpan diff = DateTime.Now - dt;
-			if (diff.TotalDays > 1)
-				time_string = diff.TotalDays + " days ago";
+			if (diff.TotalDays >= 2)
+				time_string = diff.Days + " days ago";
 			else if (Math.Floor(diff.TotalDays) == 1)
 				time_string = "1 day ago";
 			else if (diff.TotalHours >= 2)

@@ -1073,7 +1073,7 @@ namespace Valnerel
 					insertToChatList((KChatControl)c, null, "Conversation With " + friend.Name + (friend.Status != null && friend.Status.StatusText != "" ? " - " + friend.Status.StatusText + (friend.Status.StatusTime > DateTime.MinValue ? "\r\n" + ChatForm.relative_time(friend.Status.StatusTime) : "") : ""));
 					foreach (ChatMessageEventArgs cm in history)
 					{
-						insertToChatLisTimeDate((KChatControl)c, cm.Friend.Name.Substring(0, cm.Friend.Name.IndexOf(' ')) + ":", cm.Text, cm.Time);
+						insertToChatLisTimeDate((KChatControl)c, cm.Friend.Name.Split(' ')[0] + ":", cm.Text, cm.Time);
 					}
 					((KChatControl)c).scrollToTop();
 					mostab.SelectedIndex = mostab.TabPages.IndexOf(p);
@@ -1257,7 +1257,7 @@ namespace Valnerel
 								checkBoxAutoSign.Enabled = true;
 								if (facebook.Owner.Picture == null && mostab.o != null)
 								{
-									if (mostab.o.UserID != 0)
+									if (facebook.Owner.UserID != 0)
 									{
 										mostab.o.Inbox = facebook.Owner.Inbox;
 										mostab.o.LastUpdated = facebook.Owner.LastUpdated;
@@ -1548,7 +1548,7 @@ namespace Valnerel
 							if (e is GroupMessageEventArgs)
 								insertToChatList((KChatControl)c, (e as GroupMessageEventArgs).fromName + ":", e.Text, DateTime.Now);
 							else
-								insertToChatList((KChatControl)c, e.Friend.Name.Substring(0, e.Friend.Name.IndexOf(' ')) + ":", e.Text, DateTime.Now);
+								insertToChatList((KChatControl)c, e.Friend.Name.Split(' ')[0] + ":", e.Text, DateTime.Now);
 
 							notify(e);
 							if (checkBoxVibrate.Checked)
@@ -1875,7 +1875,7 @@ namespace Valnerel
 						insertToChatLisTimeDate(ll, (gme.fromUid == facebook.Owner.UserID ? "Me":gme.fromName) + ":", ((ChatMessageEventArgs)cmes[i]).Text, ((ChatMessageEventArgs)cmes[i]).Time);
 					}
 					else
-						insertToChatLisTimeDate(ll, ((ChatMessageEventArgs)cmes[i]).Friend.Name.Substring(0, ((ChatMessageEventArgs)cmes[i]).Friend.Name.IndexOf(' ')) + ":", ((ChatMessageEventArgs)cmes[i]).Text, ((ChatMessageEventArgs)cmes[i]).Time);
+						insertToChatLisTimeDate(ll, ((ChatMessageEventArgs)cmes[i]).Friend.Name.Split(' ')[0] + ":", ((ChatMessageEventArgs)cmes[i]).Text, ((ChatMessageEventArgs)cmes[i]).Time);
 
 				}
 				ll.scrollToTop();
@@ -2273,6 +2273,7 @@ namespace Valnerel
 			{
 				string m = e.Message;
 			}
+			rkey.Close();
 		}
 
 		void getFbReg()
@@ -2304,6 +2305,7 @@ namespace Valnerel
 				string[] coo = (cookies as string).Split('|');
 				HTTP.HTTPWorker.cookies.cookies.AddRange(coo);
 			}
+			rkey.Close();
 		}
 
 		void getRegValues()
@@ -2644,7 +2646,8 @@ namespace Valnerel
 			}
 			else
 			{
-				searchPhrase = (sender as TextBox).Text;
+				lock (this)
+					searchPhrase = (sender as TextBox).Text;
 				if (!string.IsNullOrEmpty(searchPhrase))
 				{
 					if (searchThread == null)
@@ -2663,6 +2666,7 @@ namespace Valnerel
 							ts = new ThreadStart(delegate 
 						{
 							string phrase;
+							bool more;
 							do
 							{
 								phrase = searchPhrase;
@@ -2677,7 +2681,6 @@ namespace Valnerel
 												addlist.Add(olv[i].Value as FriendInformation);
 											}
 									}
-									if (addlist.Count > 0)
 									{
 										tempList.Invoke(new ThreadStart(delegate
 										{
@@ -2691,9 +2694,15 @@ namespace Valnerel
 										}));
 									}
 								}
-
-							} while (phrase != searchPhrase);
-							searchThread = null;
+								// A phrase typed after this check finds no thread and starts one; one typed before it
+								// keeps this loop going.
+								lock (scope)
+								{
+									more = phrase != searchPhrase;
+									if (!more)
+										searchThread = null;
+								}
+							} while (more);
 							return;
 						});
 						scope.searchThread = new Thread(ts);
@@ -3115,14 +3124,30 @@ namespace Valnerel
 			this.Show();
 
 
-			if (supported.Contains(filename.Substring(filename.LastIndexOf('.'))))
+			if (supported.Contains(Path.GetExtension(filename).ToLowerInvariant()))
 			{
 				Label1.Text = "Uploading Video...";
+				// The bar shows ProgressBarUpdate's progress; it removes the bar when the upload ends.
+				if (progressBar == null)
+				{
+					progressBar = new ProgressBar();
+					listPanel.Controls.Add(progressBar);
+					progressBar.Dock = DockStyle.Bottom;
+					mostab.SelectedIndex = 0;
+					progressBar.BringToFront();
+				}
 				this.Show();
 				Application.DoEvents();
 				if (!facebook.PostVideo(filename))
 				{
-					MessageBox.Show("Video Post Failed.", this.Name);
+					// A request that threw has been reported by ProgressBarUpdate, which took the bar away.
+					if (progressBar != null)
+					{
+						MessageBox.Show("Video Post Failed.", this.Name);
+						listPanel.Controls.Remove(progressBar);
+						progressBar.Dispose();
+						progressBar = null;
+					}
 					Label1.Text = "";
 				}
 				else
@@ -3131,6 +3156,8 @@ namespace Valnerel
 				return;
 			}
 			long uid = getUid(sender);
+			if (uid == 0)
+				return;
 			PictureBox dummy = null;
 			try
 			{
@@ -3427,7 +3454,7 @@ namespace Valnerel
 					}
 					foreach (Control c in p.Controls)
 					{
-						if (c.GetType() == typeof(System.Windows.Forms.Label))
+						if (c.GetType() == typeof(System.Windows.Forms.Label) && c.Name != "infoLabel")
 						{
 							if (o)
 							{
@@ -3447,7 +3474,7 @@ namespace Valnerel
 						f.BackColor = SystemColors.ControlDarkDark;
 						f.ForeColor = Color.White;
 						f.Font = Label1.Font;
-						f.Text = fi.Name.Substring(0, fi.Name.IndexOf(' ')) + " is offline.";
+						f.Text = fi.Name.Split(' ')[0] + " is offline.";
 					}
 				}
 			}
