@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -55,18 +56,19 @@ namespace Valnerel.Tests
             return s;
         }
 
-        // Signs in as the form does (its handlers first) and waits for the first buddy-list refresh.
-        FacebookClient SignIn(string name, bool statusFeed = false)
+        // Signs in as the form does (its handlers first) and waits for the first buddy-list refresh; without the list,
+        // with the chat handler alone.
+        FacebookClient SignIn(string name, bool statusFeed = false, bool list = true)
         {
             var c = new FacebookClient(name + "@example.com", name + "123") { statusFeed = statusFeed };
             var refreshed = new ManualResetEvent(false);
             lock (got) got[c] = new List<ChatMessageEventArgs>();
             c.GotChatMessage += (s, e) => { lock (got) got[c].Add(e); };
-            c.FriendUpdated += (s, e) => { if (e.Friend == null) refreshed.Set(); };
+            if (list) c.FriendUpdated += (s, e) => { if (e.Friend == null) refreshed.Set(); };
             c.OwnerUpdated += delegate { };
             clients.Add(c);
             Assert.NotNull(c.Login());
-            Assert.True(refreshed.WaitOne(10000), name + "'s buddy list never came");
+            Assert.True(!list || refreshed.WaitOne(10000), name + "'s buddy list never came");
             return c;
         }
 
@@ -130,6 +132,25 @@ namespace Valnerel.Tests
 
             Assert.False(owen.SendChatMessage(1004, "hello carol", out error));
             Assert.Equal("Carol White is offline. Your message was not sent.", error);
+
+            // With the chat handler alone the buddy-list changes in a batch don't lose its messages.
+            FacebookClient dan = SignIn("dan", list: false);
+            Until(() => owen.GetFriend(1005).ChatStatus == ChatStatus.Online);
+            Assert.True(owen.SendChatMessage(1005, "hello dan", out error));
+            Until(() => Texts(dan) == "1001:hello dan");
+
+            // The network gone for a second: the long polls wait before they ask again, and go on from where they were.
+            int port = server.Port, asked = 0;
+            server.Stop();
+            var down = new TcpListener(IPAddress.Loopback, port);
+            down.Start();
+            new Thread(() => { try { for (;;) { down.AcceptTcpClient().Close(); asked++; } } catch { } }) { IsBackground = true }.Start();
+            Thread.Sleep(1000);
+            down.Stop();
+            server.Start(port);
+            Assert.InRange(asked, 0, 10);
+            Assert.True(alice.SendChatMessage(1001, "back", out error));
+            Until(() => Texts(owen) == "1002:hi owen|1002:back");
         }
 
         [Fact]
@@ -195,6 +216,18 @@ namespace Valnerel.Tests
             Assert.True(owen.PostVideo(clip));
             Until(() => { lock (progress) return progress.Contains(100); });
             Assert.Equal(300000, server.VideoBytes(owen.VideoMsg.videoId));
+
+            // A progress it cannot read counts as a poll: asked again after 2 seconds, not at once.
+            owen.Logout();
+            var requests = new List<string>();
+            string odd = "<script>window.top.VideoUploadProgress.getInstance().update_progress(50);</script>";
+            TcpListener listener = Listen(requests, odd, odd, odd);
+            var poll = new Thread(owen.motionUpload);
+            poll.Start();
+            Thread.Sleep(1000);
+            listener.Stop();
+            poll.Abort();
+            Assert.Single(requests);
         }
 
         [Fact]
@@ -218,17 +251,32 @@ namespace Valnerel.Tests
             Until(() => owen.fb_dtsg != null && owen.fb_dtsg != old);
             owen.SetStatusText("back");                         // the new session is the service's
             Assert.Equal("back", server.StatusOf(1001));
+
+            owen.Logout(true);                                  // closed, the session signs in anew
+            Assert.NotNull(owen.Login());
+            owen.SetStatusText("again");
+            Assert.Equal("again", server.StatusOf(1001));
+        }
+
+        [Fact]
+        public void LocationIsSentWithDecimalPointsInAnyCulture()
+        {
+            var requests = new List<string>();
+            TcpListener listener = Listen(requests, "");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            new FacebookClient().UpdateLocation(52.5, 13.25);
+            Thread.CurrentThread.CurrentCulture = culture;
+            listener.Stop();
+            Assert.EndsWith("latitude=52.5&longitude=13.25&fb_dtsg=", requests[0]);
         }
 
         [Fact]
         public void BirthdayAskedAtSignInIsPostedWithTheLogin()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            setting.SetValue(null, "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
             var requests = new List<string>();
             string form = "<form><input name=\"email\"><input name=\"pass\" type=\"password\"><input type=\"hidden\" name=\"lsd\" value=\"x\"></form>";
-            new Thread(() => Serve(listener, requests, form, form, "ok", "")) { IsBackground = true }.Start();
+            TcpListener listener = Listen(requests, form, form, "ok", "");
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
@@ -247,6 +295,16 @@ namespace Valnerel.Tests
 
             Assert.StartsWith("POST /login.php?login_attempt=1 ", requests[2]);
             Assert.EndsWith("email=owen%40example.com&pass=owen123&lsd=x&birthday_captcha_day=17&birthday_captcha_month=3&birthday_captcha_year=1990", requests[2]);
+        }
+
+        // A service of its own for the client: answers each request with the next reply and keeps the requests.
+        TcpListener Listen(List<string> requests, params string[] replies)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            setting.SetValue(null, "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
+            new Thread(() => Serve(listener, requests, replies)) { IsBackground = true }.Start();
+            return listener;
         }
 
         static void Serve(TcpListener listener, List<string> requests, params string[] replies)

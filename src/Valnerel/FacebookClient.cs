@@ -209,6 +209,7 @@ namespace Valnerel
                 if (forceReconnect || owner == null)
                 {
                     forceReconnect = false;
+                    if (http == null) http = new HTTPWorker();
                     if (Login(null) == null) throw new LoginException("Failed logging in to Facebook");
                     resp = GetTarget(protocol + "://www.facebook.com/home.php", "/home.php");
                     if (string.IsNullOrEmpty(resp))
@@ -480,7 +481,7 @@ namespace Valnerel
                         string actor = null;
                         try
                         {
-                            actor = part.Substring(part.IndexOf("%5Bactor_id%5D=") + 15);
+                            actor = part.Substring(part.IndexOf("%5Bactor_id%5D=")).Substring(15);
                         }
                         catch
                         {
@@ -759,6 +760,8 @@ namespace Valnerel
                         sendHttp.CancelRequest();
                         sendHttp = null;
                     };
+                    fb_dtsg = null;
+                    forceReconnect = true;
                 }
 
             }
@@ -988,6 +991,7 @@ namespace Valnerel
                 myHttp.AddValue("__user", owner.UserID.ToString());
 
                 response = myHttp.ResponseText;
+                if (response == null) return false;
                 response = response + "kimo";
             }
             catch (Exception e)
@@ -1159,7 +1163,7 @@ namespace Valnerel
                 catch (Exception e1)
                 {
                     if (e1 is ThreadAbortException || e1 is ArgumentNullException) return;
-                    continue;
+                    if (d >= 200) break; else { d++; Thread.Sleep(2000); continue; }
                 }
                 Thread.Sleep(2000);
             }
@@ -1254,8 +1258,8 @@ namespace Valnerel
                 lock (http)
                 {
                     http.SetTarget(protocol + "://touch.facebook.com/ajax/places/update_location.php", HTTPRequestType.Post);
-                    http.AddValue("latitude", lat.ToString());
-                    http.AddValue("longitude", lon.ToString());
+                    http.AddValue("latitude", lat.ToString(CultureInfo.InvariantCulture));
+                    http.AddValue("longitude", lon.ToString(CultureInfo.InvariantCulture));
                     http.AddValue("fb_dtsg", fb_dtsg);
                     string response = http.ResponseText;
                 }
@@ -1486,7 +1490,7 @@ namespace Valnerel
                     res = http.ResponseText;
                 }
 
-                if (string.IsNullOrEmpty(res)) { return 0; }
+                if (string.IsNullOrEmpty(res)) { return newest; }
 
                 content = ParseJSON(res) as JsonObject;
                 JsonString four04Url = (content["html"] as JsonString);
@@ -2088,7 +2092,7 @@ namespace Valnerel
                             response = chatHttp.ResponseText;
                         }
 
-                        if (response == null || response == "") { readErrors++; continue; }
+                        if (response == null || response == "") { readErrors++; currentSequence--; Thread.Sleep(2000); continue; }
                         readErrors = 0;
 
                         json = ParseJSON(response) as JsonObject;
@@ -2099,7 +2103,7 @@ namespace Valnerel
                         {
                             throw new SessionTerminatedException(e);
                         }
-                        else if (e is WebException) continue;
+                        else if (e is WebException) { currentSequence--; Thread.Sleep(2000); continue; }
                         else if (e is OutOfMemoryException)
                         {
                             chatThread = null;
@@ -2267,7 +2271,7 @@ namespace Valnerel
                                             if (!showOffline) lock (friends) friends.Remove(long.Parse(mee));
                                         }
                                         fr.LastUpdated = DateTime.Now;
-                                        FriendUpdated(this, new FriendUpdatedEventArgs(fr, null));
+                                        SendEvent(FriendUpdated, new FriendUpdatedEventArgs(fr, null));
                                     }
 
                                 }
