@@ -515,8 +515,8 @@ namespace Valnerel
 
         /// <summary>
         /// Without closeSession only the threads are aborted and the HTTP workers are kept. With
-        /// closeSession, pending requests are cancelled and the workers dropped, so methods that
-        /// lock http will then fail until the next Login.
+        /// closeSession, pending requests are cancelled, the workers dropped and the form id
+        /// cleared, so methods that lock http will then fail until the next Login signs in anew.
         /// </summary>
         public void Logout(bool closeSession)
         {
@@ -554,6 +554,7 @@ namespace Valnerel
                             sendHttp = null;
                         }
                     }
+                    postFormId = null;
                 }
             }
             catch { }
@@ -905,8 +906,8 @@ namespace Valnerel
         }
 
         /// <summary>
-        /// Progress is polled every 2 seconds. A missing progress marker counts as a try, and after
-        /// 200 misses (about 400 seconds) -1 is reported. Reaching 100 returns without a -1.
+        /// Progress is polled every 2 seconds. A missing or unreadable progress counts as a try, and
+        /// after 200 misses (about 400 seconds) -1 is reported. Reaching 100 returns without a -1.
         /// </summary>
         public void motionUpload()
         {
@@ -951,10 +952,14 @@ namespace Valnerel
                 }
                 catch(Exception e)
                 {
-                    // ArgumentNullException ends polling silently. Other parse errors retry at
-                    // once, without sleeping or counting a try.
+                    // ArgumentNullException ends polling silently. Other parse errors count as a
+                    // miss.
                     if (e is ThreadAbortException || e is ArgumentNullException)
                         return;
+                    if (tries >= 200)
+                        break;
+                    tries++;
+                    Thread.Sleep(2000);
                     continue;
                 }
                 Thread.Sleep(2000);
@@ -1215,7 +1220,7 @@ namespace Valnerel
                     response = http.ResponseText;
                 }
                 if (response == "" || response == null)
-                    return 0;
+                    return newest;
 
                 attrs = (JsonObject)ParseJSON(response);
                 JsonString statuses = (JsonString)attrs["html"];
@@ -1642,7 +1647,8 @@ namespace Valnerel
                 {
                     // Abort clears heartbeatThread so a later Login starts a new one.
                     // SessionTerminatedException only clears the form id, so the next pass logs in
-                    // again.
+                    // again. A failed pass, such as a login while the network is down, waits as a
+                    // whole pass does.
                     if (exception is ThreadAbortException)
                     {
                         this.heartbeatThread = null;
@@ -1652,6 +1658,7 @@ namespace Valnerel
                     {
                         this.postFormId = null;
                     }
+                    Thread.Sleep(10000);
                 }
             }
 
@@ -1840,7 +1847,11 @@ namespace Valnerel
                         }
 
                         if (response == "" || response == null)
+                        {
+                            seq--;
+                            Thread.Sleep(2000);
                             continue;
+                        }
 
                         json = (JsonObject)ParseJSON(response);
                     }
@@ -1848,11 +1859,14 @@ namespace Valnerel
                     {
                         if (fetchException is SessionTerminatedException)
                             throw new SessionTerminatedException(fetchException);
-                        // A WebException skips to the next iteration, and the for-increment still
-                        // advances seq. A failed poll therefore moves the sequence on without
-                        // calling reconnect.
+                        // A WebException, as a poll without a reply, asks for the same seq again
+                        // after 2 seconds, without calling reconnect.
                         if (fetchException is WebException)
+                        {
+                            seq--;
+                            Thread.Sleep(2000);
                             continue;
+                        }
                         if (fetchException is OutOfMemoryException)
                         {
                             chatThread = null;
