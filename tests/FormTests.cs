@@ -302,6 +302,13 @@ namespace Valnerel.Tests
             using (var b = new System.Drawing.Bitmap(8, 8)) b.Save(photo, System.Drawing.Imaging.ImageFormat.Png);
             Assert.Equal(new[] { "Video Posted Successfully." }, Answer(clip, Get<MenuItem>("menuItem15"), l => l.Count > 0));
             Assert.Equal(new[] { "Post This Photo?", "Done." }, Answer(photo, Get<MenuItem>("menuItem15"), l => l.Count > 1));
+            // ChatForm, with its client's progress handed on as the program does, says when the video is up.
+            ChatForm chat = new ChatForm();
+            chat.GetType().GetField("facebook", Any).SetValue(chat, alice);
+            alice.ProgressBarUpdate += (s, e) => chat.ProgressBarUpdate(e);
+            Assert.Equal(new[] { "Posting video, You will receive a notification when done", "Video Posted Successfully." },
+                Answer(clip, (MenuItem)Field(chat, "menuItem15"), l => l.Count > 1));
+            chat.Dispose();
 
             Tabs.SelectedIndex = 0;
             BuddyList.SelectedIndex = -1;
