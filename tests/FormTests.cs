@@ -224,20 +224,9 @@ namespace Valnerel.Tests
             ProgressBar bar = new ProgressBar();
             Get<Panel>("listPanel").Controls.Add(bar);
             form.GetType().GetField("progressBar", Any).SetValue(form, bar);
-            string shown = null;
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += delegate
-            {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-                if (box == null) return;
-                shown = (string)Field(box, "msgbox_text");
-                box.Close();
-            };
-            timer.Start();
-            form.ProgressBarUpdate(new FacebookClient.ProgressBarEventArgs(-1));
-            timer.Dispose();
+            List<string> shown = Answer(null, () => form.ProgressBarUpdate(new FacebookClient.ProgressBarEventArgs(-1)), l => true);
             Assert.Null(Field(form, "progressBar"));
-            Assert.Equal("Video Post Failed.", shown);
+            Assert.Equal(new[] { "Video Post Failed." }, shown);
         }
 
         // A friend whose name is one word: their line shows under that name and, offline, their tab says so, in both
@@ -261,9 +250,9 @@ namespace Valnerel.Tests
             chat.Dispose();
         }
 
-        // Clicks the item and answers what it opens: the file dialog gets the file, a message box its Yes or OK. Returns
-        // the boxes' texts once done says so.
-        List<string> Answer(string file, MenuItem item, Func<List<string>, bool> done)
+        // Runs the job and answers what it opens: the file dialog gets the file, a message box its Yes or OK. Returns the
+        // boxes' texts once done says so.
+        List<string> Answer(string file, Action job, Func<List<string>, bool> done)
         {
             IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x)); }
             var shown = new List<string>();
@@ -285,7 +274,7 @@ namespace Valnerel.Tests
                     }
             };
             timer.Start();
-            item.PerformClick();
+            job();
             WaitFor(() => done(shown));
             timer.Dispose();
             return shown;
@@ -300,19 +289,19 @@ namespace Valnerel.Tests
             string clip = Path.Combine(Path.GetTempPath(), "fim-" + Guid.NewGuid().ToString("N") + ".MP4"), photo = Path.ChangeExtension(clip, null);
             File.WriteAllBytes(clip, new byte[1000]);
             using (var b = new System.Drawing.Bitmap(8, 8)) b.Save(photo, System.Drawing.Imaging.ImageFormat.Png);
-            Assert.Equal(new[] { "Video Posted Successfully." }, Answer(clip, Get<MenuItem>("menuItem15"), l => l.Count > 0));
-            Assert.Equal(new[] { "Post This Photo?", "Done." }, Answer(photo, Get<MenuItem>("menuItem15"), l => l.Count > 1));
+            Assert.Equal(new[] { "Video Posted Successfully." }, Answer(clip, Get<MenuItem>("menuItem15").PerformClick, l => l.Count > 0));
+            Assert.Equal(new[] { "Post This Photo?", "Done." }, Answer(photo, Get<MenuItem>("menuItem15").PerformClick, l => l.Count > 1));
             // ChatForm, with its client's progress handed on as the program does, says when the video is up.
             ChatForm chat = new ChatForm();
             chat.GetType().GetField("facebook", Any).SetValue(chat, alice);
             alice.ProgressBarUpdate += (s, e) => chat.ProgressBarUpdate(e);
             Assert.Equal(new[] { "Posting video, You will receive a notification when done", "Video Posted Successfully." },
-                Answer(clip, (MenuItem)Field(chat, "menuItem15"), l => l.Count > 1));
+                Answer(clip, ((MenuItem)Field(chat, "menuItem15")).PerformClick, l => l.Count > 1));
             chat.Dispose();
 
             Tabs.SelectedIndex = 0;
             BuddyList.SelectedIndex = -1;
-            Assert.Equal(new[] { "No Friend Selected" }, Answer(photo, Get<MenuItem>("menuItem13"), l => true));
+            Assert.Equal(new[] { "No Friend Selected" }, Answer(photo, Get<MenuItem>("menuItem13").PerformClick, l => true));
             Assert.Empty(form.Controls.OfType<PictureBox>());
         }
 

@@ -959,8 +959,6 @@ namespace Valnerel
                     if (tries >= 200)
                         break;
                     tries++;
-                    Thread.Sleep(2000);
-                    continue;
                 }
                 Thread.Sleep(2000);
             }

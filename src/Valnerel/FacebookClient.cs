@@ -1163,7 +1163,8 @@ namespace Valnerel
                 catch (Exception e1)
                 {
                     if (e1 is ThreadAbortException || e1 is ArgumentNullException) return;
-                    if (d >= 200) break; else { d++; Thread.Sleep(2000); continue; }
+                    if (d >= 200) break;
+                    d++;
                 }
                 Thread.Sleep(2000);
             }
