@@ -57,7 +57,7 @@ namespace Valnerel.Controls
                             {
                                 // For a link selection, union1 holds a pointer to the link's
                                 // Unicode text.
-                                string link = Marshal.PtrToStringUni((IntPtr)nmshn.union1);
+                                string link = Marshal.PtrToStringUni(nmshn.union1);
                                 shellNot.OnResponseSubmitted(new ResponseSubmittedEventArgs(link));
                             }
                             break;

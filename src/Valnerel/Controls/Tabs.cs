@@ -236,7 +236,7 @@ namespace Valnerel.Controls
                             if (i == selectedIndex)
                             {
                                 src = new Bitmap(itemWidth, imageHeight);
-                                using (Graphics gg = Graphics.FromImage((Image)src))
+                                using (Graphics gg = Graphics.FromImage(src))
                                 {
                                     gg.Clear(Color.White);
 
@@ -246,7 +246,7 @@ namespace Valnerel.Controls
                                     Point point = new Point(itemWidth * i, ItemTop);
 
                                     blendFunction.SourceConstantAlpha
-                                        = (byte)40;
+                                        = 40;
 
                                     try
                                     {
@@ -286,7 +286,7 @@ namespace Valnerel.Controls
                             if (src != null)
                             {
 
-                                using (Graphics gg = Graphics.FromImage((Image)src))
+                                using (Graphics gg = Graphics.FromImage(src))
                                 {
                                     {
                                         System.Drawing.RectangleF clipRectangle = gg.ClipBounds;
@@ -297,7 +297,7 @@ namespace Valnerel.Controls
                                         IntPtr destDC = g.GetHdc();
                                         IntPtr resultDC = gg.GetHdc();
                                         blendFunction.SourceConstantAlpha
-                                            = (byte)170;
+                                            = 170;
                                         try
                                         {
                                             AlphaExample.PlatformAPIs.AlphaBlend(destDC,
