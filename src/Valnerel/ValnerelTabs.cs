@@ -29,10 +29,9 @@ namespace Valnerel
         public ValnerelTabs() 
         {
             tabPages = new List<Panel>();
-            Rectangle rect = Screen.PrimaryScreen.Bounds;
             // Screens 400 pixels or smaller in either direction get half-size pictures and tighter
             // spacing.
-            if (rect.Height <= 400 || Screen.PrimaryScreen.Bounds.Width <= 400)
+            if (Screen.PrimaryScreen.Bounds.Height <= 400 || Screen.PrimaryScreen.Bounds.Width <= 400)
             {
                 imageHeight = 25;
                 ItemTop = 3;

@@ -289,9 +289,8 @@ namespace Valnerel.Controls
                                 using (Graphics gg = Graphics.FromImage(src))
                                 {
                                     {
-                                        System.Drawing.RectangleF clipRectangle = gg.ClipBounds;
                                         Rectangle rect =
-                                           Rectangle.Round(clipRectangle);
+                                           Rectangle.Round(gg.ClipBounds);
                                         gg.DrawRectangle(Pens.White, rect);
 
                                         IntPtr destDC = g.GetHdc();
