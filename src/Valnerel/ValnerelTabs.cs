@@ -83,11 +83,11 @@ namespace Valnerel
 
         }
 
-        private EventHandler t;
+        private EventHandler selectedIndexChanged;
         public event EventHandler SelectedIndexChanged
         {
-            add { t += value; }
-            remove { t -= value; }
+            add { selectedIndexChanged += value; }
+            remove { selectedIndexChanged -= value; }
         }
 
         private int selectedIndex = -1;
@@ -126,11 +126,11 @@ namespace Valnerel
                 // the tab color selections can be updated...
                 this.Refresh();
                 //change event ? send notification
-                if (t != null)
+                if (selectedIndexChanged != null)
                     // if there are any subscribers notify them that the 
                     // SelectedIndex property was changed... to the
                     // current index.
-                    t(this, EventArgs.Empty);
+                    selectedIndexChanged(this, EventArgs.Empty);
             }
         }
 

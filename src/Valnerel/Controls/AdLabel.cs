@@ -21,16 +21,16 @@ namespace Valnerel.Controls
     public class AdLabel:Control  
     {
         const int maxHeight = 120;
-        private event EventHandler al;
+        private event EventHandler navigate;
         /// <summary>
         /// Raised once, on the first navigation after an ad has loaded, with null event data.
         /// </summary>
         public event EventHandler Navigate
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { al = (EventHandler)Delegate.Combine(al, value); }
+            add { navigate = (EventHandler)Delegate.Combine(navigate, value); }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { al = (EventHandler)Delegate.Remove(al, value); }
+            remove { navigate = (EventHandler)Delegate.Remove(navigate, value); }
         }
 
         public int needHight = 1;
@@ -130,9 +130,9 @@ namespace Valnerel.Controls
             try
             {
                 browser.Navigated -= new WebBrowserNavigatedEventHandler(wb_Navigated);
-                if (al != null)
+                if (navigate != null)
                 {
-                    al(this,null);
+                    navigate(this,null);
                 }
             }
             catch (Exception E) { E.Message.ToString(); }
@@ -141,9 +141,9 @@ namespace Valnerel.Controls
         private void wb_DocumentCompleted2(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             browser.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(wb_DocumentCompleted2);
-            if (al != null)
+            if (navigate != null)
             {
-                al(this, null);
+                navigate(this, null);
             }
         }
 
@@ -152,9 +152,9 @@ namespace Valnerel.Controls
             try
             {
                 browser.Navigating -= new WebBrowserNavigatingEventHandler(wb_Navigating);
-                if (al != null)
+                if (navigate != null)
                 {
-                    al(this, null);
+                    navigate(this, null);
                 }
             }
             catch (Exception E) { E.Message.ToString(); }
