@@ -56,7 +56,7 @@ namespace Valnerel
 			// YIndex becomes the number of items already in column 0, so each chat item can look
 			// up its predecessor at YIndex - 1.
 			item.YIndex = Layout == KListLayout.Horizontal ? 0 : (m_items.ContainsKey(0) ? m_items[0].Count : 0);
-			AddItem((IKListItem)item);
+			AddItem(item);
 			scrollToEnd();
 			return;
 		}

@@ -150,7 +150,7 @@ namespace Valnerel
                     {
                         if (onHScroll != null)
                         {
-                            onHScroll(this, new HScrollEventArgs((int)(x - browser_x)));
+                            onHScroll(this, new HScrollEventArgs(x - browser_x));
                         }
 
                     }
