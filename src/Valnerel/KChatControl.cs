@@ -29,21 +29,21 @@ namespace Valnerel
 		public void AddChatItem(string Msg, string User, string Time)
 		{
 			Rectangle textbounds = new Rectangle(ClientRectangle.X, ClientRectangle.Y, ClientRectangle.Width - 2, ClientRectangle.Height);
-			int facemod = 0;
+			int lineCount = 0;
 			if (User != null && User != "")
 			{
 				// A message starts a new header (name and time) when it is the first item, or when
 				// its time or sender differs from the previous item's.
 				if (Count == 0 || (Time != ((chatItem)this[0, Count - 1].Value).time) || (User != ((chatItem)this[0, Count - 1].Value).user))
 				{
-					facemod++;
+					lineCount++;
 				}
 			}
 			// Integer division gives whole wrapped lines: a 36 px message at 12 px per line adds
 			// 3, so with a header lineSpan is 4.
 			using (Graphics g = CreateGraphics())
-				facemod += CFMeasureString.MeasureString(g, Msg, textbounds, false).Height / userFontHeight;
-			AddItem(null, new chatItem(Msg, User, Time, facemod));
+				lineCount += CFMeasureString.MeasureString(g, Msg, textbounds, false).Height / userFontHeight;
+			AddItem(null, new chatItem(Msg, User, Time, lineCount));
 		}
 
 		public void AddItem(string text, object value)

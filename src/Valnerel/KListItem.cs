@@ -71,7 +71,7 @@ namespace Valnerel
 		public virtual void Render(Graphics g, Rectangle bounds)
 		{
 			// Value must be a FriendInformation; any other value makes this cast throw.
-			FriendInformation m_info = (FriendInformation)Value;
+			FriendInformation info = (FriendInformation)Value;
 			Color text;
 			
 			if (m_selected)
@@ -86,23 +86,23 @@ namespace Valnerel
 			else
 				text = m_parent.ForeColor;
 
-			if (m_info.Picture != null)
-				g.DrawImage(m_info.Picture, bounds.X + m_parent.Column1Left, bounds.Y + m_parent.picTop);
+			if (info.Picture != null)
+				g.DrawImage(info.Picture, bounds.X + m_parent.Column1Left, bounds.Y + m_parent.picTop);
 
 			// The dot is green when online and red when offline, and light gray for any other
 			// status.
-			g.FillEllipse(((m_info.ChatStatus == ChatStatus.Online) ? Brushes.LawnGreen : ((m_info.ChatStatus == ChatStatus.Offline) ? Brushes.Red : Brushes.LightGray)),
+			g.FillEllipse(((info.ChatStatus == ChatStatus.Online) ? Brushes.LawnGreen : ((info.ChatStatus == ChatStatus.Offline) ? Brushes.Red : Brushes.LightGray)),
 				bounds.X + m_parent.Column2Left, bounds.Y + 7, m_parent.ellip, m_parent.ellip);
 
 			// The name starts 19 px right of column 2, clear of the status dot.
 			SolidBrush textBrush = new SolidBrush(text);
-			g.DrawString(m_info.Name, m_parent.UserFont, textBrush, m_parent.Column2Left + 19, bounds.Y + m_parent.picTop);
+			g.DrawString(info.Name, m_parent.UserFont, textBrush, m_parent.Column2Left + 19, bounds.Y + m_parent.picTop);
 			
 			// Status text fills the rest of the row below the name: with ItemHeight 40 and
 			// userFontHeight 14, it is 24 px tall.
 			Rectangle textbounds = new Rectangle(bounds.X + m_parent.Column2Left, 
                 bounds.Y + m_parent.userFontHeight + 2, bounds.Width - m_parent.Column2Left, m_parent.ItemHeight - m_parent.userFontHeight - 2);
-			g.DrawString(m_info.StatusText, m_parent.StatusFont, textBrush, textbounds);	
+			g.DrawString(info.StatusText, m_parent.StatusFont, textBrush, textbounds);	
 			textBrush.Dispose();
 			return;
 		}
