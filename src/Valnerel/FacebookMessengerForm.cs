@@ -715,17 +715,17 @@ namespace Valnerel
 					return p;
 				}
 			}
-			Panel pp=new Panel();
+			Panel tab=new Panel();
 			Panel pw=tabWeb;
 			if (pw != null) mostab.TabPages.RemoveAt(mostab.TabPages.Count - 1);
-			mostab.addPanel(pp);
+			mostab.addPanel(tab);
 			friend.msgCount=0;
-			pp.Tag=friend;
+			tab.Tag=friend;
 
 			TextBox chatbox=new TextBox();
 			chatbox.Text = "";
 			chatbox.Dock=DockStyle.Bottom;
-			pp.Controls.Add(chatbox);
+			tab.Controls.Add(chatbox);
 
 			KChatControl lv=new KChatControl();
 			lv.Font=this.Font;
@@ -734,8 +734,8 @@ namespace Valnerel
 			lv.SelectedItemClicked+=new EventHandler(lv_SelectedItemClicked);
 			lv.BackColor=System.Drawing.Color.White;
 			lv.Text="";
-			pp.Controls.Add(lv);
-			pp.Controls.SetChildIndex(lv, 0);
+			tab.Controls.Add(lv);
+			tab.Controls.SetChildIndex(lv, 0);
 			if (contextMenu1 != null)
 				lv.ContextMenu=contextMenuCopy;
 			insertToChatList(lv,null,"Conversation With "+friend.Name+((friend.Status != null && friend.Status.StatusText != "")? " - " + friend.Status.StatusText+(friend.Status.StatusTime > DateTime.MinValue ? "\r\n" + relative_time(friend.Status.StatusTime) : "") : "" ));
@@ -759,7 +759,7 @@ namespace Valnerel
 				lv.scrollToTop();
 
 			}
-			return pp;
+			return tab;
 		}
 		int sendTick=0;
 		private void tb_KeyPress(object sender,KeyPressEventArgs e) {
@@ -866,13 +866,13 @@ namespace Valnerel
 					lv=(KChatControl)c;
 			}
 			if (tb != null && tb.Text.Length > 0) {
-				string en=null;
+				string failReason=null;
 				bool send=true;
 				try {
-					send=facebook.SendChatMessage(((FriendInformation)p.Tag).UserID,tb.Text,out en);
+					send=facebook.SendChatMessage(((FriendInformation)p.Tag).UserID,tb.Text,out failReason);
 				} catch (Exception ep) {
 					send=false;
-					en=ep.Message;
+					failReason=ep.Message;
 				}
 				if (send) {
 					if(lv!=null) {
@@ -880,7 +880,7 @@ namespace Valnerel
 						tb.Text="";
 					}
 				} else {
-					insertToChatList(lv,"",en,"");
+					insertToChatList(lv,"",failReason,"");
 					p.Refresh();
 				}
 			}
@@ -890,7 +890,7 @@ namespace Valnerel
 			sendClick();
 		}
 		private void old_insert2box(TextBox chatBox,string msg,bool add_time) {
-			bool b=needNotify;
+			bool minimizeAfter=needNotify;
 			string t;
 			try {
 				t=DateTime.Now.ToShortTimeString();
@@ -909,7 +909,7 @@ namespace Valnerel
 				} else {
 					chatBox.Text=msg;
 				}
-				if (b) Minimize();
+				if (minimizeAfter) Minimize();
 				chatBox.SelectionStart=chatBox.Text.Length;
 				chatBox.ScrollToCaret();
 		}
@@ -943,9 +943,9 @@ namespace Valnerel
 			insertToChatList(chatBox,Name,msg,t);
 		}
 		private void insertToChatList(KChatControl chatBox, string Name, string msg, string dt) {
-			bool b=needNotify;
+			bool minimizeAfter=needNotify;
 			chatBox.AddChatItem(msg, Name, dt);
-			if (b) Minimize();
+			if (minimizeAfter) Minimize();
 		}
 
 		private void inputPanel1_EnabledChanged_1(object sender, EventArgs e) {

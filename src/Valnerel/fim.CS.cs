@@ -98,7 +98,7 @@ namespace Valnerel
 		private System.Windows.Forms.ComboBox comboBoxFontSize;
 
 		private FacebookClient facebook;
-		private string m;
+		private string gender;
 		private AddMessageDelegate addMessageDelegate;
 		private UpdateChatInfoDelegate updateChatInfoDelegate;
 		private UpdateFriendDelegate updateFriendDelegate;
@@ -1486,10 +1486,10 @@ namespace Valnerel
 			else
 			{
 				Panel p = null;
-				foreach(Panel kc in mostab.TabPages){
-					if ((FriendInformation)kc.Tag == e.Friend)
+				foreach(Panel tab in mostab.TabPages){
+					if ((FriendInformation)tab.Tag == e.Friend)
 					{
-						p = kc;
+						p = tab;
 						break;
 					}
 				}
@@ -1534,8 +1534,8 @@ namespace Valnerel
 					notify(e);
 					return;
 				}					
-				Panel tbb = UserTabHandler(e.Friend, true, e is GroupMessageEventArgs);
-				foreach (Control c in tbb.Controls)
+				Panel p = UserTabHandler(e.Friend, true, e is GroupMessageEventArgs);
+				foreach (Control c in p.Controls)
 				{
 					if (c.GetType() == typeof(KChatControl))
 					{
@@ -1805,55 +1805,55 @@ namespace Valnerel
 				}
 			}
 			//else create new user tabpage
-			Panel tb = new Panel();
+			Panel tab = new Panel();
 			Panel wt = tabWeb;
 			if (wt != null)
 			{
 				mostab.TabPages.RemoveAt(mostab.TabPages.Count - 1);
 			}
-			mostab.addPanel(tb);
+			mostab.addPanel(tab);
 
 			friend.msgCount = 0;
-			tb.Tag = friend;
+			tab.Tag = friend;
 			System.Windows.Forms.Label l = new System.Windows.Forms.Label();
 			l.Dock = DockStyle.Bottom;
 			l.Font = new Font(this.Font.Name, this.Font.Size - 1,FontStyle.Regular );
 			l.ForeColor = Color.Gray;
 			l.Name = "infoLabel";
 			l.Visible = false;
-			tb.Controls.Add(l);
+			tab.Controls.Add(l);
 			l.Height += 4;
-			TextBox tb2 = new TextBox();
-			tb2.Text = "";
-			tb2.Dock = DockStyle.Bottom;
-			tb.Controls.Add(tb2);
+			TextBox chatbox = new TextBox();
+			chatbox.Text = "";
+			chatbox.Dock = DockStyle.Bottom;
+			tab.Controls.Add(chatbox);
 
-			KChatControl ll = new KChatControl();
-			ll.Font = this.Font;
-			ll.Dock = DockStyle.Fill;
-			ll.HScroll += new EventHandler<HScrollEventArgs>(olv_HScroll);
-			ll.SelectedItemClicked += new EventHandler(lv_SelectedItemClicked);
+			KChatControl lv = new KChatControl();
+			lv.Font = this.Font;
+			lv.Dock = DockStyle.Fill;
+			lv.HScroll += new EventHandler<HScrollEventArgs>(olv_HScroll);
+			lv.SelectedItemClicked += new EventHandler(lv_SelectedItemClicked);
 
-			ll.BackColor = Color.White;
-			ll.Text = "";
+			lv.BackColor = Color.White;
+			lv.Text = "";
 
-			tb.Controls.Add(ll);
-			tb.Controls.SetChildIndex(ll, 0);
+			tab.Controls.Add(lv);
+			tab.Controls.SetChildIndex(lv, 0);
 
 
 			if (contextMenu1 != null)
 			{
-				ll.ContextMenu = contextMenuCopy;
+				lv.ContextMenu = contextMenuCopy;
 			}
 
-			insertToChatList(ll, null, "Conversation With " + friend.Name + (friend.Status != null && friend.Status.StatusText != "" ? " - " + friend.Status.StatusText + (friend.Status.StatusTime > DateTime.MinValue ? "\r\n" + ChatForm.relative_time(friend.Status.StatusTime) : "") : ""));
+			insertToChatList(lv, null, "Conversation With " + friend.Name + (friend.Status != null && friend.Status.StatusText != "" ? " - " + friend.Status.StatusText + (friend.Status.StatusTime > DateTime.MinValue ? "\r\n" + ChatForm.relative_time(friend.Status.StatusTime) : "") : ""));
 
 
-			tb2.GotFocus += new EventHandler(tb_GotFocus);
-			tb2.LostFocus += new EventHandler(tb_LostFocus);
+			chatbox.GotFocus += new EventHandler(tb_GotFocus);
+			chatbox.LostFocus += new EventHandler(tb_LostFocus);
 			if (CheckBoxEnterSend.Checked)
 			{
-				tb2.KeyUp += new KeyEventHandler(tb_KeyUp);
+				chatbox.KeyUp += new KeyEventHandler(tb_KeyUp);
 			}
 
 			if (wt != null)
@@ -1872,16 +1872,16 @@ namespace Valnerel
 					if (isGroup)
 					{
 						GroupMessageEventArgs gme = cmes[i] as GroupMessageEventArgs;
-						insertToChatLisTimeDate(ll, (gme.fromUid == facebook.Owner.UserID ? "Me":gme.fromName) + ":", ((ChatMessageEventArgs)cmes[i]).Text, ((ChatMessageEventArgs)cmes[i]).Time);
+						insertToChatLisTimeDate(lv, (gme.fromUid == facebook.Owner.UserID ? "Me":gme.fromName) + ":", ((ChatMessageEventArgs)cmes[i]).Text, ((ChatMessageEventArgs)cmes[i]).Time);
 					}
 					else
-						insertToChatLisTimeDate(ll, ((ChatMessageEventArgs)cmes[i]).Friend.Name.Split(' ')[0] + ":", ((ChatMessageEventArgs)cmes[i]).Text, ((ChatMessageEventArgs)cmes[i]).Time);
+						insertToChatLisTimeDate(lv, ((ChatMessageEventArgs)cmes[i]).Friend.Name.Split(' ')[0] + ":", ((ChatMessageEventArgs)cmes[i]).Text, ((ChatMessageEventArgs)cmes[i]).Time);
 
 				}
-				ll.scrollToTop();
+				lv.scrollToTop();
 			}
 
-		return tb;
+		return tab;
 		}
 
 		private void tb_KeyUp(object sender, KeyEventArgs e)
@@ -2000,8 +2000,8 @@ namespace Valnerel
 
 				Menu = mainMenuChat;
 
-				Panel tb = (Panel)mostab.TabPages[mostab.SelectedIndex];
-				FriendInformation fi = (FriendInformation)tb.Tag;
+				Panel p = (Panel)mostab.TabPages[mostab.SelectedIndex];
+				FriendInformation fi = (FriendInformation)p.Tag;
 				if (fi != null)
 				{
 					if (fi.msgCount > 0)
@@ -2011,7 +2011,7 @@ namespace Valnerel
 					}
 					fi.typing = false;
 				}
-				foreach (Control c in tb.Controls)
+				foreach (Control c in p.Controls)
 				{
 					if (c.GetType() == typeof(TextBox) && !((TextBox)c).ReadOnly)
 					{
@@ -2055,12 +2055,12 @@ namespace Valnerel
 
 		void sendClick()
 		{
-			Panel tb = mostab.TabPages[mostab.SelectedIndex];
-			if (tb == null)
+			Panel p = mostab.TabPages[mostab.SelectedIndex];
+			if (p == null)
 				return;
 			TextBox chatBox = null;
 			KChatControl kcc = null;
-			foreach (Control c in tb.Controls)
+			foreach (Control c in p.Controls)
 			{
 				if (c.GetType() == typeof(TextBox))
 				{
@@ -2085,7 +2085,7 @@ namespace Valnerel
 
 					try
 					{
-						sent = facebook.SendChatMessage(((FriendInformation)tb.Tag).UserID, chatBox.Text, out failReason);
+						sent = facebook.SendChatMessage(((FriendInformation)p.Tag).UserID, chatBox.Text, out failReason);
 					}
 					catch (Exception ee)
 					{
@@ -2108,7 +2108,7 @@ namespace Valnerel
 					else
 					{
 						insertToChatList(kcc, "", failReason, "");
-						tb.Refresh();
+						p.Refresh();
 					}
 				}
 		}
@@ -2120,7 +2120,7 @@ namespace Valnerel
 
 		private void old_insert2box(TextBox chatBox, string msg, bool add_time)
 		{
-			bool not = needNotify;
+			bool minimizeAfter = needNotify;
 
 			string timestr;
 
@@ -2143,7 +2143,7 @@ namespace Valnerel
 			}
 			else
 				chatBox.Text = msg;
-			if (not) Minimize();
+			if (minimizeAfter) Minimize();
 			chatBox.SelectionStart = chatBox.Text.Length;
 			chatBox.ScrollToCaret();
 		}
@@ -2193,9 +2193,9 @@ namespace Valnerel
 		}
 		private void insertToChatList(KChatControl chatBox, string Name, string msg, string dt)
 		{
-			bool not = needNotify;
+			bool minimizeAfter = needNotify;
 			chatBox.AddChatItem(msg, Name, dt);
-			if (not) Minimize();
+			if (minimizeAfter) Minimize();
 		}
 
 		private void inputPanel1_EnabledChanged_1(object sender, System.EventArgs e)
@@ -2296,9 +2296,9 @@ namespace Valnerel
 			facebook.postFormId = (rkey.GetValue("postformid") as string);
 			facebook.fb_dtsg = (rkey.GetValue("fb_dtsg") as string);
 			facebook.ownerId = (rkey.GetValue("owner") as string);
-			string dat = (rkey.GetValue("protocol") as string);
-			if (dat != null)
-				HTTP.HTTPWorker.protocol = FacebookClient.protocol = dat;
+			string protocol = (rkey.GetValue("protocol") as string);
+			if (protocol != null)
+				HTTP.HTTPWorker.protocol = FacebookClient.protocol = protocol;
 			object cookies = FacebookMessengerForm.Unprotect(rkey.GetValue("cookies"));
 			if ((cookies as string) != null)
 			{
@@ -2351,7 +2351,7 @@ namespace Valnerel
 				v = rkey.GetValue("m");
 				if (v != null)
 				{
-					m = v.ToString();
+					gender = v.ToString();
 				}
 
 				v = rkey.GetValue("auto");
@@ -2930,7 +2930,7 @@ namespace Valnerel
 
 			try
 			{
-				string eeee = "";
+				string text = "";
 				if (notification != null)
 				{
 					if (e.Friend != null)
@@ -2945,10 +2945,10 @@ namespace Valnerel
 				{
 					if (e.Friend != null)
 					{
-						eeee += "<p>" + HttpUtility.HtmlEncode(e.Friend.Name) + ": " + HttpUtility.HtmlEncode(e.Text) + "</p>";
+						text += "<p>" + HttpUtility.HtmlEncode(e.Friend.Name) + ": " + HttpUtility.HtmlEncode(e.Text) + "</p>";
 					}
 					else
-						eeee += e.Text;
+						text += e.Text;
 					notification = new NotificationWithSoftKeys();
 					notification.Caption = "New Messages On " + this.Name;
 					notification.LeftSoftKey = new NotificationSoftKey(SoftKeyType.Dismiss, "Dismiss");
@@ -2957,7 +2957,7 @@ namespace Valnerel
 					notification.RightSoftKey = new NotificationSoftKey(SoftKeyType.Dismiss, "Show");
 					notification.RightSoftKeyClick += new EventHandler(notification_RightSoftKeyClick);
 
-					notification.Text = eeee;
+					notification.Text = text;
 					notification.Icon = new System.Drawing.Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Valnerel.fim.ico"), 16, 16);
 					notification.InitialDuration = 20;
 					notification.ResponseSubmitted += new ResponseSubmittedEventHandler(
@@ -3438,7 +3438,7 @@ namespace Valnerel
 					fi = (FriendInformation)p.Tag;
 				if (fi != null)
 				{
-					bool o = false;
+					bool found = false;
 					foreach (FriendInformation f in facebook.Friends)
 					{
 						if (f.Name == fi.Name)
@@ -3448,7 +3448,7 @@ namespace Valnerel
 							}
 							else
 							{
-								o = true;
+								found = true;
 								break;
 							}
 					}
@@ -3456,25 +3456,25 @@ namespace Valnerel
 					{
 						if (c.GetType() == typeof(System.Windows.Forms.Label) && c.Name != "infoLabel")
 						{
-							if (o)
+							if (found)
 							{
 								p.Controls.Remove(c);
 								c.Dispose();
 							}
-							o = true;
+							found = true;
 							break;
 						}
 					}
-					if (!o)
+					if (!found)
 					{
-						System.Windows.Forms.Label f = new System.Windows.Forms.Label();
-						f.Size = Label1.Size;
-						p.Controls.Add(f);
-						f.Dock = DockStyle.Bottom;
-						f.BackColor = SystemColors.ControlDarkDark;
-						f.ForeColor = Color.White;
-						f.Font = Label1.Font;
-						f.Text = fi.Name.Split(' ')[0] + " is offline.";
+						System.Windows.Forms.Label l = new System.Windows.Forms.Label();
+						l.Size = Label1.Size;
+						p.Controls.Add(l);
+						l.Dock = DockStyle.Bottom;
+						l.BackColor = SystemColors.ControlDarkDark;
+						l.ForeColor = Color.White;
+						l.Font = Label1.Font;
+						l.Text = fi.Name.Split(' ')[0] + " is offline.";
 					}
 				}
 			}
@@ -3602,7 +3602,7 @@ namespace Valnerel
 			{
 				if (mostab.Ad == null)
 				{
-					mostab.Ad = new AdLabel(m);
+					mostab.Ad = new AdLabel(gender);
 					lock (mostab.Ad)
 					{
 						mostab.Ad.Navigate += new EventHandler(ad_Navigate);
