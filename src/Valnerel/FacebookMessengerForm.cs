@@ -541,8 +541,7 @@ namespace Valnerel
 		private void HandleException(Exception e) {
 			try {
 				if (closing) return;
-					string err = e.Message;
-					MessageBox.Show(err, this.Name);
+					MessageBox.Show(e.Message, this.Name);
 				} catch {}
 		}
 		private void facebook_FriendUpdated(object sender, FriendUpdatedEventArgs e) {
@@ -596,7 +595,7 @@ namespace Valnerel
 				updateOwnerDelegate.Invoke(new OwnerEventArgs(oi,true));
 		}
 		private void connect() {
-			if (NeedAd) createAd((Control)mostab);
+			if (NeedAd) createAd(mostab);
 			if (connectThread != null) return;
 			if (facebook != null && facebook.username != EmailTextBox.Text) facebook=null;
 			if (facebook == null) {
@@ -1100,7 +1099,7 @@ namespace Valnerel
 				notification.Dispose();
 			notification=null;
 			try {
-				if (NeedAd) createAd((Control)mostab);
+				if (NeedAd) createAd(mostab);
 				if (facebook != null) {
 					facebook.NeedFriendsUpdate=true;
 					facebook.AppMinimized=false;
@@ -1142,8 +1141,7 @@ namespace Valnerel
 			}
 		}
 		public void statusBox_KeyDown(object sender, KeyEventArgs e) {
-			Keys key=e.KeyCode;
-			switch (key) {
+			switch (e.KeyCode) {
 				case Keys.Return:
 					textBoxStatus.Visible=false;
 					facebook.SetStatusText(textBoxStatus.Text);
@@ -1460,7 +1458,7 @@ namespace Valnerel
 		}
 		private long getUid(object sender) {
 			long uid=0;
-			Valnerel.Types.BaseUserInformation f=(BaseUserInformation)getFriend(sender);
+			Valnerel.Types.BaseUserInformation f=getFriend(sender);
 			if (f != null) return f.UserID;
 			MessageBox.Show("No Friend Selected", this.Name);
 			return uid;

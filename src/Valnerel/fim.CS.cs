@@ -1461,8 +1461,7 @@ namespace Valnerel
 			{
 				if (closing)
 					return;
-				string msg = e.Message;
-				MessageBox.Show(msg, this.Name);
+				MessageBox.Show(e.Message, this.Name);
 			}
 			catch { }
 		}
@@ -2000,7 +1999,7 @@ namespace Valnerel
 
 				Menu = mainMenuChat;
 
-				Panel p = (Panel)mostab.TabPages[mostab.SelectedIndex];
+				Panel p = mostab.TabPages[mostab.SelectedIndex];
 				FriendInformation fi = (FriendInformation)p.Tag;
 				if (fi != null)
 				{
@@ -2302,8 +2301,7 @@ namespace Valnerel
 			object cookies = FacebookMessengerForm.Unprotect(rkey.GetValue("cookies"));
 			if ((cookies as string) != null)
 			{
-				string[] coo = (cookies as string).Split('|');
-				HTTP.HTTPWorker.cookies.cookies.AddRange(coo);
+				HTTP.HTTPWorker.cookies.cookies.AddRange((cookies as string).Split('|'));
 			}
 			rkey.Close();
 		}
@@ -2754,9 +2752,7 @@ namespace Valnerel
 		}
 		public  void statusBox_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
-			Keys key = e.KeyCode;
-
-			if (key == Keys.Return)
+			if (e.KeyCode == Keys.Return)
 			{
 				textBoxStatus.Visible = false;
 				facebook.SetStatusText(textBoxStatus.Text);
@@ -2801,9 +2797,7 @@ namespace Valnerel
 				e.Handled = true;
 				if (mostab.SelectedIndex == 0)
 				{
-					Keys key = e.KeyCode;
-
-					switch (key)
+					switch (e.KeyCode)
 					{
 						case Keys.Left:
 							mostab.SelectedIndex = mostab.TabPages.Count - 1;
@@ -3787,8 +3781,7 @@ namespace Valnerel
 			}
 			else if (time.TotalHours >= 2)
 			{
-				int hours = time.Hours;
-				toret = hours.ToString() + " hours ago";
+				toret = time.Hours.ToString() + " hours ago";
 			}
 			else if (Math.Floor(time.TotalHours) == 1)
 			{
