@@ -87,7 +87,7 @@ namespace Valnerel
 						path = path.Substring(5).TrimStart('\\');
 					if (File.Exists(path)) {
 						Bitmap b = new Bitmap(path);
-						mostab.o = new OwnerInformation(0, EmailTextBox.Text, b, null, null, DateTime.Now);
+						mostab.Owner = new OwnerInformation(0, EmailTextBox.Text, b, null, null, DateTime.Now);
 					}
 				}
 			} catch {}
@@ -443,22 +443,22 @@ namespace Valnerel
 						try {
 							if (facebook.Owner != null) {
 								checkBoxAutoSign.Enabled = true;
-								if (facebook.Owner.Picture != null || mostab.o == null)
-									mostab.o=facebook.Owner;
+								if (facebook.Owner.Picture != null || mostab.Owner == null)
+									mostab.Owner=facebook.Owner;
 								else if (facebook.Owner.UserID != 0) {
-									mostab.o.Inbox=facebook.Owner.Inbox;
-									mostab.o.LastUpdated=facebook.Owner.LastUpdated;
-									mostab.o.Name=facebook.Owner.Name;
-									mostab.o.Notifications=facebook.Owner.Notifications;
-									mostab.o.UserID=facebook.Owner.UserID;
+									mostab.Owner.Inbox=facebook.Owner.Inbox;
+									mostab.Owner.LastUpdated=facebook.Owner.LastUpdated;
+									mostab.Owner.Name=facebook.Owner.Name;
+									mostab.Owner.Notifications=facebook.Owner.Notifications;
+									mostab.Owner.UserID=facebook.Owner.UserID;
 								}
 								if (mostab.SelectedIndex == 0 && !this.OptionsPanel.Visible) {
 									signInMenuItem.Text = "Disconnect";
 									signInMenuItem.Enabled = true;
 								}
 								if (NeedPlugin && Plugin != null)
-									Plugin.setOnline(mostab.o,online);
-								if (mostab.o.Notifications > 0 && tabWeb==null)
+									Plugin.setOnline(mostab.Owner,online);
+								if (mostab.Owner.Notifications > 0 && tabWeb==null)
 									addTabWeb();
 							}
 						} catch (Exception ex) {
@@ -513,7 +513,7 @@ namespace Valnerel
                 olv.EndUpdate();
                 if (NeedPlugin && Plugin != null) {
                     Plugin.updatePages();
-                    Plugin.setOnline(mostab.o, online);
+                    Plugin.setOnline(mostab.Owner, online);
                 }
                 Label1.Text = online + " Friends Online";
                 checkTabs();
@@ -842,11 +842,11 @@ namespace Valnerel
 			try {
 				if (mostab.TabPages[mostab.SelectedIndex].Name == "tabWeb") {
 					Menu=mainMenu1;
-					if (mostab.o != null && mostab.o.Notifications > 0) {
+					if (mostab.Owner != null && mostab.Owner.Notifications > 0) {
 						Navigate("http://m.facebook.com/notifications.php#title");
 						if (facebook != null)
 							facebook.NotificationsRead();
-						mostab.o.Notifications=0;
+						mostab.Owner.Notifications=0;
 						mostab.Refresh();
 					}
 				}
@@ -1674,10 +1674,10 @@ namespace Valnerel
 
 		private void menuItem16_Click(object sender, EventArgs e) {
 			Navigate("http://m.facebook.com/notifications.php#title");
-			if (mostab.o != null && mostab.o.Notifications > 0) {
+			if (mostab.Owner != null && mostab.Owner.Notifications > 0) {
 				if (facebook != null)
 					facebook.NotificationsRead();
-				mostab.o.Notifications=0;
+				mostab.Owner.Notifications=0;
 				mostab.Refresh();
 			}
 		}

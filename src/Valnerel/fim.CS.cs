@@ -727,7 +727,7 @@ namespace Valnerel
 					if (File.Exists(picPath))
 					{
 						Bitmap pic = new Bitmap(picPath);
-						mostab.o = new OwnerInformation(0, EmailTextBox.Text, pic, null, null, DateTime.Now);
+						mostab.Owner = new OwnerInformation(0, EmailTextBox.Text, pic, null, null, DateTime.Now);
 					}
 				}
 			}
@@ -1255,20 +1255,20 @@ namespace Valnerel
 							if (facebook.Owner != null)
 							{
 								checkBoxAutoSign.Enabled = true;
-								if (facebook.Owner.Picture == null && mostab.o != null)
+								if (facebook.Owner.Picture == null && mostab.Owner != null)
 								{
 									if (facebook.Owner.UserID != 0)
 									{
-										mostab.o.Inbox = facebook.Owner.Inbox;
-										mostab.o.LastUpdated = facebook.Owner.LastUpdated;
-										mostab.o.Name = facebook.Owner.Name;
-										mostab.o.Notifications = facebook.Owner.Notifications;
-										mostab.o.UserID = facebook.Owner.UserID;
+										mostab.Owner.Inbox = facebook.Owner.Inbox;
+										mostab.Owner.LastUpdated = facebook.Owner.LastUpdated;
+										mostab.Owner.Name = facebook.Owner.Name;
+										mostab.Owner.Notifications = facebook.Owner.Notifications;
+										mostab.Owner.UserID = facebook.Owner.UserID;
 									}
 								}
 								else
 								{
-									mostab.o = facebook.Owner;
+									mostab.Owner = facebook.Owner;
 								}
 								if (mostab.SelectedIndex == 0 && !OptionsPanel.Visible)
 								{
@@ -1277,9 +1277,9 @@ namespace Valnerel
 								}
 								if (NeedPlugin && Plugin != null)
 								{
-									Plugin.setOnline(mostab.o, online);
+									Plugin.setOnline(mostab.Owner, online);
 								}
-								if (mostab.o.Notifications > 0)
+								if (mostab.Owner.Notifications > 0)
 								{
 									if (tabWeb == null)
 									{
@@ -1400,7 +1400,7 @@ namespace Valnerel
 				if (NeedPlugin && Plugin != null)
 				{
 					Plugin.updatePages();
-					Plugin.setOnline(mostab.o, online);
+					Plugin.setOnline(mostab.Owner, online);
 				}
 				Label1.Text = online.ToString() + " Friends Online";
 
@@ -2036,12 +2036,12 @@ namespace Valnerel
 				if (mostab.TabPages[mostab.SelectedIndex].Name == "tabWeb")
 				{
 					Menu = mainMenu1;
-					if (mostab.o!=null && mostab.o.Notifications > 0)
+					if (mostab.Owner!=null && mostab.Owner.Notifications > 0)
 					{
 						Navigate("http://m.facebook.com/notifications.php#title");
 						if (facebook != null)
 							facebook.NotificationsRead();
-						mostab.o.Notifications = 0;
+						mostab.Owner.Notifications = 0;
 						mostab.Refresh();
 					}
 				}
@@ -3548,11 +3548,11 @@ namespace Valnerel
 		private void menuItem16_Click(object sender, EventArgs e)
 		{
 			Navigate("http://m.facebook.com/notifications.php#title");
-			if (mostab.o != null && mostab.o.Notifications > 0)
+			if (mostab.Owner != null && mostab.Owner.Notifications > 0)
 			{
 				if (facebook != null)
 					facebook.NotificationsRead();
-				mostab.o.Notifications = 0;
+				mostab.Owner.Notifications = 0;
 				mostab.Refresh();
 			}
 		}

@@ -28,7 +28,6 @@ namespace Valnerel.Controls
         protected Bitmap backBuffer;
         private AdLabel ad;
         public OwnerInformation Owner;
-        public OwnerInformation o { get { return Owner; } set { Owner = value; } }
         #endregion
 
         #region Property Get/Set Methods
