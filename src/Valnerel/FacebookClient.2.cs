@@ -267,13 +267,13 @@ namespace Valnerel
                 // The popout page must be reached without a redirect away from /popout.php. Its
                 // inputs supply post_form_id, and its script supplies the owner id and the user
                 // info block.
-                string url = GetTarget("http://www.facebook.com/presence/popout.php", "/popout.php");
-                if (url == null || url == "")
+                string resp = GetTarget("http://www.facebook.com/presence/popout.php", "/popout.php");
+                if (resp == null || resp == "")
                     throw new LoginException("Failed connecting to chat");
 
                 try
                 {
-                    Dictionary<string, string> dictionary = HTTPWorker.GetInputs(url);
+                    Dictionary<string, string> dictionary = HTTPWorker.GetInputs(resp);
                     if (dictionary.Count > 0)
                     {
                         // Once post_form_id is set, ConnectedToWebsite becomes true. A page
@@ -290,23 +290,23 @@ namespace Valnerel
                         try
                         {
                             int index = -1;
-                            if ((index = url.IndexOf("new Presence(\"")) != -1)
+                            if ((index = resp.IndexOf("new Presence(\"")) != -1)
                             {
                                 // 14 is the length of `new Presence("`. The id runs up to the next
                                 // quote.
-                                String ID = url.Substring(index + 14);
+                                String ID = resp.Substring(index + 14);
                                 ID = ID.Substring(0, ID.IndexOf('"'));
                                 owner.UserID = long.Parse(ID);
                             }
                             JsonObject friendsObjects = null;
-                            if( (index = url.IndexOf("ChatUserInfos")) != -1 )
+                            if( (index = resp.IndexOf("ChatUserInfos")) != -1 )
                             {
                                 // 15 skips "ChatUserInfos" (13 characters) and the two characters
                                 // after it. The block up to "};" is wrapped under a "userInfos"
                                 // key and closed with "}" before parsing.
-                                String ID = url.Substring(index + 15);
-                                ID = "\"userInfos\\\":" + ID.Substring(0, ID.IndexOf("};")) + "}";
-                                friendsObjects = (JsonObject)ParseJSON(ID);
+                                String infos = resp.Substring(index + 15);
+                                infos = "\"userInfos\\\":" + infos.Substring(0, infos.IndexOf("};")) + "}";
+                                friendsObjects = (JsonObject)ParseJSON(infos);
                             }
                             if( friendsObjects != null )
                             {
@@ -438,13 +438,13 @@ namespace Valnerel
 
                         //need more info
                         string error = null;
-                        ParseHTML love = new ParseHTML();
-                        love.Source = response;
-                        while (!love.Eof())
+                        ParseHTML parser = new ParseHTML();
+                        parser.Source = response;
+                        while (!parser.Eof())
                         {
-                            if (love.Parse() == 0)
+                            if (parser.Parse() == 0)
                             {
-                                AttributeList tagAttrs = love.GetTag();
+                                AttributeList tagAttrs = parser.GetTag();
                                 string id = null;
                                 if (tagAttrs["id"] != null)
                                     id = tagAttrs["id"].Value;
@@ -452,11 +452,11 @@ namespace Valnerel
                                 {
                                     if (id == "standard_error")
                                     {
-                                        error = ParseHTML.GetTag(love, tagAttrs);
+                                        error = ParseHTML.GetTag(parser, tagAttrs);
                                     }
                                     else if (id == "standard_explanation")
                                     {
-                                        String explanation = ParseHTML.GetTag(love, tagAttrs);
+                                        String explanation = ParseHTML.GetTag(parser, tagAttrs);
                                     }
       
                                 }
@@ -983,18 +983,18 @@ namespace Valnerel
                         // The message id and client time are milliseconds since 1970 UTC. Lines
                         // sent in the same millisecond share an id.
                         TimeSpan span = DateTime.UtcNow - unixZero;
-                        long num = (long)span.TotalMilliseconds;
+                        long millis = (long)span.TotalMilliseconds;
                         try
                         {
                             sendHttp.SetTarget("http://www.facebook.com/ajax/chat/send.php", HTTPRequestType.Post);
 
-                            sendHttp.AddValue("msg_id", num.ToString());
-                            sendHttp.AddValue("client_time", num.ToString());
+                            sendHttp.AddValue("msg_id", millis.ToString());
+                            sendHttp.AddValue("client_time", millis.ToString());
                             sendHttp.AddValue("to", to.ToString());
                             sendHttp.AddValue("num_tabs", "1");
                             sendHttp.AddValue("pvs_time", "");
                             sendHttp.AddValue("msg_text", text);
-                            sendHttp.AddValue("msg_id", num.ToString());
+                            sendHttp.AddValue("msg_id", millis.ToString());
                             sendHttp.AddValue("post_form_id", this.postFormId);
                             sendHttp.AddValue("post_form_id_source", "AsyncRequest");
                             sendHttp.AddValue("__a", "1");
@@ -1119,13 +1119,13 @@ namespace Valnerel
             // For ids not in friends, the profile page is scraped for an img with id profile_pic
             // or class photo. Nothing is cached for them.
             string html = GetTarget("http://www.facebook.com/profile.php?id=" + id, "?id=" + id);
-            ParseHTML love = new ParseHTML();
-            love.Source = html;
-            while (!love.Eof())
+            ParseHTML parser = new ParseHTML();
+            parser.Source = html;
+            while (!parser.Eof())
             {
-                if (love.Parse() == 0)
+                if (parser.Parse() == 0)
                 {
-                    AttributeList tagAttrs = love.GetTag();
+                    AttributeList tagAttrs = parser.GetTag();
                     if (tagAttrs.Name == "img" && tagAttrs["src"] != null)
                         if ((tagAttrs["id"] != null && tagAttrs["id"].Value == "profile_pic") || (tagAttrs["class"] != null && tagAttrs["class"].Value == "photo"))
                         {
@@ -1227,14 +1227,14 @@ namespace Valnerel
                 // parsing.
                 response = statuses.Value.Replace("\\", String.Empty);
 
-                ParseHTML love = new ParseHTML();
-                love.Source = response;
+                ParseHTML parser = new ParseHTML();
+                parser.Source = response;
 
-                while (!love.Eof())
+                while (!parser.Eof())
                 {
-                    if (love.Parse() == 0)
+                    if (parser.Parse() == 0)
                     {
-                        AttributeList tagAttrs = love.GetTag();
+                        AttributeList tagAttrs = parser.GetTag();
                         if (tagAttrs.Name == "img" && tagAttrs["class"] != null)
                             if (tagAttrs["class"].Value == "GenericStory_Pic" || tagAttrs["class"].Value == "UIProfileImage UIProfileImage_LARGE")
                             {
@@ -1279,26 +1279,26 @@ namespace Valnerel
                                             continue;
                                     }
 
-                                    while (!love.Eof())
+                                    while (!parser.Eof())
                                     {
-                                        if (love.Parse() != 0)
+                                        if (parser.Parse() != 0)
                                             continue;
-                                        AttributeList tagAttrs2 = love.GetTag();
+                                        AttributeList tagAttrs2 = parser.GetTag();
 
                                         if (tagAttrs2.Name != "h3")
                                             continue;
 
                                         bool getText = true;
                                         
-                                        string text = ParseHTML.GetInnerText(love, tagAttrs2, ref getText);
+                                        string text = ParseHTML.GetInnerText(parser, tagAttrs2, ref getText);
                                         // An empty h3 text falls back to the user's name.
                                         if (text == "")
                                             text += user.Name;
-                                        while (!love.Eof())
+                                        while (!parser.Eof())
                                         {
-                                            if (love.Parse() != 0)
+                                            if (parser.Parse() != 0)
                                                 continue;
-                                            tagAttrs2 = love.GetTag();
+                                            tagAttrs2 = parser.GetTag();
                                             if (tagAttrs2.Name == "input")
                                             {
                                                 try
@@ -1324,8 +1324,8 @@ namespace Valnerel
                                                         user.Status.feedback_params = feedback.Replace("&quot;", "\"");
                                                         if (user.Status.feedback_params != null && user.Status.feedback_params != "")
                                                         {
-                                                            JsonParser parser = new JsonParser(new StringReader(user.Status.feedback_params), false);
-                                                            JsonObject json = parser.ParseObject();
+                                                            JsonParser p = new JsonParser(new StringReader(user.Status.feedback_params), false);
+                                                            JsonObject json = p.ParseObject();
                                                             if (json.ContainsKey("num_comments"))
                                                                 user.Status.commentsCount = int.Parse(json["num_comments"].ToString());
                                                         }
@@ -1387,23 +1387,23 @@ namespace Valnerel
 
                 foreach (IJsonType his in history)
                 {
-                    JsonObject object1 = (JsonObject)his;
-                    if (object1["type"].ToString() == "msg")
+                    JsonObject o = (JsonObject)his;
+                    if (o["type"].ToString() == "msg")
                     {
-                        JsonObject object2 = (JsonObject)object1["msg"];
+                        JsonObject im = (JsonObject)o["msg"];
                         FriendInformation friend = null;
-                        Int64 uid1 = long.Parse(object1["from"].ToString());
-                        if (friends.ContainsKey(uid1))
-                            friend = friends[uid1];
-                        else if(uid1 == owner.UserID)
+                        Int64 fromid = long.Parse(o["from"].ToString());
+                        if (friends.ContainsKey(fromid))
+                            friend = friends[fromid];
+                        else if(fromid == owner.UserID)
                             friend = new FriendInformation(owner.UserID, "Me Me", null, null, null, DateTime.Now, ChatStatus.Online);
                         // History times are in milliseconds, so they are divided by 1000 for
                         // EpochToDate.
-                        ReturnArray.Add(new ChatMessageEventArgs(friend, object2["text"].ToString(), EpochToDate(long.Parse(object1["time"].ToString()) / 1000)));
+                        ReturnArray.Add(new ChatMessageEventArgs(friend, im["text"].ToString(), EpochToDate(long.Parse(o["time"].ToString()) / 1000)));
                         continue;
                     }
 
-                    string text = object1["type"].ToString();
+                    string text = o["type"].ToString();
                     text += ":";
                 }
                 
@@ -1431,18 +1431,18 @@ namespace Valnerel
                 }
                 return null;
             }
-            ParseHTML love = new ParseHTML();
-            love.Source = home;
+            ParseHTML parser = new ParseHTML();
+            parser.Source = home;
             long userID = 0L;
             string name = null;
             string pictureURL = null;
             Image picture = null;
             bool foundPicture = false;
-            while (!love.Eof())
+            while (!parser.Eof())
             {
-                if (love.Parse() == 0)
+                if (parser.Parse() == 0)
                 {
-                    AttributeList tagAttrs = love.GetTag();
+                    AttributeList tagAttrs = parser.GetTag();
                     if (tagAttrs.Name == "a")
                     {
                         if ((userID == 0L) && (tagAttrs["href"] != null))
@@ -1456,7 +1456,7 @@ namespace Valnerel
                                 start += 0x10;
                                 int end = s.IndexOf('&', start);
                                 userID = long.Parse(s.Substring(start, end - start));
-                                name = ParseHTML.GetTag(love, tagAttrs);
+                                name = ParseHTML.GetTag(parser, tagAttrs);
                             }
                         }
                         if (tagAttrs["class"] != null)
@@ -1484,7 +1484,7 @@ namespace Valnerel
                             foundPicture = true;
                         else if (cls == "status_text")
                         {
-                            string status = ParseHTML.GetTag(love, tagAttrs);
+                            string status = ParseHTML.GetTag(parser, tagAttrs);
                         }
                     }
                 }
@@ -1889,59 +1889,59 @@ namespace Valnerel
                     }
                     else if (json["t"].ToString() == "msg")
                     {
-                        JsonArray array = (JsonArray)json["ms"];
+                        JsonArray ja = (JsonArray)json["ms"];
                         Dictionary<string, chatMsg> msg = new Dictionary<string, chatMsg>();
 
-                        foreach (IJsonType _obj in array)
+                        foreach (IJsonType t in ja)
                         {
-                            JsonObject object1 = (JsonObject)_obj;
-                            if (object1["type"].ToString() == "msg")
+                            JsonObject j1 = (JsonObject)t;
+                            if (j1["type"].ToString() == "msg")
                             {
                                 // Messages whose sender is the owner's own id are skipped. Only
                                 // incoming messages are raised.
-                                if (object1["from"].ToString() != uid)
+                                if (j1["from"].ToString() != uid)
                                 {
-                                    JsonObject object2 = (JsonObject)object1["msg"];
-                                    IJsonType __msg = null;
-                                    object2.TryGetValue("msgID", out __msg);
+                                    JsonObject im = (JsonObject)j1["msg"];
+                                    IJsonType msgId = null;
+                                    im.TryGetValue("msgID", out msgId);
 
                                     // idAck holds the msgID of the last message passed to
                                     // handlers. If that same id shows up again, everything
                                     // gathered so far in this batch is dropped, so messages up to
                                     // and including it are not reported twice.
-                                    if (idAck == __msg.ToString())
+                                    if (idAck == msgId.ToString())
                                     {
                                         msg.Clear();
                                         continue;
                                     }
 
-                                    long uid1 = long.Parse(object1["from"].ToString());
+                                    long fromid = long.Parse(j1["from"].ToString());
                                     FriendInformation friend;
-                                    if (friends.ContainsKey(uid1))
+                                    if (friends.ContainsKey(fromid))
                                     {
-                                        friend = friends[uid1];
-                                        friends[uid1].ChatStatus = ChatStatus.Online;
+                                        friend = friends[fromid];
+                                        friends[fromid].ChatStatus = ChatStatus.Online;
                                     }
                                     else 
                                     {
-                                        String name = object1["from_name"].ToString();
-                                        friend = new FriendInformation(uid1, name, null, null, null, DateTime.Now.ToLocalTime(), ChatStatus.Online);
+                                        String name = j1["from_name"].ToString();
+                                        friend = new FriendInformation(fromid, name, null, null, null, DateTime.Now.ToLocalTime(), ChatStatus.Online);
                                         lock (friends)
-                                            friends.Add(uid1, friend);
+                                            friends.Add(fromid, friend);
                                         if (friendUpdated != null)
                                             SendEvent(friendUpdated, new FriendUpdatedEventArgs(null, UserField.Name));
                                     }
                                         
                                     // Messages are keyed by msgID, so Dictionary.Add throws if the
                                     // same id appears twice in one batch.
-                                    msg.Add(__msg.ToString(), new chatMsg(friend, object2["text"].ToString(), EpochToDate(long.Parse(object2["time"].ToString()) / 1000)));
+                                    msg.Add(msgId.ToString(), new chatMsg(friend, im["text"].ToString(), EpochToDate(long.Parse(im["time"].ToString()) / 1000)));
                                 }
                             }
-                            else if(object1["type"].ToString() == "notification")
+                            else if(j1["type"].ToString() == "notification")
                             {
                                 try
                                 {
-                                    String mark = object1["markup"].ToString();
+                                    String mark = j1["markup"].ToString();
                                     if(gotChatMessage != null)
                                         SendEvent(gotChatMessage, new ChatMessageEventArgs(null, mark, DateTime.Now));
                                 }
@@ -1956,39 +1956,39 @@ namespace Valnerel
                             // Any entry carrying "status" marks its sender Online and stores the
                             // status text. An unknown sender is added to friends and announced
                             // with UserField.Name.
-                            if (object1.ContainsKey("status"))
+                            if (j1.ContainsKey("status"))
                             {
-                                long uid1 = long.Parse(object1["from"].ToString());
+                                long fromid = long.Parse(j1["from"].ToString());
                                 FriendInformation friend;
-                                if (friends.ContainsKey(uid1))
+                                if (friends.ContainsKey(fromid))
                                 {
-                                    friend = friends[uid1];
-                                    friends[uid1].ChatStatus = ChatStatus.Online;
+                                    friend = friends[fromid];
+                                    friends[fromid].ChatStatus = ChatStatus.Online;
                                 }
                                 else
                                 {
-                                    string name = object1["from_name"].ToString();
-                                    friend = new FriendInformation(uid1, name, null, null, null, DateTime.Now, ChatStatus.Online);
+                                    string name = j1["from_name"].ToString();
+                                    friend = new FriendInformation(fromid, name, null, null, null, DateTime.Now, ChatStatus.Online);
                                     lock (friends)
-                                        friends.Add(uid1, friend);
+                                        friends.Add(fromid, friend);
                                     if (friendUpdated != null)
                                         SendEvent(friendUpdated, new FriendUpdatedEventArgs(null, UserField.Name));
                                 }
                                 if (friend.Status == null)
                                     friend.Status = new StatusItem();
 
-                                friend.Status.StatusText = object1["status"].ToString();
+                                friend.Status.StatusText = j1["status"].ToString();
                             }
                         }
                         
                         // Messages are raised only after the whole batch is parsed, and idAck ends
                         // up as the last key raised. If an exception is thrown earlier in the
                         // batch, none of the batch is raised.
-                        foreach (String key1 in msg.Keys)
+                        foreach (String messageId in msg.Keys)
                         {
-                            msg[key1].friend.msgCount++;
-                            SendEvent(gotChatMessage, new ChatMessageEventArgs(msg[key1].friend, msg[key1].text, msg[key1].Time));
-                            idAck = key1;
+                            msg[messageId].friend.msgCount++;
+                            SendEvent(gotChatMessage, new ChatMessageEventArgs(msg[messageId].friend, msg[messageId].text, msg[messageId].Time));
+                            idAck = messageId;
                         }
                     }
                 }
@@ -2020,7 +2020,7 @@ namespace Valnerel
         private void FriendThread()
         {
             string response = "";
-            JsonObject obj1, obj2, obj3, obj4, obj5;
+            JsonObject jsonAvail, json, jInfos, notifications, groupedInfos;
             long lastOnline = 0;
             long lastIntent = 0;
             while (true)
@@ -2033,7 +2033,7 @@ namespace Valnerel
                     continue;
                 }
 
-                obj1 = null; obj2 = null; obj3 = null; obj4 = null; obj5 = null;
+                jsonAvail = null; json = null; jInfos = null; notifications = null; groupedInfos = null;
                 try
                 {
                     // Time is measured in seconds since local midnight, so the value drops back to
@@ -2067,29 +2067,29 @@ namespace Valnerel
                             {
                                 try
                                 {
-                                    obj2 = (JsonObject)ParseJSON(response);
+                                    json = (JsonObject)ParseJSON(response);
                                 }
                                 catch
                                 {
-                                    obj2 = null;
+                                    json = null;
                                 }
                                 try
                                 {                                    
-                                    obj4 = (JsonObject)obj2["notifications"];
-                                    if (obj4 != null)
-                                        foreach (string key in obj4.Keys)
+                                    notifications = (JsonObject)json["notifications"];
+                                    if (notifications != null)
+                                        foreach (string key in notifications.Keys)
                                         {
                                             switch (key)                                        
                                             {
                                                 case "countNew":
                                                     int oldNotifications = owner.Notifications;        
-                                                    owner.Notifications = int.Parse(obj4[key].ToString());
+                                                    owner.Notifications = int.Parse(notifications[key].ToString());
                                                     if (oldNotifications != owner.Notifications)
                                                         changed = true;
                                                     break;
                                                 case "inboxCount":
                                                     int oldInbox = owner.Inbox;
-                                                    owner.Inbox = int.Parse(obj4[key].ToString());
+                                                    owner.Inbox = int.Parse(notifications[key].ToString());
                                                     if (oldInbox != owner.Inbox)
                                                         changed = true;
                                                     break;
@@ -2098,7 +2098,7 @@ namespace Valnerel
                                 }
                                 catch
                                 {
-                                    obj4 = null;
+                                    notifications = null;
                                 }
                                 // On the first load friends is empty, so the listChanged shortcut
                                 // is bypassed and the full list is always fetched once.
@@ -2109,7 +2109,7 @@ namespace Valnerel
                                         // When friends are already known and the server reports
                                         // listChanged false, the full buddy_list request is
                                         // skipped and the timer is restarted.
-                                        bool listChanged = ((JsonBoolean)((JsonObject)obj2["buddy_list"])["listChanged"]).Value;
+                                        bool listChanged = ((JsonBoolean)((JsonObject)json["buddy_list"])["listChanged"]).Value;
                                         if (!listChanged)
                                         {
                                             lastOnline = now;
@@ -2146,15 +2146,15 @@ namespace Valnerel
 
                             try
                             {
-                                obj2 = (JsonObject)ParseJSON(response);
+                                json = (JsonObject)ParseJSON(response);
                             }
                             catch
                             {
-                                obj2 = null;
+                                json = null;
                             }
-                            // If obj2 is null because parsing failed, this line throws a
+                            // If json is null because parsing failed, this line throws a
                             // NullReferenceException. The outer catch then ends the thread.
-                            if (!obj2.ContainsKey("buddy_list"))
+                            if (!json.ContainsKey("buddy_list"))
                             {
                                 lastOnline = now;
                                 continue;
@@ -2163,7 +2163,7 @@ namespace Valnerel
                             {
                                 try
                                 {
-                                    bool listChanged = ((JsonBoolean)((JsonObject)obj2["buddy_list"])["listChanged"]).Value;
+                                    bool listChanged = ((JsonBoolean)((JsonObject)json["buddy_list"])["listChanged"]).Value;
                                     if (!listChanged)
                                     {
                                         lastOnline = now;
@@ -2176,42 +2176,42 @@ namespace Valnerel
 
                             try
                             {
-                                obj1 = (JsonObject)((JsonObject)obj2["buddy_list"])["nowAvailableList"];
+                                jsonAvail = (JsonObject)((JsonObject)json["buddy_list"])["nowAvailableList"];
                             }
                             catch
                             {
-                                obj1 = null;
+                                jsonAvail = null;
                             }
 
                             try
                             {
-                                obj3 = (JsonObject)((JsonObject)obj2["buddy_list"])["userInfos"];
+                                jInfos = (JsonObject)((JsonObject)json["buddy_list"])["userInfos"];
                             }
                             catch
                             {
-                                obj3 = null;
+                                jInfos = null;
                             }
                             try
                             {
-                                obj5 = (JsonObject)((JsonObject)obj2["buddy_list"])["flData"];
+                                groupedInfos = (JsonObject)((JsonObject)json["buddy_list"])["flData"];
                             }
                             catch
                             {
-                                obj5 = null;
+                                groupedInfos = null;
                             }
 
-                            if (obj5 != null)
-                                foreach (string flID in obj5.Keys)
+                            if (groupedInfos != null)
+                                foreach (string flID in groupedInfos.Keys)
                                 {
                                     Int64 l_id = long.Parse(flID);
-                                    JsonObject obj = (JsonObject)obj5[flID];
+                                    JsonObject group = (JsonObject)groupedInfos[flID];
                                     string name = ""; string online = "";
-                                    if (obj != null && obj.JsonTypeCode != JsonTypeCode.Null)
+                                    if (group != null && group.JsonTypeCode != JsonTypeCode.Null)
                                     {
                                         IJsonType prop;
-                                        if (obj.TryGetValue("n", out prop) && prop.JsonTypeCode != JsonTypeCode.Null)
+                                        if (group.TryGetValue("n", out prop) && prop.JsonTypeCode != JsonTypeCode.Null)
                                             name = prop.ToString();
-                                        if (obj.TryGetValue("o", out prop) && prop.JsonTypeCode != JsonTypeCode.Null)
+                                        if (group.TryGetValue("o", out prop) && prop.JsonTypeCode != JsonTypeCode.Null)
                                             online = prop.ToString();
                                         
                                     }
@@ -2247,26 +2247,26 @@ namespace Valnerel
 
                             lock(friends)
                             {
-                                DateTime makatnisawarayw = DateTime.MinValue;
+                                DateTime time = DateTime.MinValue;
      
                                 // Every friend is first marked Offline. Only ids found in
                                 // nowAvailableList are set back to online below, so anyone missing
                                 // from the reply ends up Offline.
                                 foreach (FriendInformation friend in friends.Values)
                                     friend.ChatStatus = ChatStatus.Offline;
-                                if (obj1 != null)
+                                if (jsonAvail != null)
                                 {
-                                    foreach (string idStr in obj1.Keys)
+                                    foreach (string idStr in jsonAvail.Keys)
                                     {
                                         long id = long.Parse(idStr);
-                                        // obj3 (userInfos) must not be null here. If it is, the
+                                        // jInfos (userInfos) must not be null here. If it is, the
                                         // exception leaves this lock and the outer catch ends the
                                         // thread.
-                                        if (obj3.ContainsKey(idStr))
+                                        if (jInfos.ContainsKey(idStr))
                                         {
-                                            JsonObject otherInfo = (JsonObject)obj3[idStr];
+                                            JsonObject otherInfo = (JsonObject)jInfos[idStr];
                                             String pictureURL = "", name = "", status = "" ; ;
-                                            makatnisawarayw = DateTime.MinValue;
+                                            time = DateTime.MinValue;
                                             if (otherInfo != null && otherInfo.JsonTypeCode != JsonTypeCode.Null)
                                             {
                                                 IJsonType otherInfItem;
@@ -2297,11 +2297,11 @@ namespace Valnerel
                                                 {
                                                     try
                                                     {
-                                                        makatnisawarayw = EpochToDate(long.Parse(otherInfItem.ToString()));
+                                                        time = EpochToDate(long.Parse(otherInfItem.ToString()));
                                                     }
                                                     catch
                                                     {
-                                                        makatnisawarayw = DateTime.MinValue;
+                                                        time = DateTime.MinValue;
                                                     }
                                                 }
                                                 if (!friends.ContainsKey(id))
@@ -2320,18 +2320,18 @@ namespace Valnerel
                                                             friends[id].Status = new StatusItem();
                                                         friends[id].Status.StatusText = status;
                                                     }
-                                                    if (makatnisawarayw > DateTime.MinValue)
+                                                    if (time > DateTime.MinValue)
                                                     {
                                                         if (friends[id].Status == null)
                                                             friends[id].Status = new StatusItem();
-                                                        friends[id].Status.StatusTime = makatnisawarayw;
+                                                        friends[id].Status.StatusTime = time;
                                                     }
                                                     if (pictureURL != null)
                                                         friends[id].PictureURL = pictureURL;
                                                     friends[id].Name = name;
                                                     friends[id].LastUpdated = DateTime.Now;
                                                 }
-                                                bool istat = ((JsonBoolean)((JsonObject)obj1[idStr])["i"]).Value;
+                                                bool istat = ((JsonBoolean)((JsonObject)jsonAvail[idStr])["i"]).Value;
                                                 // "i" true maps to Online and false to
                                                 // OnilneOnMobile. A missing flag throws, and the
                                                 // outer catch ends the thread.
@@ -2339,7 +2339,7 @@ namespace Valnerel
                                             }
                                             try
                                             {
-                                                JsonArray _lists = (JsonArray)((JsonObject)obj1[idStr])["fl"];
+                                                JsonArray _lists = (JsonArray)((JsonObject)jsonAvail[idStr])["fl"];
                                                 // Only the first friend-list id in "fl" is kept. A
                                                 // missing or empty array leaves FriendListId
                                                 // unchanged.
@@ -2354,11 +2354,11 @@ namespace Valnerel
                                     // The owner's own entry in userInfos updates status, name and
                                     // picture URL. A new thumbSrc clears the cached Picture so the
                                     // heartbeat fetches it again.
-                                    obj3 = (JsonObject)obj3[owner.UserID.ToString()];
-                                    if (obj3 != null && obj3.JsonTypeCode != JsonTypeCode.Null)
+                                    jInfos = (JsonObject)jInfos[owner.UserID.ToString()];
+                                    if (jInfos != null && jInfos.JsonTypeCode != JsonTypeCode.Null)
                                     {      
                                         IJsonType att;
-                                        if (obj3.TryGetValue("status", out att) && att.JsonTypeCode != JsonTypeCode.Null)
+                                        if (jInfos.TryGetValue("status", out att) && att.JsonTypeCode != JsonTypeCode.Null)
                                         {
                                             if (owner.Status == null)
                                                 owner.Status = new StatusItem();
@@ -2367,13 +2367,13 @@ namespace Valnerel
                                                 changed = true;
                                             owner.Status.StatusText = att.ToString();
                                         }
-                                        if (obj3.TryGetValue("name", out att) && att.JsonTypeCode != JsonTypeCode.Null)
+                                        if (jInfos.TryGetValue("name", out att) && att.JsonTypeCode != JsonTypeCode.Null)
                                         {
                                             if (owner.Name != att.ToString())
                                                 changed = true;
                                             owner.Name = att.ToString();
                                         }
-                                        if (obj3.TryGetValue("thumbSrc", out att) && att.JsonTypeCode != JsonTypeCode.Null)
+                                        if (jInfos.TryGetValue("thumbSrc", out att) && att.JsonTypeCode != JsonTypeCode.Null)
                                         {
                                             if (owner.PictureURL != att.ToString())
                                                 this.Owner.Picture = null;

@@ -282,23 +282,23 @@ namespace Valnerel
                                 jInfos = ParseJSON(r) as JsonObject;
                                 if (jInfos != null)
                                 {
-                                    JsonObject obj = null;
+                                    JsonObject friendObject = null;
                                     foreach (string t in jInfos.Keys)
                                     {
                                         if (owner.UserID == long.Parse(t))
                                         {
-                                            obj = (jInfos[t] as JsonObject);
-                                            if (obj == null) break;
+                                            friendObject = (jInfos[t] as JsonObject);
+                                            if (friendObject == null) break;
                                             IJsonType jt;
-                                            if (obj.TryGetValue("name", out jt) && jt.JsonTypeCode != JsonTypeCode.Null)
+                                            if (friendObject.TryGetValue("name", out jt) && jt.JsonTypeCode != JsonTypeCode.Null)
                                                 owner.Name = jt.ToString();
-                                            if (obj.TryGetValue("thumbSrc", out jt) && jt.JsonTypeCode != JsonTypeCode.Null)
+                                            if (friendObject.TryGetValue("thumbSrc", out jt) && jt.JsonTypeCode != JsonTypeCode.Null)
                                             {
                                                 if (owner.PictureURL != jt.ToString()) Owner.Picture = null;
                                                 owner.PictureURL = jt.ToString();
                                             }
-                                            if (!obj.ContainsKey("gender")) break;
-                                            gender = obj["gender"].ToString();
+                                            if (!friendObject.ContainsKey("gender")) break;
+                                            gender = friendObject["gender"].ToString();
                                             break;
                                         }
                                     }
@@ -643,14 +643,14 @@ namespace Valnerel
                         while (enumerator.MoveNext())
                         {
                             string key = enumerator.Current.Key;
-                            string obj2 = enumerator.Current.Value;
+                            string value = enumerator.Current.Value;
                             if (key != "machinename")
                             {
                                 if (key == "remembercomputer")
                                 {
-                                    obj2 = "1";
+                                    value = "1";
                                 }
-                                http.AddValue(key, obj2);
+                                http.AddValue(key, value);
                             }
                         }
                         http.AddValue("machinename", "FIM");
@@ -718,20 +718,20 @@ namespace Valnerel
             while (enumerator.MoveNext())
             {
                 string key = enumerator.Current.Key;
-                string obj2 = enumerator.Current.Value;
+                string value = enumerator.Current.Value;
                 if (key == "persistent")
                 {
-                    obj2 = "1";
+                    value = "1";
                 }
                 else if (key == "email")
                 {
-                    obj2 = this.username;
+                    value = this.username;
                 }
                 else if (key == "pass")
                 {
-                    obj2 = this.password;
+                    value = this.password;
                 }
-                http.AddValue(key, obj2);
+                http.AddValue(key, value);
             }
         }
 
@@ -1494,8 +1494,8 @@ namespace Valnerel
                 if (string.IsNullOrEmpty(res)) { return newest; }
 
                 content = ParseJSON(res) as JsonObject;
-                JsonString four04Url = (content["html"] as JsonString);
-                res = four04Url.Value.Replace(@"\u003c", "<");
+                JsonString statuses = (content["html"] as JsonString);
+                res = statuses.Value.Replace(@"\u003c", "<");
 
                 Valnerel.HTML.ParseHTML parser = new Valnerel.HTML.ParseHTML();
                 parser.Source = res;
@@ -2659,29 +2659,29 @@ namespace Valnerel
 
                         if (jInfos.ContainsKey(id))
                         {
-                            JsonObject tmp = (jInfos[id] as JsonObject);
-                            IJsonType temp;
+                            JsonObject info = (jInfos[id] as JsonObject);
+                            IJsonType jt;
                             string status = "";
                             string thumbUrl = status;
                             string name = status;
                             time = DateTime.MinValue;
-                            if (tmp != null && tmp.JsonTypeCode != JsonTypeCode.Null)
+                            if (info != null && info.JsonTypeCode != JsonTypeCode.Null)
                             {
-                                if (tmp.TryGetValue("status", out temp))
+                                if (info.TryGetValue("status", out jt))
                                 {
-                                    if (temp.JsonTypeCode != JsonTypeCode.Null) status = temp.ToString();
+                                    if (jt.JsonTypeCode != JsonTypeCode.Null) status = jt.ToString();
                                 }
                                 else status = null;
-                                if (tmp.TryGetValue("name", out temp) && temp.JsonTypeCode != JsonTypeCode.Null)
-                                    name = temp.ToString();
-                                if (tmp.TryGetValue("thumbSrc", out temp))
+                                if (info.TryGetValue("name", out jt) && jt.JsonTypeCode != JsonTypeCode.Null)
+                                    name = jt.ToString();
+                                if (info.TryGetValue("thumbSrc", out jt))
                                 {
-                                    if (temp.JsonTypeCode != JsonTypeCode.Null) thumbUrl = temp.ToString();
+                                    if (jt.JsonTypeCode != JsonTypeCode.Null) thumbUrl = jt.ToString();
                                 }
                                 else thumbUrl = null;
-                                if (tmp.TryGetValue("statusTime", out temp) && temp.JsonTypeCode != JsonTypeCode.Null)
+                                if (info.TryGetValue("statusTime", out jt) && jt.JsonTypeCode != JsonTypeCode.Null)
                                 {
-                                    try { time = EpochToDate(long.Parse(temp.ToString())); }
+                                    try { time = EpochToDate(long.Parse(jt.ToString())); }
                                     catch { time = DateTime.MinValue; }
                                 }
                                 if (!friends.ContainsKey(uid))
