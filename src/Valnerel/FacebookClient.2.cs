@@ -283,8 +283,7 @@ namespace Valnerel
 
                         if (this.owner == null)
                         {
-                            OwnerInformation owner = new OwnerInformation(0, this.username, null, null, null, DateTime.Now);
-                            this.owner = owner;
+                            this.owner = new OwnerInformation(0, this.username, null, null, null, DateTime.Now);
                         }
 
                         try
@@ -1108,8 +1107,7 @@ namespace Valnerel
                 {
                     if (user.Picture == null)
                     {
-                        Image im = GetPictureFromURL(user.PictureURL);
-                        user.Picture = im;
+                        user.Picture = GetPictureFromURL(user.PictureURL);
                     }
                 }
                 else
@@ -1489,8 +1487,7 @@ namespace Valnerel
                     }
                 }
             }
-            OwnerInformation owner = new OwnerInformation(userID, name, picture, pictureURL, null, DateTime.Now);
-            this.owner = owner;
+            this.owner = new OwnerInformation(userID, name, picture, pictureURL, null, DateTime.Now);
             return null;
         }
 
@@ -2447,8 +2444,7 @@ namespace Valnerel
         public static DateTime EpochToDate(long secFromEpoch)
         {
             //from 1/1/1970 add secFromEpoch seconds
-            DateTime d = FacebookClient.unixZero.AddSeconds(secFromEpoch);
-            return d;
+            return FacebookClient.unixZero.AddSeconds(secFromEpoch);
         }
 
         private class TaskPair

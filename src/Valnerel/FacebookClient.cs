@@ -911,7 +911,7 @@ namespace Valnerel
             string like = "";
             if (f == null || f.Status == null || f.Status.feedback_params == null || f.Status.feedback_params == "") return "";
             JsonParser p = new JsonParser(new StringReader(f.Status.feedback_params), false);
-            JsonObject fjs = (JsonObject)p.ParseObject();
+            JsonObject fjs = p.ParseObject();
             string feedback_params = f.Status.feedback_params;
             string lD = "{\"src\":\"9\",\"sty\":\"22\",\"actrs\":\"" + f.UserID.ToString() + "\",\"fbid\":\"" + fjs["target_fbid"].ToString() + "\",\"s_obj\":\"11\",\"s_edge\":\"1\",\"s_prnt\":\"11\"}";
             lock (http)
@@ -1389,8 +1389,7 @@ namespace Valnerel
                     if (bui.Picture != null){
                         return bui.Picture;
                     }else{
-                        Image i = GetPictureFromURL(bui.PictureURL);
-                        bui.Picture = i;
+                        bui.Picture = GetPictureFromURL(bui.PictureURL);
                     }
                 }
                 else bui.Picture = null;
@@ -1871,9 +1870,7 @@ namespace Valnerel
                 }
             }
 
-            OwnerInformation own = new OwnerInformation(id, name, pic, src, null, DateTime.Now);
-
-            owner = own;
+            owner = new OwnerInformation(id, name, pic, src, null, DateTime.Now);
 
             return null;
         }
@@ -1883,8 +1880,7 @@ namespace Valnerel
             double staticTime = 0;
             try
             {
-                string a = "0." + random.Next().ToString();
-                float f = float.Parse(a);
+                float f = float.Parse("0." + random.Next().ToString());
                 staticTime = Math.Floor(f * 4294967296f);
             }
             catch { }
@@ -2579,8 +2575,7 @@ namespace Valnerel
                             {
                                 try
                                 {
-                                    JsonArray n2 = ((JsonObject)resp2["buddy_list"])["mobile_friends"] as JsonArray;
-                                    getUserInfosToList(n2);
+                                    getUserInfosToList(((JsonObject)resp2["buddy_list"])["mobile_friends"] as JsonArray);
                                 }
                                 catch (Exception ex) { string err = ex.Message; }
                             }
@@ -2686,8 +2681,7 @@ namespace Valnerel
                                 }
                                 if (!friends.ContainsKey(uid))
                                 {
-                                    FriendInformation n2 = new FriendInformation(uid, name, null, thumbUrl, null, DateTime.Now, ChatStatus.Unknown);
-                                    friends.Add(uid, n2);
+                                    friends.Add(uid, new FriendInformation(uid, name, null, thumbUrl, null, DateTime.Now, ChatStatus.Unknown));
                                 }
                                 else
                                 {
