@@ -1135,7 +1135,7 @@ namespace Valnerel
             if (video_id == null) return;
 
             string response = null;
-            int d = 0;
+            int tries = 0;
             while (true)
             {
                 try
@@ -1146,7 +1146,7 @@ namespace Valnerel
                         response = http.ResponseText;
                     }
                    
-                    if (response == null || response.IndexOf("window.top.VideoUploadProgress.getInstance().update_progress(") == -1) { if (d >= 200) break; else { d++; Thread.Sleep(2000); continue; } }
+                    if (response == null || response.IndexOf("window.top.VideoUploadProgress.getInstance().update_progress(") == -1) { if (tries >= 200) break; else { tries++; Thread.Sleep(2000); continue; } }
 
                     response = response.Substring(response.IndexOf("window.top.VideoUploadProgress.getInstance().update_progress(") + "window.top.VideoUploadProgress.getInstance().update_progress(".Length);
                     response = response.Substring(0, response.IndexOf(')'));
@@ -1163,8 +1163,8 @@ namespace Valnerel
                 catch (Exception e1)
                 {
                     if (e1 is ThreadAbortException || e1 is ArgumentNullException) return;
-                    if (d >= 200) break;
-                    d++;
+                    if (tries >= 200) break;
+                    tries++;
                 }
                 Thread.Sleep(2000);
             }
@@ -1745,7 +1745,7 @@ namespace Valnerel
         {
             string response = null;
             JsonObject joData = null;
-            ArrayList hmae = new ArrayList();
+            ArrayList ReturnArray = new ArrayList();
             try
             {
                 lock (http)
@@ -1764,7 +1764,7 @@ namespace Valnerel
                 }
                 
                 if (string.IsNullOrEmpty(response))
-                    return hmae;
+                    return ReturnArray;
                 
                 joData = ParseJSON(response) as JsonObject;
                 JsonArray conv = joData["actions"] as JsonArray;
@@ -1789,11 +1789,11 @@ namespace Valnerel
                     {
                         fr = getUserInfo(fromid);
                     }
-                    hmae.Add(new ChatMessageEventArgs(fr, body, EpochToDate(long.Parse(o["timestamp"].ToString()) / 1000).ToLocalTime(), fr.UserID));
+                    ReturnArray.Add(new ChatMessageEventArgs(fr, body, EpochToDate(long.Parse(o["timestamp"].ToString()) / 1000).ToLocalTime(), fr.UserID));
                 }
             }
             catch (Exception e) { string err = e.Message; }
-            return hmae;
+            return ReturnArray;
         }
 
         private List<UserField> GetOwner(string home)
@@ -2238,18 +2238,18 @@ namespace Valnerel
                             else if (j1["type"].ToString() == "buddylist_overlay")
                             {
                                 JsonObject bo = j1["overlay"] as JsonObject;
-                                foreach (string mee in bo.Keys)
+                                foreach (string key in bo.Keys)
                                 {
-                                    JsonObject jk = bo[mee] as JsonObject;
+                                    JsonObject jk = bo[key] as JsonObject;
 
                                     FriendInformation fr = null;
-                                    if (friends.ContainsKey(long.Parse(mee)))
+                                    if (friends.ContainsKey(long.Parse(key)))
                                     {
-                                        fr = friends[long.Parse(mee)];
+                                        fr = friends[long.Parse(key)];
                                     }
                                     else
                                     {
-                                        fr = getUserInfo(long.Parse(mee));
+                                        fr = getUserInfo(long.Parse(key));
                                         if (fr != null) lock (friends) friends.Add(fr.UserID, fr);
                                     }
                                     if (fr != null)
@@ -2265,7 +2265,7 @@ namespace Valnerel
                                         else if (jk["a"].ToString() == "0" && !fr.isMobile)
                                         {
                                             fr.ChatStatus = ChatStatus.Offline;
-                                            if (!showOffline) lock (friends) friends.Remove(long.Parse(mee));
+                                            if (!showOffline) lock (friends) friends.Remove(long.Parse(key));
                                         }
                                         fr.LastUpdated = DateTime.Now;
                                         SendEvent(FriendUpdated, new FriendUpdatedEventArgs(fr, null));
