@@ -260,10 +260,11 @@ namespace Valnerel.Tests
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !answered.Contains(f)).ToArray())
-                    if (f.GetType().Name == "MessageBoxForm" && answered.Add(f))
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                    if (f.GetType().Name == "MessageBoxForm" && f.Visible)
                     {
-                        shown.Add((string)Field(f, "msgbox_text"));
+                        // A box answered while another opened over it is still open: it is answered again.
+                        if (answered.Add(f)) shown.Add((string)Field(f, "msgbox_text"));
                         Button[] buttons = ((Button[])Field(f, "buttons")).Where(b => b != null).ToArray();
                         (buttons.FirstOrDefault(b => b.Text == "Yes") ?? buttons[0]).PerformClick();
                     }
