@@ -227,7 +227,8 @@ namespace Valnerel.Tests
             Thread.Sleep(1000);
             listener.Stop();
             poll.Abort();
-            Assert.Single(requests);
+            // Only this video's polls count: another test's upload may still be polling.
+            Assert.Single(requests, r => r.Contains("?v=" + owen.VideoMsg.videoId + "&"));
         }
 
         [Fact]
