@@ -2298,10 +2298,10 @@ namespace Valnerel
 			string protocol = (rkey.GetValue("protocol") as string);
 			if (protocol != null)
 				HTTP.HTTPWorker.protocol = FacebookClient.protocol = protocol;
-			object cookies = FacebookMessengerForm.Unprotect(rkey.GetValue("cookies"));
-			if ((cookies as string) != null)
+			string cookies = FacebookMessengerForm.Unprotect(rkey.GetValue("cookies")) as string;
+			if (cookies != null)
 			{
-				HTTP.HTTPWorker.cookies.cookies.AddRange((cookies as string).Split('|'));
+				HTTP.HTTPWorker.cookies.cookies.AddRange(cookies.Split('|'));
 			}
 			rkey.Close();
 		}

@@ -216,7 +216,8 @@ namespace Valnerel
 		private void contextMenuCopy_Popup(object sender, EventArgs e) {
 			if (((ContextMenu)sender).SourceControl.GetType() == typeof(Valnerel.KChatControl)) {
 				((ContextMenu)sender).MenuItems[1].Enabled=Clipboard.ContainsText();
-				((Valnerel.KChatControl)((ContextMenu)sender).SourceControl).selectPoint(((ContextMenu)sender).SourceControl.PointToClient(Control.MousePosition).X,((ContextMenu)sender).SourceControl.PointToClient(Control.MousePosition).Y);
+				Point pt=((ContextMenu)sender).SourceControl.PointToClient(Control.MousePosition);
+				((Valnerel.KChatControl)((ContextMenu)sender).SourceControl).selectPoint(pt.X,pt.Y);
 			}
 		}
 		private void menuItemAddContact_Click(object sender, EventArgs e) {
@@ -370,7 +371,8 @@ namespace Valnerel
 		private void contextMenu1_Popup(object sender, EventArgs e) {
 			try {
 				if (mostab.SelectedIndex == 0) {
-					olv.selectPoint(olv.PointToClient(Control.MousePosition).X,olv.PointToClient(Control.MousePosition).Y);
+					Point pt=olv.PointToClient(Control.MousePosition);
+					olv.selectPoint(pt.X,pt.Y);
 					if (facebook == null) return;
 				}
 				FriendInformation f=getSelectedFriend();
