@@ -52,6 +52,7 @@ namespace Valnerel.Tests
         }
 
         static object Field(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
+        static void Set(object o, string name, object value) { o.GetType().GetField(name, Any).SetValue(o, value); }
         static void Call(object o, string name, params object[] args) { o.GetType().GetMethod(name, Any).Invoke(o, args); }
         T Get<T>(string name) { return (T)Field(form, name); }
         void Raise(Control c, string method, EventArgs e) { typeof(Control).GetMethod(method, Any, null, new Type[] { e.GetType() }, null).Invoke(c, new object[] { e }); }
@@ -196,7 +197,7 @@ namespace Valnerel.Tests
             ChatForm chat = new ChatForm();
             alice = new FacebookClient("alice@example.com", "alice123");
             Assert.NotNull(alice.Login());
-            chat.GetType().GetField("facebook", Any).SetValue(chat, alice);
+            Set(chat, "facebook", alice);
             ((TextBox)Field(chat, "PasswordTextBox")).Text = "alice123";
             Call(chat, "setRegValues");
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\valnerel.mobi\fim");
@@ -210,7 +211,7 @@ namespace Valnerel.Tests
             chat = new ChatForm();
             Assert.Equal("alice123", ((TextBox)Field(chat, "PasswordTextBox")).Text);
 
-            chat.GetType().GetField("needNotify", Any).SetValue(chat, true);
+            Set(chat, "needNotify", true);
             ((CheckBox)Field(chat, "CheckBoxNotify")).Checked = true;
             Call(chat, "notify", new ChatMessageEventArgs(new FriendInformation(1002, "Alice Smith", null, null, null, DateTime.Now, ChatStatus.Online), "Hi Owen <3", DateTime.Now, 1002));
             Assert.Equal("<p>Alice Smith: Hi Owen &lt;3</p>", ((NotificationWithSoftKeys)Field(chat, "notification")).Text);
@@ -223,7 +224,7 @@ namespace Valnerel.Tests
         {
             ProgressBar bar = new ProgressBar();
             Get<Panel>("listPanel").Controls.Add(bar);
-            form.GetType().GetField("progressBar", Any).SetValue(form, bar);
+            Set(form, "progressBar", bar);
             List<string> shown = Answer(null, () => form.ProgressBarUpdate(new FacebookClient.ProgressBarEventArgs(-1)), l => true);
             Assert.Null(Field(form, "progressBar"));
             Assert.Equal(new[] { "Video Post Failed." }, shown);
@@ -237,7 +238,7 @@ namespace Valnerel.Tests
             SignIn();
             FriendInformation dan = new FriendInformation(1005, "Dan", null, null, null, DateTime.Now, ChatStatus.Offline);
             ChatForm chat = new ChatForm();
-            chat.GetType().GetField("facebook", Any).SetValue(chat, Field(form, "facebook"));
+            Set(chat, "facebook", Field(form, "facebook"));
             foreach (Form f in new Form[] { form, chat })
             {
                 Call(f, "AddMessage", new ChatMessageEventArgs(dan, "Hi", DateTime.Now, 1005));
@@ -294,7 +295,7 @@ namespace Valnerel.Tests
             Assert.Equal(new[] { "Post This Photo?", "Done." }, Answer(photo, Get<MenuItem>("menuItem15").PerformClick, l => l.Count > 1));
             // ChatForm, with its client's progress handed on as the program does, says when the video is up.
             ChatForm chat = new ChatForm();
-            chat.GetType().GetField("facebook", Any).SetValue(chat, alice);
+            Set(chat, "facebook", alice);
             alice.ProgressBarUpdate += (s, e) => chat.ProgressBarUpdate(e);
             Assert.Equal(new[] { "Posting video, You will receive a notification when done", "Video Posted Successfully." },
                 Answer(clip, ((MenuItem)Field(chat, "menuItem15")).PerformClick, l => l.Count > 1));
