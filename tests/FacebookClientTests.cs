@@ -198,6 +198,7 @@ namespace Valnerel.Tests
             Assert.True(owen.PostPicture(Picture(9), 1002));
             Assert.Equal(1, server.PhotosOn(1002));
             Until(() => alice.Owner.Notifications == 1);
+            Until(() => Texts(alice) != "");                    // the story comes after the count
             Assert.Equal("Owen Parker posted a photo on your wall.", Texts(alice));
 
             // With the service gone the upload fails, and says so.
